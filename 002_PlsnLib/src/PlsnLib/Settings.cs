@@ -1,0 +1,6 @@
+namespace Obrinex.PlsnLib;
+
+public static class Settings
+{
+  public static bool VerboseMode { get; set; }
+}

@@ -1,0 +1,8 @@
+namespace Obrinex.GuiExtensions.GuiDescrptions;
+
+public enum FontSize
+{
+    Normal,
+    Small,
+    Large,
+}

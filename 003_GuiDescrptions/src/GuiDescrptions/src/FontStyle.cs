@@ -1,0 +1,8 @@
+namespace Obrinex.GuiExtensions.GuiDescrptions;
+
+public enum FontStyle
+{
+    Normal,
+    Italic,
+    Bold,
+}

@@ -1,0 +1,8 @@
+namespace Obrinex.GuiExtensions;
+
+public enum CursorState
+{
+    None,
+    Busy,
+    Normal,
+}

@@ -1,0 +1,10 @@
+namespace Obrinex.SGS.Benchtop
+{
+    public enum ExternalWhiteReferenceType
+    {
+        Unknown,
+        Titaniumdioxide,
+        Labsphere,
+        Zenith
+    };
+}

@@ -1,0 +1,9 @@
+namespace Obrinex.SGS.Benchtop
+{
+    public enum RecalibrationMode
+    {
+        Auto,
+        Always,
+        Never
+    }
+}

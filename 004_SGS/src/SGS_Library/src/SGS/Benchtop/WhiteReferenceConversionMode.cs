@@ -1,0 +1,9 @@
+namespace Obrinex.SGS.Benchtop
+{
+    public enum WhiteReferenceConversionMode
+    {
+        None,
+        TitaniumdioxideToZenith,
+        ZenithToTitaniumdioxide
+    }
+}

@@ -1,0 +1,11 @@
+namespace Obrinex.SGS.SerialInterface
+{
+    public enum DriverType
+    {
+        FTDI,
+        LibFTDI,
+        LibUSB,
+        WinUSB,
+        None
+    }
+}

@@ -1,0 +1,4 @@
+namespace Obrinex.SGS.SerialInterface
+{
+    public delegate void IdleTaskHandler();
+}

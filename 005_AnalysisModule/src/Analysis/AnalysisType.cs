@@ -1,0 +1,12 @@
+using System;
+
+namespace Obrinex.AnalysisModule;
+
+[Serializable]
+public enum AnalysisType
+{
+    None,
+    Identification,
+    Quantification,
+    ByCustomer
+}

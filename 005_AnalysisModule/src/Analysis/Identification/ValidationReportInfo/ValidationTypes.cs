@@ -1,0 +1,11 @@
+using System;
+
+namespace Obrinex.AnalysisModule.Identification.ValidationReportInfo;
+
+[Serializable]
+public enum ValidationTypes
+{
+    A,
+    B,
+    C
+}

@@ -1,0 +1,16 @@
+namespace Obrinex.Spectroscopy.Method
+{
+    public enum SubstanceType
+    {
+        AllowSampleInsert,
+
+        Fluid,
+
+        SampleInsertOnly,
+
+        NotMeasurable,
+
+        Solid,
+
+    }
+}

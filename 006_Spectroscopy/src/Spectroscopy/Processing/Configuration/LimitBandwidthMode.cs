@@ -1,0 +1,9 @@
+namespace Obrinex.Spectroscopy.Processing
+{
+    public enum LimitBandwidthMode
+    {
+        ForceSwitchOn,
+        Unchangend,
+        ForcedSwitchOff
+    }
+}

@@ -1,0 +1,9 @@
+namespace Obrinex.Spectroscopy.Processing.Transformations
+{
+    public enum TransformationTypes
+    {
+        None,
+        FinderSD_ApoIdent,
+        FinderX_FinderSD
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace Obrinex.Common.Cryptography
+{
+
+    [Serializable]
+    public enum ChallengeType
+    {
+        FullKeypad,
+        RestrictedKeypad
+    }    
+}

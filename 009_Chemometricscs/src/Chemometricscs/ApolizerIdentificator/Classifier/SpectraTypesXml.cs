@@ -1,0 +1,9 @@
+namespace Obrinex.Chemometrics.IO.ApoIdent
+{
+  public enum SpectrumFilterType
+  {
+    SpectumInitializer,
+    Blacklist,
+    Duplicated
+  }
+}

@@ -1,0 +1,10 @@
+namespace Obrinex.AnalysisModule.Identification
+{
+  public class LdaData
+  {
+    public LdaData() : base()
+    {
+    }
+
+  }
+}
