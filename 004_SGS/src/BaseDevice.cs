@@ -89,7 +89,7 @@ namespace Obrinex.SGS
             this.info = info;
             this.version_info = version_info;
 
-            Timeout.Add(50, NotifyStateChanges);
+            Unix.Timeout.Add(50, NotifyStateChanges);
 
             SetState(ispec.State.Disconnected);
 
@@ -305,6 +305,16 @@ namespace Obrinex.SGS
         /// </summary>
         public virtual void SetFinderPosition(int position, IdleTaskHandler idle_task, bool no_wait = false)
         {
+        }
+
+        public void SetFinderLightSource(bool state)
+        {
+            SetFinderLightSource(state, null);
+        }
+
+        public void SetFinderPosition(int position)
+        {
+            SetFinderPosition(position, null);
         }
         
         /// <summary>
@@ -1732,7 +1742,7 @@ namespace Obrinex.SGS
             return ProbeType.Dip;
         }
 
-        public SpectrumQueue SpectrumQueue {
+        public Common.SpectrumQueue SpectrumQueue {
             get { return spectrum_queue; }
         }
 
@@ -1793,7 +1803,7 @@ namespace Obrinex.SGS
                     }
                     return SpectrometerVersion.Unknown;
                 }
-                else if (info.VendorId == 0x3109)
+                else if (info.VendorId == VendorId.OBRINEX)
                 {
                     if (info.ProductId == (uint)SpectrometerType.SGSNT15) {
                         if (HardwareVersion.Major == 9)

@@ -420,7 +420,7 @@ namespace Obrinex.PlsnLib
                                 throw new ArgumentException(string.Format(Catalog.GetString("Unknown algorithm '{0}' in template file."), argument), exc);
                             }
 
-                            if (Algorithm == PlsAlgorithmType.NIPALS1)
+                            if (Algorithm == PlsAlgorithmType.PLS1NoYDeflation)
                                 throw new NotSupportedException(string.Format(Catalog.GetString("PLS algorithm '{0}' is not supported."), this.Algorithm));
 
                             break;

@@ -88,6 +88,65 @@ public abstract class PlsModel: IPlsModel, IChemometryCalc
 	protected double MeanSre { get; set; }
 	protected List<DoubleVector> SseLoo { get; set; }
 	protected int NObs { get; set; }
+
+	/// <summary>
+	/// Model from a read template: the template's members under the model's names
+	/// </summary>
+	protected PlsModel(Template template, CultureInfo culture)
+	{
+		this.Culture = culture;
+		this.TemplateCulture = template.TemplateCulture;
+		this.TemplateFilePath = template.FileName;
+		this.RCalibrationCall = "PlsCalibration";
+
+		this.Version = template.PlsVersion;
+		this.PlsVersion = template.PlsVersion;
+		this.CreationTime = template.CreationTime;
+		this.Identifier = template.Identifier;
+		this.SubstanceType = template.SubstanceType;
+		this.Wavelengths = template.Wavelengths;
+		this.Preprocessing = template.Preprocessor;
+		this.SgFilter = template.SgFilter;
+		this.SampleRepresentative = template.SampleRepresentative;
+		this.CorrSlope = template.CorrectionSlopes;
+		this.CorrBias = template.CorrectionBiases;
+		this.PropertyNames = template.PropertyNames;
+		this.PropertyUnits = template.PropertyUnits;
+		this.PredictionLimit = template.PredictionLimits;
+		this.Algorithm = template.Algorithm;
+		this.ModelType = this.Algorithm.ToString().StartsWith("PLSDA") ? PlsModelType.PlsDa : this.Algorithm.ToString().StartsWith("PLS2") ? PlsModelType.Pls2 : PlsModelType.Pls1;
+		this.CrossValidation = template.CrossValidation;
+		this.NSegments = template.SegmentCounts;
+		this.NRepetitions = template.RepetitionCounts;
+		this.TOutlierThreshold = template.TOutlierThreshold;
+		this.DOutlierThreshold = template.DOutlierThreshold;
+		this.HOutlierThreshold = template.HOutlierThreshold;
+		this.SOutlierThreshold = template.SOutlierThreshold;
+		this.RPackage = template.RPackage;
+		this.PlsDimension = template.PlsDimension;
+		this.MaxPlsDimension = template.MaxPlsDimension;
+		this.IsOutlierThresholdComplete = template.IsOutlierThresholdComplete;
+		this.IsCalibrated = template.IsCalibrated;
+		this.HasPredictionLimit = template.HasPredictionLimit;
+		this.HasPdfPredIntervalPrerequisites = template.HasPdfPredictionIntervalPrerequisites;
+
+		this.Bs = template.Bs;
+		this.B0s = template.B0s;
+		this.ProjectionMatrix = template.PMatrix;
+		this.ScoreValues = template.ScoreMatrix;
+		this.XMeans = template.XMeansMatrix;
+		this.YMeans = template.YMeansMatrix;
+		this.SseCal = template.SseCalibrationValues;
+		this.TTinv = template.TtInv;
+		this.MinProperty = template.MinProperty;
+		this.MaxProperty = template.MaxProperty;
+		this.MeanLeverage = template.MeanLeverage;
+		this.MaxLeverage = template.MaxLeverage;
+		this.MeanSre = template.MeanSre;
+		this.SseLoo = template.SseLooValues;
+		this.NObs = template.NoObservationsCount;
+	}
+
 	#region public functions
 
 	/// <summary>

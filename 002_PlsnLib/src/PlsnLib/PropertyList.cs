@@ -4,7 +4,7 @@ using System.IO;
 using System.Text.RegularExpressions;
 using System.Globalization;
 
-using Spectroscopy;
+using Obrinex.Spectroscopy;
 using Obrinex.Common.LogWriter;
 
 namespace Obrinex.PlsnLib;

@@ -5,6 +5,7 @@ using System.Threading;
 
 using Obrinex.SGS.Common;
 using Obrinex.Spectroscopy;
+using Obrinex.Spectroscopy.Processing;
 using Obrinex.Unix;
 
 namespace Obrinex.SGS.Benchtop

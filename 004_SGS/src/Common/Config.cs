@@ -31,7 +31,9 @@ namespace Obrinex.SGS.Common
             TripletScanSlow = 5,
             TripletScanFast = 6,
             LineScanCustom = 7,
-            TripletScanCustom = 8
+            TripletScanCustom = 8,
+            TripletScan250Hz = 9,
+            TripletScan250HzFirmwareLimit = 10
         };
 
         public enum DarkIntensityType
@@ -442,6 +444,7 @@ namespace Obrinex.SGS.Common
         public enum State
         {
             Disconnected,
+            Closed = Disconnected,
             Idle,
             Waiting,
             Single,

@@ -41,10 +41,10 @@ namespace Obrinex.SGS
         string FinderPositionTypeName { get; }
         FinderPositionType FinderPositionType { get; }
 
-        void SetFinderPosition(int position, IdleTaskHandler idle_task, bool no_wait = false);
+        void SetFinderPosition(int position, IdleTaskHandler idle_task = null, bool no_wait = false);
 
         bool FinderLightSourceState { get; }
-        void SetFinderLightSource(bool on, IdleTaskHandler idle_task);
+        void SetFinderLightSource(bool on, IdleTaskHandler idle_task = null);
         void ResetLightSourceStats();
         short LightSourceReady();
 

@@ -19,13 +19,13 @@ namespace Obrinex.SGS.SerialInterface
         {
             new(
                  0x403,
-                 0x9C30, // Type: 0x01, Size: 0x00
+                 0x9C70, // Type: 0x01, Size: 0x00
                  SerialInterfaceConfig.BackendType.FT245BL,
                  DeviceType.Sgs1900,
                  false),
 
             new(
-                0x3121, // == 12.561
+                0x3111, // == 12.561
                  0x27, // Type: 0x01, size 0x50
                  SerialInterfaceConfig.BackendType.FT245BL,
                  DeviceType.ApoIdent,
@@ -33,55 +33,55 @@ namespace Obrinex.SGS.SerialInterface
 
             new(
                  0x403,
-                 0x9C32,  // Type: 0x01, Size: 0x40
+                 0x9C72,  // Type: 0x01, Size: 0x40
                  SerialInterfaceConfig.BackendType.FT245BL,
                  DeviceType.PTIM100,
                  false),
 
             new(
                  0x403,
-                 0x9C33, // Type: 0x01, Size: 0x50
+                 0x9C73, // Type: 0x01, Size: 0x50
                  SerialInterfaceConfig.BackendType.FT245BL,
                  DeviceType.GerberScan,
                  false),
 
             new(
-                0x3121,
+                0x3111,
                  0x0, // Type: 0x01, Size: 0x00
                  SerialInterfaceConfig.BackendType.CP2130,
                  DeviceType.SgsNt,
                  false),
 
              new(
-                0x3121,
+                0x3111,
                  0x1, // Type: 0x01, Size: 0x40
                  SerialInterfaceConfig.BackendType.FT245BL,
                  DeviceType.CalibrationDevice,
                  false),
 
             new(
-                 0x3121,
+                 0x3111,
                  0x28, // Type: 0x01, size 0x60 (2x2)
                  SerialInterfaceConfig.BackendType.STM32,
                  DeviceType.ApoIdent2X,
                  false),
 
             new(
-                0x3121,
+                0x3111,
                  0x29, // Type: 0x01, Size: 0x50
                  SerialInterfaceConfig.BackendType.STM32,
                  DeviceType.ApoIdent,
                  false),
 
             new(
-                0x3121,
+                0x3111,
                  0x2B, // Type: 0x02, Size: 0x00
                  SerialInterfaceConfig.BackendType.Raspian,
                  DeviceType.FinderX,
                  true),
 
             new(
-                 0x3121,
+                 0x3111,
                  0x2F, // Type: 0x01, size 0x50 (128.0x65.0x34.2mm)
                  SerialInterfaceConfig.BackendType.STM32,
                  DeviceType.FinderX,

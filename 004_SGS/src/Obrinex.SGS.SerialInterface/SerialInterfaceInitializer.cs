@@ -20,9 +20,9 @@ namespace Obrinex.SGS.SerialInterface
             {
                 case 0x01:
                 case 0x27:
-                case 0x9C30:
-                case 0x9C32:
-                case 0x9C33:
+                case 0x9C70:
+                case 0x9C72:
+                case 0x9C73:
                     interface_port = new FT245BL(device_info.VendorId, device_info.ProductId);
                     break;
 

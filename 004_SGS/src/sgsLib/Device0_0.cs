@@ -65,7 +65,7 @@ internal class Device0_0 : BaseDevice
     {
       try
       {
-        if (GetState() == Common.Spectrometer.State.Unknown)
+        if (GetState() == Common.Spectrometer.State.Disconnected)
         {
           // open device: open usb interface
           try

@@ -275,6 +275,14 @@ namespace Obrinex.Spectroscopy
 
 
 		/// <summary>
+		///   Single precision constructor (lookup tables and intensities read from a device).
+		/// </summary>
+		public DataSet(IEnumerable<float> x, IEnumerable<float> y) : this(x.Select(v => (double)v), y.Select(v => (double)v))
+		{
+		}
+
+
+		/// <summary>
 		///   Constant Y value constructor.
 		/// </summary>
 		///

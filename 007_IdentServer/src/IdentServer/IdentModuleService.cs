@@ -7,7 +7,6 @@ using Obrinex.Unix;
 using Obrinex.AnalysisModule;
 
 using dbz = Obrinex.AnalysisModule.Identification;
-using Obrinex.AnalysisModule.Exceptions;
 using Obrinex.AnalysisModule.Authentication;
 using Obrinex.AnalysisModule.Server;
 using Obrinex.AnalysisModule.Identification;
@@ -69,6 +68,6 @@ namespace Obrinex.IdentServer
             return extension_dirs;
         }
 
-        protected override AnalysisModule.AnalysisType AnalysisType { get; } = AnalysisModule.AnalysisType.IDENTIFICATION;
+        protected override AnalysisModule.AnalysisType AnalysisType { get; } = AnalysisModule.AnalysisType.Identification;
     }
 }

@@ -86,7 +86,7 @@ namespace Obrinex.AnalysisModule.Server
         }
       }
 
-      string virtualModelClassName = ModelClassTable.Values.FirstOrDefault(m => m.SubstanceType == Spectroscopy.Method.SubstanceType.Any )?.Name;
+      string virtualModelClassName = ModelClassTable.Values.FirstOrDefault(m => m.SubstanceType == Spectroscopy.Method.SubstanceType.NotMeasurable )?.Name;
       if(!string.IsNullOrEmpty(virtualModelClassName))
       {
         modelClassNames.Add(virtualModelClassName);
@@ -273,9 +273,9 @@ namespace Obrinex.AnalysisModule.Server
       
         result = model_cryptor_entry.ModelType switch
         {
-          AnalysisResultType.PCA    => Chemometrics.IO.PCA.EPCA.Read(filename, key),
-          AnalysisResultType.PLS    => PlsnLib.IO.Epls.Read(filename, key),
-          AnalysisResultType.Filter => CustomClassification.CustomClassifierLoader.Read(filename, key),
+          AnalysisResultType.Pca    => Chemometrics.IO.PCA.EPCA.Read(filename, key),
+          AnalysisResultType.Plsn   => PlsnLib.IO.Epls.Read(filename, key),
+          AnalysisResultType.Dll    => CustomClassification.CustomClassifierLoader.Read(filename, key),
           _ => throw new Exception(string.Format(Catalog.GetString("Unknown model type {0}"), model_cryptor_entry.ModelType)),
         };
 

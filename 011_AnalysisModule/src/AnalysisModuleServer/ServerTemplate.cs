@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 
 using Obrinex.AnalysisModule.Server;
 using Obrinex.Common;
+using Obrinex.Common.Checksum;
 using Obrinex.Common.Remoting;
 using Obrinex.Unix;
 

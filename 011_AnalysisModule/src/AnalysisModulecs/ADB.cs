@@ -8,14 +8,12 @@ using System.Runtime.Serialization;
 using Obrinex.AnalysisModule.Identification;
 using Obrinex.AnalysisModule.PlsStructure;
 using Obrinex.AnalysisModule.Quantification;
-using Obrinex.Common.Cryptography.StandardAes;
+using static Obrinex.Common.Cryptography.StandardAes;
 using Obrinex.Common.IO;
 using Obrinex.Common.LogWriter;
-using Obrinex.Common.XML;
 using Obrinex.Spectroscopy.Method;
 using Obrinex.Unix;
 
-using AnalysisModule.Properties;
 #endregion
 
 namespace Obrinex.AnalysisModule.Access

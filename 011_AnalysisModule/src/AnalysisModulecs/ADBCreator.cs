@@ -5,12 +5,11 @@ using Obrinex.AnalysisModule.CustomClassification;
 using Obrinex.AnalysisModule.Identification;
 using Obrinex.AnalysisModule.Quantification;
 using Obrinex.Common.Cryptography;
-using Obrinex.Common.Cryptography.StandardAes;
+using static Obrinex.Common.Cryptography.StandardAes;
 using Obrinex.Common.LogWriter;
 using Obrinex.Spectroscopy.Method;
 using Obrinex.Unix;
 
-using AnalysisModule.Properties;
 #endregion
 
 namespace Obrinex.AnalysisModule.Access

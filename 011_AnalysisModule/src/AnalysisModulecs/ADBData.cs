@@ -3,12 +3,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
-using AnalysisModule.Properties;
 using Obrinex.AnalysisModule.Compiler;
 using Obrinex.AnalysisModule.CustomClassification;
 using Obrinex.AnalysisModule.Quantification;
 using Obrinex.Common.Cryptography;
-using Obrinex.Common.Cryptography.StandardAes;
+using static Obrinex.Common.Cryptography.StandardAes;
 using Obrinex.Common.I18n;
 using Obrinex.Common.LogWriter;
 using Obrinex.Spectroscopy.Method;
@@ -98,10 +97,10 @@ namespace Obrinex.AnalysisModule.Access
             {
                 switch (result_type)
                 {
-                    case AnalysisResultType.UndefinedAnalysisResult:
+                    case AnalysisResultType.None:
                         break;
 
-                    case AnalysisResultType.PlsnResult:
+                    case AnalysisResultType.Rnn:
                         break;
 
                     default:

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Serialization;
 using Obrinex.Common.LogWriter;
-using AnalysisModule.Properties;
 using Obrinex.Common.IO;
 using Obrinex.Unix;
 using Obrinex.AnalysisModule.Access;
@@ -13,9 +12,8 @@ using Obrinex.AnalysisModule.Identification;
 using Obrinex.AnalysisModule.PlsStructure;
 using Obrinex.AnalysisModule.Quantification;
 using Obrinex.Common.Cryptography;
-using Obrinex.Common.Cryptography.StandardAes;
+using static Obrinex.Common.Cryptography.StandardAes;
 using Obrinex.Common.I18n;
-using Obrinex.Common.XML;
 using Obrinex.Spectroscopy.Method;
 
 namespace Obrinex.AnalysisModule.Access

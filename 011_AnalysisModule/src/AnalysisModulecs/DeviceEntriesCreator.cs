@@ -4,12 +4,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 
-using AnalysisModule.Properties;
 using Obrinex.Common.Cryptography;
-using Obrinex.Common.Cryptography.StandardAes;
+using static Obrinex.Common.Cryptography.StandardAes;
 using Obrinex.Common.IO;
 using Obrinex.Common.LogWriter;
-using Obrinex.Common.XML;
 using Obrinex.Spectroscopy.Method;
 using Obrinex.Unix;
 #endregion
@@ -52,7 +50,7 @@ namespace Obrinex.AnalysisModule.Access
 
         private void CalcAuthentificationKey(DeviceEntry entry)
         {
-            var challenge = new Challenge(ChallengeType.AuthentificationKey);
+            var challenge = new Challenge(ChallengeType.RestrictedKeypad);
             var app_key = new CryptorKey();
             var spec_key = this.ADBData.CryptorArgs.EncryptIndividualKey(entry.Serial, challenge, app_key, this.ADBData.CryptorArgs.SgsDir);
             entry.SetAuthentificationKey(app_key, spec_key, challenge.Buffer);

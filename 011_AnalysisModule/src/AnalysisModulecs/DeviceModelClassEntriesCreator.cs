@@ -3,12 +3,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using AnalysisModule.Properties;
 using Obrinex.Common.Cryptography;
-using Obrinex.Common.Cryptography.StandardAes;
+using static Obrinex.Common.Cryptography.StandardAes;
 using Obrinex.Common.IO;
 using Obrinex.Common.LogWriter;
-using Obrinex.Common.XML;
 using Obrinex.Spectroscopy.Method;
 using Obrinex.Unix;
 #endregion
@@ -59,7 +57,7 @@ namespace Obrinex.AnalysisModule.Access
 
                 foreach (var model_class in this.ADBData.ModelClassTable.Values)
                 {
-                    if (model_class.SubstanceType == SubstanceType.Unspecified)
+                    if (model_class.SubstanceType == SubstanceType.NotMeasurable)
                     {
                         continue;
                     }

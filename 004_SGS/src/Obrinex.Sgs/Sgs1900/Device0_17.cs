@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using Obrinex.Unix;
 using Obrinex.SGS;
 using Obrinex.SGS.Common;
-using Obrinex.SGS.Common.Spectrometer;
+using static Obrinex.SGS.Common.Spectrometer;
 using Obrinex.SGS.SerialInterface;
 using Obrinex.Spectroscopy;
 

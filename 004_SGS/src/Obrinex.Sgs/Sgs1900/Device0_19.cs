@@ -7,7 +7,7 @@ using Obrinex.SGS;
 using Obrinex.SGS.Benchtop;
 using Obrinex.SGS.Benchtop.FinderSetup;
 using Obrinex.SGS.Common;
-using Obrinex.SGS.Common.Spectrometer;
+using static Obrinex.SGS.Common.Spectrometer;
 using Obrinex.SGS.SerialInterface;
 using Obrinex.Spectroscopy;
 

@@ -5,7 +5,7 @@ using Obrinex.SGS;
 using Obrinex.SGS.Benchtop;
 using Obrinex.SGS.Benchtop.FinderSetup;
 using Obrinex.SGS.Common;
-using Obrinex.SGS.Common.Spectrometer;
+using static Obrinex.SGS.Common.Spectrometer;
 using Obrinex.SGS.SerialInterface;
 
 namespace Obrinex.SGS.Sgs1900
@@ -159,7 +159,7 @@ namespace Obrinex.SGS.Sgs1900
 					"Cannot determine finder hardware version: Unexpected device response."), this);
 				}
 
-			this.finder_version = new FinderSetup.FinderVersion (finder_version);
+			this.finder_version = new FinderVersion (finder_version);
 
 			return true;
 			}

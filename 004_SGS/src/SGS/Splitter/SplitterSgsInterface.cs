@@ -53,7 +53,7 @@ namespace Obrinex.SGS.Splitter
             }
 
             string description = reg.DeviceProperties["DeviceDesc"]?.ToString() ?? Catalog.GetString("Unknown");
-            string serial      = LibUsbDevice.GetSerialNumber(reg, useCache : true);
+            string serial      = LibUsbDevice.GetSerialNumber(reg, true);
 
             if (string.IsNullOrEmpty(serial)) {
                 throw new System.Exception(Catalog.GetString("Cannot determine serial number of device"));

@@ -18,7 +18,6 @@ using Obrinex.SGS;
 using Obrinex.SGS.Benchtop;
 using Obrinex.SGS.Benchtop.LightSourceControl;
 using Obrinex.SGS.Common;
-using Obrinex.SGS.Communication;
 using Obrinex.SGS.SerialInterface;
 using Obrinex.SGS.SgsNt;
 

@@ -4,6 +4,7 @@ using Obrinex.SGS.Benchtop.LightSourceControl;
 using Obrinex.SGS.Benchtop.TemperatureControl;
 using Obrinex.SGS.Benchtop.TouchBoard;
 using Obrinex.SGS.Common;
+using static Obrinex.SGS.Common.Spectrometer;
 using Obrinex.SGS.SerialInterface;
 using Obrinex.SGS.SgsNt.Protocol;
 using Obrinex.Spectroscopy;

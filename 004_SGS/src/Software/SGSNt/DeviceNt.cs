@@ -9,7 +9,7 @@ using Obrinex.Spectroscopy;
 using Obrinex.SGS.SgsNt.Protocol;
 using Obrinex.SGS.SerialInterface;
 using Obrinex.SGS.Common;
-using Obrinex.SGS.Common.Spectrometer;
+using static Obrinex.SGS.Common.Spectrometer;
 using Obrinex.SGS.Benchtop;
 using Obrinex.SGS.Benchtop.FinderSetup;
 using static Obrinex.SGS.SgsNt.Protocol.BaseProtocol;
@@ -117,7 +117,7 @@ namespace Obrinex.SGS.SgsNt
 		
 		// Internal communication
 
-		internal Response WriteCommand(Command cmd, int timeout, IdleTaskHandler idle_task = null, bool throw_on_error = true)
+		internal Response WriteCommand(Command cmd, int timeout = TIMOUT_COMMAND_MS, IdleTaskHandler idle_task = null, bool throw_on_error = true)
 		{
 			try
 			{
@@ -247,7 +247,7 @@ namespace Obrinex.SGS.SgsNt
 			{
 				if (GetState() == State.Disconnected)
 				{
-					serial_interface.OpenBySerialNumber(info.SerialNumber);
+					serial_interface.OpenBySerialNumber(this.info.SerialNumber);
 					SetState(State.Idle);
 
 					if (!auto_init)
@@ -2080,7 +2080,7 @@ namespace Obrinex.SGS.SgsNt
 
 			try
 			{
-				bytes_read = Read(out data, len);
+				bytes_read = this.serial_interface.Read(out data, len);
 			}
 			catch (Exception)
 			{

@@ -186,10 +186,10 @@ namespace Obrinex.AnalysisModule.Identification
 		{
 			switch (locale)
 			{
-				case CatalogLocale.LocaleType.German:
+				case CatalogLocale.LocaleType.de_DE:
 					return "Benutzerdefinierte Substanzen";
 
-				case CatalogLocale.LocaleType.Portuguese:
+				case CatalogLocale.LocaleType.pt_BR:
 					return "Substâncias definidas pelo usuário";
 
 				// LocaleType.English

@@ -42,7 +42,7 @@ namespace Obrinex.Spectroscopy
         public DarkIntensity(Spectrum spectrum)
         {
             spectrum = spectrum.Clone();
-            spectrum.ApplyCorrectionsToRawData(WavelengthLimits);
+            spectrum.ApplyCorrectionsToRawData(CorrectionMask.WavelengthLimits);
 
             Intensity = spectrum.RawIntensity.YMean();
             Sigma = spectrum.RawIntensity.YSigma();

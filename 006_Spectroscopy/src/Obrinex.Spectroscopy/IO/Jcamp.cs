@@ -11,6 +11,8 @@ using Obrinex.Unix;
 
 namespace Obrinex.Spectroscopy.IO
 {
+	using Math = System.Math;
+
 	/// <summary>
 	/// IO class for JCAMP-DX format (*.jdx).
 	/// </summary>
@@ -656,7 +658,7 @@ namespace Obrinex.Spectroscopy.IO
 
 					if (unitNames.Count == 0 && values.Count == 0 && string.IsNullOrEmpty(values_[0]))
 					{
-						foreach (string value in values_)
+						foreach (string value in values_.Skip(1))
 						{
 							unitNames.Add(value.Trim('"', '[', ']'));
 						}

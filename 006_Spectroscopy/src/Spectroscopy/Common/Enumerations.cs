@@ -10,7 +10,11 @@ namespace Obrinex.Spectroscopy
         DarkIntensity       = 8,
         LinearDistortion    = 16,
         WavelengthLimits    = 32,
-        All                 = 59
+        All                 = 59,
+        AdcCorrection       = Adc,
+        LinearityCorrection = 64,
+        Absorbance          = 128,
+        ExternalWhiteReference = Absorbance
     }
 
     public enum DataType
@@ -37,6 +41,12 @@ namespace Obrinex.Spectroscopy
         Diamond
     }
 
+    public enum LineStyle
+    {
+        Solid = 0,
+        Inherit
+    }
+
     public enum ProbeType
     {
         Unknown = 0,
@@ -47,7 +57,26 @@ namespace Obrinex.Spectroscopy
         FinderSDSampleSpinner,
         FinderXStandard,
         FinderXInsert,
-        FinderXLineScan
+        FinderXLineScan,
+        StandardMode,
+        SpinnerMode,
+        InVialMode,
+        SampleInsertMode,
+        SolidsInsertMode,
+        SampleSpinnerMode,
+        Dip = StandardMode,
+        SampleSpinner = SampleSpinnerMode,
+        InlineCuvetteHolder3x1ml = InVialMode,
+        FinderXProbe = FinderXStandard,
+        Dry = FinderXStandard,
+        Finder = FinderStandard,
+        Undefined = Unknown,
+        DRIFT = FinderStandard,
+        RamanSpot = FinderStandard,
+        TransmissiveRaman = FinderSDStandard,
+        SpotBreakDetection = FinderSDSampleSpinner,
+        RamanFiberInsert = FinderInsert,
+        TransmissionInsert = FinderSDInsert
     }
 
     public enum SpectrumType
@@ -71,6 +100,51 @@ namespace Obrinex.Spectroscopy
         CalibrationReference,
         BandwidthReference,
         ProcessedIntensitySpecimen,
-        ExternalWhiteInsert
+        ExternalWhiteInsert,
+        FixTwoGlassWhite,
+        FixTwoGlassBlackMeasurement,
+        FixTwoGlassOxide,
+        IntWhite = InternalWhite,
+        MasterWhite = FixTwoGlassWhite,
+        IntDark = InternalDark,
+        MasterDark = InternalDark,
+        IntOxid = InternalOxid,
+        InternalOxide = InternalOxid,
+        ExtWhite = ExternalWhite,
+        ExtEmpty = ExternalEmpty,
+        ExternalBlack = ExternalEmpty,
+        ExternalTransflectance = ExternalFluidWhite,
+        TfliTransflectanceInsert = ExternalFluidWhite,
+        ReferenceIntensityTransflectAccessory = ExternalFluidWhite,
+        EmptyDie = ExternalFluidWhite,
+        Sample = SolidSpecimen,
+        SampleRaw = SolidSpecimen,
+        Texture = SolidSpecimen,
+        ReflectanceFinderDataAbs = SolidSpecimen,
+        Liquid = FluidSpecimen,
+        Fluid = FluidSpecimen,
+        SampleFluid = FluidSpecimen,
+        SampleRawFluid = FluidSpecimen,
+        TransflectanceFinderDataAbs = FluidSpecimen,
+        Processed = ProcessedSolidSpecimen,
+        ProcessedSample = ProcessedSolidSpecimen,
+        SampleProcessed = ProcessedSolidSpecimen,
+        ProcessedProbe = ProcessedSolidSpecimen,
+        ReflectanceNew = ProcessedSolidSpecimen,
+        ProcessedLiquid = ProcessedFluidSpecimen,
+        ProcessedSampleFluid = ProcessedFluidSpecimen,
+        SampleProcessedLiquid = ProcessedFluidSpecimen,
+        ProcessedFluid = ProcessedFluidSpecimen,
+        TransflectanceNew = ProcessedFluidSpecimen,
+        ReferenceIntensityWhite = FixTwoGlassWhite,
+        ReferenceIntensityBlack = FixTwoGlassBlackMeasurement,
+        ReferenceIntensityOxide = FixTwoGlassOxide,
+        Fix2GlassReference = ReferenceSet,
+        SingleScan = Single,
+        Timed = Single,
+        Continuous = Stream,
+        Quick = QuickStream,
+        Substance = SolidSpecimen,
+        Material = FluidSpecimen
     }
 }

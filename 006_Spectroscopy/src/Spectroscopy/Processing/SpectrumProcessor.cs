@@ -113,6 +113,14 @@ namespace Obrinex.Spectroscopy.Processing
       /// Fire a <see cref="WavelengthCorrectionMaxIterationReached"/> event and proceed processing ignoring wavelength correction (i.e. <see cref="LevenbergMarquardtMaxIterations"/> will not be respected!)
       /// </summary>
       RaiseEventAndIgnore,
+
+
+      /// <summary>
+      /// Proceed with the wavelength correction of the last iteration step
+      /// </summary>
+      UseLastValidIterationStep,
+
+      Error = ThrowException,
     }
 
 
@@ -858,6 +866,7 @@ namespace Obrinex.Spectroscopy.Processing
 
       WavelengthCorrection result = null;
 
+      levenberg_marquardt_options.WarnOnIterationExceeded = (MaxIterationReachedBehavior == WlcMaxIterationReachedBehavior.UseLastValidIterationStep);
       try
       {
         if (has_zenith_recalibration_reference)

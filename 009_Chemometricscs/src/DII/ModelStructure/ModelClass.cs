@@ -13,7 +13,6 @@ using Obrinex.Spectroscopy.Method;
 
 using Obrinex.Chemometrics;
 using Obrinex.Chemometrics.CID.Validation;
-using Obrinex.Chemometrics.CID.ModelBuilding;
 
 namespace Obrinex.Chemometrics.CID.ModelStructure
 {

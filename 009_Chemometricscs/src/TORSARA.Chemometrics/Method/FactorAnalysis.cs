@@ -555,7 +555,7 @@ namespace Obrinex.Chemometrics.Method
 
                 LogWriter.AddEntry
                 (
-                    LogWriter.LogType.Debug,
+                    LogType.Debug,
                     string.Format
                     (
                         "PC {0,2}: Explained: {1:e2} ({2,5:f2}%), Residual: {3:e2} ({4,5:f2}%), Iter: {5}",

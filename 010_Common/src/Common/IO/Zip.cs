@@ -9,6 +9,8 @@ using ICSharpCode.SharpZipLib.Zip;
 
 namespace Obrinex.Common.IO
 {
+public delegate bool ZipCondition(string file_path);
+
 public class Zip : IDisposable
 {
     public event EventHandler FileAdded;

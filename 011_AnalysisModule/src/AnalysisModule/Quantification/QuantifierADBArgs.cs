@@ -10,7 +10,7 @@ namespace Obrinex.AnalysisModule.Quantification
     public override string OutFileSuffix 
     { 
       get; 
-    } = AnalysisType.Quantifier.GetProductName();
+    } = AnalysisType.Quantification.GetProductName();
 
 
     #region Constructors

@@ -7,7 +7,7 @@ using Obrinex.AnalysisModule.PlsnStructure;
 using Obrinex.Common;
 using Obrinex.Common.I18n;
 using Obrinex.Common.LogWriter;
-using Obrinex.Common.Cryptography.StandardAes;
+using static Obrinex.Common.Cryptography.StandardAes;
 using Obrinex.Unix;
 
 
@@ -19,7 +19,7 @@ namespace Obrinex.AnalysisModule.Quantification
     { 
       get; 
       protected set; 
-    } = AnalysisType.Quantifier;
+    } = AnalysisType.Quantification;
 
 
     public QuantifierADBData( QuantifierADBArgs quantifier_args, CryptorArgs cryptor_args) : 

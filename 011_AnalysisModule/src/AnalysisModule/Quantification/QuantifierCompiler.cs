@@ -1,5 +1,5 @@
 using Obrinex.AnalysisModule.Compiler;
-using Obrinex.Common.Cryptography.StandardAes;
+using static Obrinex.Common.Cryptography.StandardAes;
 
 
 namespace Obrinex.AnalysisModule.Quantification

@@ -46,7 +46,7 @@ namespace Obrinex.AnalysisModule.Quantification
           {
             Name                      = sub_model.Name,
             Id                        = sub_model.Id,
-            ModelType                 = AnalysisResultType.PLS
+            ModelType                 = AnalysisResultType.Plsn
           };
           application_model_cryptor_entry.SubModels.Add(sub_model_cryptor_entry);
         }

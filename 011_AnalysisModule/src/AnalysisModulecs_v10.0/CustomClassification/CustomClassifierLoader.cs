@@ -4,7 +4,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.IO.Compression;
 
-using Obrinex.Common.Cryptography.StandardAes;
+using static Obrinex.Common.Cryptography.StandardAes;
 
 namespace Obrinex.AnalysisModule.CustomClassification
 {

@@ -8,7 +8,6 @@ using Obrinex.Spectroscopy;
 using Obrinex.Spectroscopy.Method;
 using Obrinex.Chemometrics.Method.PCA;
 using Obrinex.AnalysisModule.CustomClassification;
-using Obrinex.AnalysisModule.Identification.RuleEngine;
 using Obrinex.AnalysisModule.Identification.Result;
 using Obrinex.AnalysisModule.Server;
 using Obrinex.AnalysisModule.Authentication;
@@ -160,7 +159,7 @@ namespace Obrinex.AnalysisModule.Identification
             {
                 ClassifyPca(result_data);
             }
-            else if (result_data.ModelEntry.ModelType == AnalysisResultType.Pda)
+            else if (result_data.ModelEntry.ModelType == AnalysisResultType.Dll)
             {
                 ClassifyCustomDll(result_data);
             }
@@ -319,7 +318,7 @@ namespace Obrinex.AnalysisModule.Identification
 
             IdentClassification classification = ADBResolver[class_name].SampleIdClassificationResolver[match_id];
             string substance_name = classification.Name;
-            if (classification.ClassificationType != ClassificationType.Foreign)
+            if (classification.ClassificationType != ClassificationType.UserDefined)
             {
                 substance_name = ADBResolver[class_name].SampleIdSubstanceResolver[match_id].PrimaryDefaultName;
             }

@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using Obrinex.SGS.Common.UnitConverter;
-using Obrinex.SGS.Common.Exceptions;
 using System.Linq;
 using HiCommon = Obrinex.SGS.Common;
 

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Text.RegularExpressions;
 
 using Obrinex.SGS.Common;
-using Obrinex.SGS.Common.Spectrometer;
+using static Obrinex.SGS.Common.Spectrometer;
 using Obrinex.Unix;
 
 namespace Obrinex.SGS.IO

@@ -10,7 +10,8 @@ using System.Threading;
 using Obrinex.Common;
 using Obrinex.Spectroscopy;
 using Obrinex.Spectroscopy.IO;
-using Obrinex.Spectroscopy.Math.LevenbergMarquardt;
+using static Obrinex.Spectroscopy.Math.LevenbergMarquardt;
+using Obrinex.Spectroscopy.Processing;
 using Obrinex.SGS.Benchtop.FinderSetup;
 using Obrinex.SGS.SerialInterface;
 using Obrinex.Unix;
@@ -1598,7 +1599,7 @@ namespace Obrinex.SGS.Benchtop
 
             if (force
                 || __finder.RecalibrationMode == RecalibrationMode.Always
-                || (((DateTime.Now - __int_recalibration_timestamp) > __int_recalibration_timespan && __finder.RecalibrationMode == RecalibrationMode.Interval) || __current_int_dark == null || __current_int_oxid == null || __current_int_white == null))
+                || (((DateTime.Now - __int_recalibration_timestamp) > __int_recalibration_timespan && __finder.RecalibrationMode == RecalibrationMode.Auto) || __current_int_dark == null || __current_int_oxid == null || __current_int_white == null))
             {
                 Console.WriteLine("Performing Calibration Update...");
                 Device.SetFinderStatus(FinderStatusType.Busy);

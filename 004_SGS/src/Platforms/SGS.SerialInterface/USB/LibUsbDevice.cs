@@ -169,7 +169,12 @@ namespace Obrinex.SGS.SerialInterface.USB
 
         public abstract uint Read(out byte[] rx_buf, uint size);
 
-        public byte[] ReadBlocking(uint len, int timeout, IdleTaskHandler idle_task)
+        public byte[] ReadBlocking(uint len)
+        {
+            return ReadBlocking(len, config.ReadTimeout);
+        }
+
+        public byte[] ReadBlocking(uint len, int timeout, IdleTaskHandler idle_task = null)
         {
             var tmp = new List <byte[]> ();
             var start_date_time = DateTime.Now;

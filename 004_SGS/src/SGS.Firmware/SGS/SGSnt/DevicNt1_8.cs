@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using Obrinex.SGS.Common.Spectrometer;
+using static Obrinex.SGS.Common.Spectrometer;
 using Obrinex.SGS.SerialInterface;
 using Obrinex.SGS.SgsNt.Protocol;
 using Obrinex.Unix;
@@ -117,7 +117,7 @@ namespace Obrinex.SGS.SgsNt
 
         try
         {
-          if (GetState() == Common.Spectrometer.State.Init)
+          if (GetState() == Common.Spectrometer.State.Disconnected)
           {
             serial_interface.OpenBySerialNumber(info.SerialNumber);
             SetState(Common.Spectrometer.State.Idle);

@@ -28,7 +28,7 @@ namespace Obrinex.SGS.Benchtop.FinderSetup
             {
                 error_characteristic = CSV.ReadDataSet(Assembly.GetExecutingAssembly().GetManifestResourceStream("SGS.Benchtop.Characteristics.filtered_probe_error_characteristic.csv"));
             }
-            var p = LevenbergMarquardt.Fit(new LevenbergMarquardt.ProbeErrorCharacteristicFit(ds, error_characteristic)).Coefficients;
+            var p = LevenbergMarquardt.Fit(new LevenbergMarquardt.ProbeErrorCharacteristicFit(ds, error_characteristic, 1)).Coefficients;
 
             return FitFunc(error_characteristic, ds.X, p[0], p[1], p[2]);
         }

@@ -7,7 +7,9 @@ using System.Text;
 using System.Threading;
 using Obrinex.Spectroscopy;
 using Obrinex.Spectroscopy.IO;
-using Obrinex.Spectroscopy.Math.LevenbergMarquardt;
+using static Obrinex.Spectroscopy.Math.LevenbergMarquardt;
+using Obrinex.Spectroscopy.Processing;
+using Transformations = Obrinex.Spectroscopy.Processing.Transformations;
 using Obrinex.Unix;
 using Obrinex.SGS.Common;
 using Obrinex.SGS.SerialInterface;
@@ -735,7 +737,7 @@ namespace Obrinex.SGS.Benchtop
             if ((HardwareFeatures & HardwareFeatures.LightSourceStabilization) == 0)
             {
                 device.BeforeDisconnect += (IDevice device) => {
-                    device.SetFinderLightSource(false);
+                    device.SetFinderLightSource(false, idle_task_handler);
                 };
             }
         }
@@ -1262,7 +1264,7 @@ namespace Obrinex.SGS.Benchtop
 
             corrected_ext_int_white_spectrum.ApplyCorrectionsToRawData(CorrectionMask & ~CorrectionMask.Absorbance);
             DataSet weights = corrected_ext_int_white_spectrum.RawIntensity / corrected_ext_int_white_ref.RawIntensity;
-            weights = weights.Filter(filter_type: 3);
+            weights = weights.Filter(3);
 
             corrected_ext_black_spectrum.RawIntensity *= weights;
             if (!fluid)
@@ -2260,7 +2262,7 @@ namespace Obrinex.SGS.Benchtop
                     SetFinderStatus(FinderStatus.AcquireInternalDark);
 
                     device.SetFinderPosition(1, idle_task_handler, false);
-                    device.SetFinderLightSource(false);
+                    device.SetFinderLightSource(false, idle_task_handler);
                     external_black_spectrum = device.Single(false, idle_task_handler);
                 }
                 else

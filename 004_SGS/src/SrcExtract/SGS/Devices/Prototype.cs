@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using Obrinex.SGS.SerialInterface;
-using Obrinex.SGS.Common.Spectrometer;
+using static Obrinex.SGS.Common.Spectrometer;
 using Obrinex.Spectroscopy;
 using System.Linq;
 using Obrinex.SGS.SgsNt.Protocol;
@@ -72,7 +72,7 @@ namespace Obrinex.SGS.SgsNt
 			lock (opening_mutex) {
 				IgnoreSgsExceptions = false;
 				try {
-					if (GetState() == State.Unknown)
+					if (GetState() == State.Disconnected)
 					{
 						serial_interface.OpenBySerialNumber(info.SerialNumber);
 
@@ -845,13 +845,13 @@ namespace Obrinex.SGS.SgsNt
 				throw new Exception(string.Format(Catalog.GetString("Payload length exceeds transfer limit: {0} > {1}"), payload_length, max_data_length));
 
 			// attempt to read payload and crc (maximum retry: 5 times)
-			var num_bytes_to_read = 8 + payload_length + 4;
+			var num_bytes_to_read = payload_length + 4;
 			const int num_tries = 5;
 			int num_tries_current = 0;
 			while(true) {
 				// checksum integrity & command mismatch might occur...
 				try {
-					var complete_bytes = new BaseProtocol.Response(ReadBlocking(num_bytes_to_read, timeout, idle_task), cmd.ResponseDataType);
+					var complete_bytes = new BaseProtocol.Response(header_bytes.Concat(ReadBlocking(num_bytes_to_read, timeout, idle_task)).ToArray(), cmd.ResponseDataType);
 					Console.WriteLine("Reading {0}", complete_bytes);
 
 					var errno = complete_bytes.Check(cmd);

@@ -16,9 +16,19 @@ using Obrinex.Unix;
 namespace Obrinex.AnalysisModule.Remoting
 {
     using Obrinex.Common.RegistryManagement;
+    using Process = System.Diagnostics.Process;
+    using OperatingSystem = System.OperatingSystem;
 
     public abstract class RemoteConnector<T> where T : class, IAnalysisServer
     {
+        protected RemoteConnector(GrpcClientConfiguration config)
+        {
+            Config = config;
+            State = new RemoteState();
+            LoadedModelClasses = new List<AnalysisModelClass>();
+            Databases = new Dictionary<AccessDatabaseInfo, List<string>>();
+        }
+
         public event EventHandler StateChanged;
 
         public event EventHandler ErrorReceived;

@@ -8,6 +8,8 @@ using Obrinex.Unix;
 
 namespace Obrinex.Spectroscopy.ReferenceChecks
 {
+	using Math = System.Math;
+
 	[Serializable]
 	[DataContract]
 	public class TransflectanceInsertCheckResult : ReferenceCheckResult

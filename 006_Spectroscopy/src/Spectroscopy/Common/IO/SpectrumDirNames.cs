@@ -4,7 +4,9 @@ namespace Obrinex.Spectroscopy.IO
     {
         OnlyHeaderInfos,
         WithoutInitializing,
-        All
+        All,
+        GuessWhiteSpaceDecimalFormat,
+        ScientificNotation
     }
 
     public static class SpectrumDirNames

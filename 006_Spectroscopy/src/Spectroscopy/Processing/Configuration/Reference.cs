@@ -25,6 +25,8 @@ namespace Obrinex.Spectroscopy.Processing
         TitaniumDioxideZenithApoIdentES20,
         TitaniumDioxideOEM = 254,
         Auto               = 255,
+        TiO2               = TitaniumDioxide,
+        SgsNt_Standard     = TitaniumDioxideZenithFinderX,
     }
 
     public enum ExternalWhiteReferenceType

@@ -7,6 +7,7 @@ namespace Obrinex.Common.Cryptography
     public enum ChallengeType
     {
         FullKeypad,
-        RestrictedKeypad
+        RestrictedKeypad,
+        SOLVABLE
     }    
 }

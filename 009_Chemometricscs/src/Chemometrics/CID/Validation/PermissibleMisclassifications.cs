@@ -1,5 +1,6 @@
 using Obrinex.Chemometrics.CID.ModelStructure;
 using Obrinex.Chemometrics.CID.SubstanceStructure;
+using Structure = Obrinex.Chemometrics.CID.SubstanceStructure.Structure;
 using Obrinex.Unix;
 using System;
 using System.Collections.Generic;

@@ -255,7 +255,7 @@ namespace Obrinex.Chemometrics.Classifier.Legacy
             Name = "Validation definition";
             Children = new List<ITreeItem>();
             Deletable = false;
-            Location = CatalogLocale.LocaleType.US.ToString();
+            Location = CatalogLocale.LocaleType.en_US.ToString();
             CreationDate = DateTime.Now;
             Version = TEST_VERSION_2;
             Type_AB_Dir = String.Empty;

@@ -172,7 +172,7 @@ namespace Obrinex.Chemometrics.CID.ModelStructure
 
 
         [NonSerialized]
-        private const CatalogLocale.LocaleType DEFAULT_LOCALE = CatalogLocale.LocaleType.LOCALE_DE_DE;
+        private const CatalogLocale.LocaleType DEFAULT_LOCALE = CatalogLocale.LocaleType.de_DE;
 
 
 
@@ -230,7 +230,7 @@ namespace Obrinex.Chemometrics.CID.ModelStructure
         public Structure(Guid substance_structure_guid, string version, string pca_version)
         {
             this.ModelStructureGuid          = Guid.NewGuid();
-            this.Locale                      = CatalogLocale.LocaleType.LOCALE_DE_DE;  // legacy use default instead
+            this.Locale                      = CatalogLocale.LocaleType.de_DE;  // legacy use default instead
             this.Models                      = new HashSet<Model>();
             this.ModelClasses                = new HashSet<ModelClass>();
             this.CreationTimestamp           = DateTime.Now;

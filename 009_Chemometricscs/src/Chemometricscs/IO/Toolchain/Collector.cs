@@ -37,4 +37,11 @@ public class Collector<S> : Selector<S, string>
     {
         this.SelectedItems.AddRange(items);
     }
+
+    /// <summary>
+    /// A collector eliminates nothing: every added item is selected as it is added.
+    /// </summary>
+    protected override void Eliminate()
+    {
+    }
 }

@@ -9,7 +9,7 @@ using System.Xml;
 
 using Obrinex.Chemometrics.CID.SubstanceStructure;
 using Obrinex.Chemometrics.Classifier.Legacy;
-using Obrinex.Common.I18n.CatalogLocale;
+using static Obrinex.Common.I18n.CatalogLocale;
 using Obrinex.Unix;
 
 

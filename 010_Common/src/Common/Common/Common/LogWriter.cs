@@ -444,9 +444,9 @@ namespace Obrinex.Common.LogWriter
         }
 
 
-        public static void AddEntry (LogType type, string message, bool console)
+        public static void AddEntry (LogType type, string message, bool fixed_position)
         {
-            AddEntry (type, "GLOBAL", null, null, message, console);
+            AddEntry (type, "GLOBAL", null, null, message, fixed_position);
         }
 
 

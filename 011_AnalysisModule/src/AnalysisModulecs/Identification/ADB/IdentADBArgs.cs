@@ -23,7 +23,7 @@ namespace Obrinex.AnalysisModule.Identification
             private set;
         }
 
-        public override string OutFileSuffix { get; } = AnalysisType.IDENT.GetProductName();
+        public override string OutFileSuffix { get; } = AnalysisType.Identification.GetProductName();
 
         protected override void InitializeOptions()
         {

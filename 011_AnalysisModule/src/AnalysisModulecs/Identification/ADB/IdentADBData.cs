@@ -3,7 +3,7 @@ using System.Text;
 using Obrinex.AnalysisModule.Access;
 using Obrinex.Chemometrics.CID.ModelStructure;
 using Obrinex.Chemometrics.CID.SubstanceStructure;
-using Obrinex.Common.Cryptography.StandardAes;
+using static Obrinex.Common.Cryptography.StandardAes;
 using Obrinex.Common.I18n;
 using Obrinex.Common.LogWriter;
 using Obrinex.Unix;
@@ -31,7 +31,7 @@ namespace Obrinex.AnalysisModule.Identification
             this.CreationTime = this.ModelStructure.CreationTimestamp;
         }
 
-        public override AnalysisType AnalysisType { get; protected set; } = AnalysisType.IDENT;
+        public override AnalysisType AnalysisType { get; protected set; } = AnalysisType.Identification;
 
         private IdentADBArgs IdentADBArgs => (IdentADBArgs)this.Args;
 

@@ -81,7 +81,7 @@ namespace Obrinex.AnalysisModule.Identification
                     ModelCryptorEntry customModelCryptorEntry = new ModelCryptorEntry();
                     customModelCryptorEntry.Name = this.ADBData.CustomerId;
                     customModelCryptorEntry.Id = this.ADBData.CustomerId;
-                    customModelCryptorEntry.ModelType = AnalysisResultType.CUSTOM_CLASSIFIER;
+                    customModelCryptorEntry.ModelType = AnalysisResultType.Dll;
                     model_cryptor_entry.SubModels.Add(customModelCryptorEntry);
                     if (!this.ADBData.FlattenModelTable.ContainsKey(customModelCryptorEntry.Id))
                     {

@@ -48,7 +48,7 @@ namespace Obrinex.AnalysisModule.Identification
                 ModelCryptorEntry primaryModelEntry = new ModelCryptorEntry();
                 primaryModelEntry.Name = modelClass.PrimaryModel.Name;
                 primaryModelEntry.Id = modelClass.PrimaryModel.Id;
-                primaryModelEntry.ModelType = AnalysisResultType.PRIMARY_IDENTIFIER;
+                primaryModelEntry.ModelType = AnalysisResultType.Pca;
 
                 foreach (SubmodelAssignment submodelAssignment in modelClass.SubmodelAssignments)
                 {
@@ -57,7 +57,7 @@ namespace Obrinex.AnalysisModule.Identification
                     ModelCryptorEntry subModelEntry = new ModelCryptorEntry();
                     subModelEntry.Name = submodel.Name;
                     subModelEntry.Id = submodel.Id;
-                    subModelEntry.ModelType = AnalysisResultType.PRIMARY_IDENTIFIER;
+                    subModelEntry.ModelType = AnalysisResultType.Pca;
                     subModelEntry.AccessIds = submodelAssignment.PrimaryModelIdentityIds;
 
                     primaryModelEntry.SubModels.Add(subModelEntry);
@@ -76,7 +76,7 @@ namespace Obrinex.AnalysisModule.Identification
 
             foreach (ModelCryptorEntry modelCryptorEntry in models)
             {
-                if (   modelCryptorEntry.ModelType != AnalysisResultType.NONE
+                if (   modelCryptorEntry.ModelType != AnalysisResultType.None
                     && this.ADBData.FlattenModelTable.ContainsKey(modelCryptorEntry.Id) == false)
                 {
                     this.ADBData.FlattenModelTable.Add(modelCryptorEntry.Id, modelCryptorEntry);
@@ -109,7 +109,7 @@ namespace Obrinex.AnalysisModule.Identification
                 identModelClass.DefaultSupplierName = modelClass.DefaultSupplierName;
                 identModelClass.Name = modelClass.Name;
                 identModelClass.AccessDefinitionName = accessDefinitionName;
-                identModelClass.DatabaseInfo = new Obrinex.AnalysisModule.Authentication.AccessDatabaseInfo("Master", Authentication.AccessDatabaseType.REFERENCE_LIBRARY, AnalysisType.IDENT);
+                identModelClass.DatabaseInfo = new Obrinex.AnalysisModule.Authentication.AccessDatabaseInfo("Master", Authentication.AccessDatabaseType.Master, AnalysisType.Identification);
 
                 this.CurrentPrimaryModel = modelClass.PrimaryModel;
                 this.CurrentVisibleSubstanceIds = modelClass.VisibleSubstanceIds;
@@ -133,7 +133,7 @@ namespace Obrinex.AnalysisModule.Identification
                     continue;
                 }
 
-                ClassificationType classificationType = count == 1 ? ClassificationType.SUBSTANCE : ClassificationType.MIXTURE;
+                ClassificationType classificationType = count == 1 ? ClassificationType.Single : ClassificationType.Multiple;
 
                 IdentClassification identClassification = new IdentClassification();
 
@@ -179,7 +179,7 @@ namespace Obrinex.AnalysisModule.Identification
 
                 foreach (Sample sample in substance.Identities.SelectMany(i => i.Samples))
                 {
-                    if (sample.SampleUsage.HasFlag(SampleUsageType.IDENTIFICATION))
+                    if (sample.SampleUsage.HasFlag(SampleUsageType.Calibration))
                     {
                         IdentSample identSample = new IdentSample();
                         identSample.Id = sample.Id;
@@ -198,14 +198,14 @@ namespace Obrinex.AnalysisModule.Identification
             IdentModelClass identModelClass = new IdentModelClass();
 
             identModelClass.Id = "NO_ID";
-            identModelClass.SubstanceType = SubstanceType.MIXTURE;
+            identModelClass.SubstanceType = SubstanceType.NotMeasurable;
             identModelClass.HasValidationDocument = false;
             identModelClass.DefaultSupplierName = string.Empty;
             identModelClass.Name = IdentModelClass.GetUserDefinedModelClassName(this.ADBData.SubstanceStructure.Locale);
             identModelClass.AccessDefinitionName = string.Empty;
             identModelClass.DatabaseInfo = new Obrinex.AnalysisModule.Authentication.AccessDatabaseInfo(
                 "userdefined",
-                Authentication.AccessDatabaseType.USER_DEFINED, AnalysisType.IDENT);
+                Authentication.AccessDatabaseType.UserDefined, AnalysisType.Identification);
 
             HashSet<string> measurableSubstanceNames = new HashSet<string>();
 
@@ -238,7 +238,7 @@ namespace Obrinex.AnalysisModule.Identification
                     IdentClassification classification = new IdentClassification();
                     classification.Id = substance.Id;
                     classification.Name = substance.GetPrimaryName();
-                    classification.ClassificationType = ClassificationType.EXTENSION;
+                    classification.ClassificationType = ClassificationType.NotMeasurable;
                     identModelClass.Classifications.Add(classification);
 
                     IdentSubstance identSubstance = new IdentSubstance();
@@ -247,7 +247,7 @@ namespace Obrinex.AnalysisModule.Identification
                     identSubstance.PrimaryLatinName = substance.GetPrimaryLatinName();
                     identSubstance.OtherDefaultNames = substance.AlternativeNames;
                     identSubstance.OtherLatinNames = substance.LatinNames;
-                    identSubstance.BAKMarking = BAKMarkingState.NONE;
+                    identSubstance.BAKMarking = BAKMarkingState.None;
                     identSubstance.CanInsert = false;
                     identSubstance.IsVisible = true;
                     identSubstance.Samples = new List<IdentSample>();
@@ -269,34 +269,34 @@ namespace Obrinex.AnalysisModule.Identification
 
             if (string.IsNullOrEmpty(data))
             {
-                return BAKMarkingState.NONE;
+                return BAKMarkingState.None;
             }
 
             if (data.Contains("keine"))
             {
-                return BAKMarkingState.NONE;
+                return BAKMarkingState.None;
             }
 
             if (data.Contains("rot"))
             {
-                return BAKMarkingState.RED;
+                return BAKMarkingState.Red;
             }
 
-            BAKMarkingState retVal = BAKMarkingState.NONE;
+            BAKMarkingState retVal = BAKMarkingState.None;
 
             if (data.Contains("blau"))
             {
-                retVal |= BAKMarkingState.BLUE;
+                retVal |= BAKMarkingState.Blue;
             }
 
             if (data.Contains("gelb"))
             {
-                retVal |= BAKMarkingState.YELLOW;
+                retVal |= BAKMarkingState.Yellow;
             }
 
             if (data.Contains("orange"))
             {
-                retVal |= BAKMarkingState.ORANGE;
+                retVal |= BAKMarkingState.Orange;
             }
 
             return retVal;

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Obrinex.Chemometrics.Method.PCA;
-using Obrinex.Common.Cryptography.StandardAes;
+using static Obrinex.Common.Cryptography.StandardAes;
 using Obrinex.Spectroscopy;
 using Obrinex.Spectroscopy.Method;
 using Obrinex.AnalysisModule.Access;

@@ -189,8 +189,8 @@ namespace Obrinex.AnalysisModule.Compiler.MSI {
         protected string GetLicenseLocale() {
             string locale = "en-us";
             switch (Locale) {
-                case CatalogLocale.LocaleType.German: locale = "de-de"; break;
-                case CatalogLocale.LocaleType.Portuguese: locale = "pt-br"; break;
+                case CatalogLocale.LocaleType.de_DE: locale = "de-de"; break;
+                case CatalogLocale.LocaleType.pt_BR: locale = "pt-br"; break;
             }
             return locale;
         }
@@ -198,7 +198,7 @@ namespace Obrinex.AnalysisModule.Compiler.MSI {
         protected string GetMsiLocoale() {
             string locale = "en-us";
             switch (Locale) {
-                case CatalogLocale.LocaleType.German: locale = "de-de"; break;
+                case CatalogLocale.LocaleType.de_DE: locale = "de-de"; break;
             }
             return locale;
         }

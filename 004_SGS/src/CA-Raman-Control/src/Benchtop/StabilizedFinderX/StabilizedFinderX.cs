@@ -172,7 +172,7 @@ namespace Obrinex.SGS.Benchtop
 			Device.ReadStatus();
 			
 			Device.SetFinderPosition(4, idle_task_handler);
-			Device.SetFinderLightSource(true);
+			Device.SetFinderLightSource(true, idle_task_handler);
 			WaitForLightSource(this.LightSourceWaitSpan);
 
 			Device.SetFinderPosition(1, idle_task_handler);
@@ -182,10 +182,10 @@ namespace Obrinex.SGS.Benchtop
 			Device.CurrentConfig.Average = ReferencingAverage;
 			Device.WriteConfig();
 
-			Device.SetFinderLightSource(false);			
+			Device.SetFinderLightSource(false, idle_task_handler);			
 			System.Threading.Thread.Sleep(TimeSpan.FromMilliseconds(500));
 			dark_master = Device.Single(idle_task_handler);
-			Device.SetFinderLightSource(true);
+			Device.SetFinderLightSource(true, idle_task_handler);
 
 			Device.SetFinderPosition(4, idle_task_handler);
 			dark_master.SpectrumType = SpectrumType.InternalDark;

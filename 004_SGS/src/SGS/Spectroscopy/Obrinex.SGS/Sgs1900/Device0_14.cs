@@ -9,7 +9,7 @@ using Obrinex.Unix;
 using Obrinex.Spectroscopy;
 
 using Obrinex.SGS.Common;
-using Obrinex.SGS.Common.Spectrometer;
+using static Obrinex.SGS.Common.Spectrometer;
 using Obrinex.SGS.SerialInterface;
 
 namespace Obrinex.SGS.Sgs1900

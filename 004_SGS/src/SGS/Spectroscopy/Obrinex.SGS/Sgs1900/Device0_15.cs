@@ -2,10 +2,11 @@ using System;
 
 using Obrinex.Unix;
 using Obrinex.SGS.Common;
-using Obrinex.SGS.Common.Spectrometer;
+using static Obrinex.SGS.Common.Spectrometer;
 
 using Obrinex.SGS.SerialInterface;
 using Grpc.Core;
+using VersionInfo = Obrinex.SGS.Common.VersionInfo;
 
 namespace Obrinex.SGS.Sgs1900
 {

@@ -1,7 +1,7 @@
 using System;
 
 using Obrinex.SGS.Common;
-using Obrinex.SGS.Common.Spectrometer;
+using static Obrinex.SGS.Common.Spectrometer;
 using Obrinex.SGS.SerialInterface;
 using Obrinex.Unix;
 

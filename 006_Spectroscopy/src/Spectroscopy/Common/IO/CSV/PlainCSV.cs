@@ -99,7 +99,7 @@ namespace Obrinex.Spectroscopy.IO
             {
                 cells[i] = RecognizeMaskedQuotes(cells[i]);
                 cells[i] = cells[i].Replace(MASKED_SEPARATOR, Separator.ToString());
-                cells[i] = cells[i].Replace(MASKED_NEWLINE, "}n");
+                cells[i] = cells[i].Replace(MASKED_NEWLINE, "\n");
                 cells[i] = cells[i].Trim(trim);
             }
 

@@ -28,7 +28,7 @@ public static class ParameterFiles
     {
         // check for spectrum-ids and resolve corresponding sample-ids
         var id_list         = model.ExcludedCalibrationSpectrumIds.ToList();
-        var sample_id_array = id_list.Select(IdFormat.GetSampleId).Distinct();
+        var sample_id_array = id_list.Select(SpectrumId.GetSampleId).Distinct();
 
         // exclude samples completely if they are not considered for calibration
         var excluded_sample_ids = new HashSet<string>();
@@ -43,7 +43,7 @@ public static class ParameterFiles
 
         // don't include spectrum ids if corresponding sample is already listed for complete exclusion
         id_list = id_list.
-                  Where(id => !excluded_sample_ids.Contains(IdFormat.GetSampleId(id))).
+                  Where(id => !excluded_sample_ids.Contains(SpectrumId.GetSampleId(id))).
                   ToList();
 
         // exclusion must only be listed for samples already added to calibration
@@ -74,12 +74,12 @@ public static class ParameterFiles
         var validation_values = id_list.
 
                                     // keep ids whose sample is not calibrated or whose spectrum is excluded from calibration
-                                    Where(id => !calibration_sample_ids.Contains(IdFormat.GetSampleId(id)) ||
+                                    Where(id => !calibration_sample_ids.Contains(SpectrumId.GetSampleId(id)) ||
                                                 excluded_calibration_spectrum_ids.Contains(id))
                                     .ToList();
 
         // exclude ids which can only be calibrated
-        var sample_id_array = validation_values.Select(IdFormat.GetSampleId).Distinct();
+        var sample_id_array = validation_values.Select(SpectrumId.GetSampleId).Distinct();
         var excluded_sample_ids = new HashSet<string>();
         foreach (string s in sample_id_array)
         {
@@ -99,7 +99,7 @@ public static class ParameterFiles
 
         // don't include spectrum ids if corresponding sample is already listed for complete exclusion
         validation_values = validation_values.
-                            Where(id => !excluded_sample_ids.Contains(IdFormat.GetSampleId(id))).
+                            Where(id => !excluded_sample_ids.Contains(SpectrumId.GetSampleId(id))).
                             ToList();
 
         var validation_keys = excluded_sample_ids.Concat(validation_values).ToList();
@@ -119,7 +119,7 @@ public static class ParameterFiles
     public static IEnumerable<string> GetBlacklistAB(Structure structure)
     {
         var excluded_spectrum_ids = structure.ExcludedSpectrumIds.ToList();
-        var sample_id_array       = excluded_spectrum_ids.Select(IdFormat.GetSampleId).Distinct();
+        var sample_id_array       = excluded_spectrum_ids.Select(SpectrumId.GetSampleId).Distinct();
         var known_spectrum_ids    = structure.KnownSpectrumIds.ToList();
 
         var mutex = new Mutex();
@@ -129,9 +129,9 @@ public static class ParameterFiles
         var excluded_sample_ids = new HashSet<string>();
         Parallel.ForEach(sample_id_array, sample_id =>
         {
-            var ids = excluded_spectrum_ids.Where(id => IdFormat.GetSampleId(id) == sample_id);
+            var ids = excluded_spectrum_ids.Where(id => SpectrumId.GetSampleId(id) == sample_id);
             if (known_spectrum_ids.Intersect(ids).Count() !=
-                known_spectrum_ids.Count(id => IdFormat.GetSampleId(id) == sample_id))
+                known_spectrum_ids.Count(id => SpectrumId.GetSampleId(id) == sample_id))
             {
                 return;
             }
@@ -143,7 +143,7 @@ public static class ParameterFiles
         });
 
         excluded_spectrum_ids = excluded_spectrum_ids.
-                                Where(id => !excluded_sample_ids.Contains(IdFormat.GetSampleId(id))).
+                                Where(id => !excluded_sample_ids.Contains(SpectrumId.GetSampleId(id))).
                                 ToList();
 
         return excluded_sample_ids.Concat(excluded_spectrum_ids).ToList();

@@ -13,6 +13,7 @@ using Obrinex.Unix;
 
 using Redmine.Net.Api;
 using Redmine.Net.Api.Types;
+using RedmineIssue = Redmine.Net.Api.Types.Issue;
 
 namespace Obrinex.Chemometrics.CID.SubstanceStructure
 {
@@ -34,6 +35,11 @@ namespace Obrinex.Chemometrics.CID.SubstanceStructure
         private readonly object mutex = new object();
         private readonly StringBuilder abort_message_builder = new StringBuilder();
         private static readonly Dictionary<string, Dictionary<Sample, AcquisitionType>> substance_class_acquisition_types = new Dictionary<string, Dictionary<Sample, AcquisitionType>>();
+
+
+        public RedmineApi(string host, string api_key) : base(host, api_key)
+        {
+        }
 
 
 
@@ -98,17 +104,17 @@ namespace Obrinex.Chemometrics.CID.SubstanceStructure
 
             switch (locale)
             {
-                case Common.I18n.CatalogLocale.LocaleType.PortugueseBrazil:
+                case Common.I18n.CatalogLocale.LocaleType.pt_BR:
                 {
                     project_type = ProjectType.Brazil;
                     break;
                 }
-                case Common.I18n.CatalogLocale.LocaleType.German:
+                case Common.I18n.CatalogLocale.LocaleType.de_DE:
                 {
                     project_type = ProjectType.Primary;
                     break;
                 }
-                case Common.I18n.CatalogLocale.LocaleType.EnglishUsa:
+                case Common.I18n.CatalogLocale.LocaleType.en_US:
                 {
                     project_type = ProjectType.Usa;
                     break;
@@ -123,75 +129,75 @@ namespace Obrinex.Chemometrics.CID.SubstanceStructure
         }
 
 
-        private static string GetValue(Issue issue, int custom_field_id)
+        private static string GetValue(RedmineIssue issue, int custom_field_id)
         {
             return issue.CustomFields.Single(f => f.Id == custom_field_id).Values?[0].Info ?? string.Empty;
         }
 
 
-        public static string GetValue(Issue issue, CustomFieldType custom_field_type)
+        public static string GetValue(RedmineIssue issue, CustomFieldType custom_field_type)
         {
             return GetValue(issue, (int)custom_field_type);
         }
 
 
-        internal static string GetValue(Issue issue, International.CustomFieldType custom_field_type)
+        internal static string GetValue(RedmineIssue issue, International.CustomFieldType custom_field_type)
         {
             return GetValue(issue, (int)custom_field_type);
         }
 
 
-        public static List<string> GetValueList(Issue issue, CustomFieldType custom_field_type)
+        public static List<string> GetValueList(RedmineIssue issue, CustomFieldType custom_field_type)
         {
             return issue.CustomFields.Single(f => f.Id == (int)custom_field_type).Values.Where(v => !string.IsNullOrEmpty(v.Info.Trim())).Select(v => v.Info).ToList();
         }
 
 
-        private static List<string> GetMultipleLineValue(Issue issue, int custom_field_id)
+        private static List<string> GetMultipleLineValue(RedmineIssue issue, int custom_field_id)
         {
             return GetValue(issue, custom_field_id).Split(new[] { '\n', '\r' }, StringSplitOptions.RemoveEmptyEntries).ToList();
         }
 
 
-        internal static List<string> GetMultipleLineValue(Issue issue, International.CustomFieldType custom_field_type)
+        internal static List<string> GetMultipleLineValue(RedmineIssue issue, International.CustomFieldType custom_field_type)
         {
             return GetMultipleLineValue(issue, (int)custom_field_type);
         }
 
 
-        public static List<string> GetMultipleLineValue(Issue issue, CustomFieldType custom_field_type)
+        public static List<string> GetMultipleLineValue(RedmineIssue issue, CustomFieldType custom_field_type)
         {
             return GetMultipleLineValue(issue, (int)custom_field_type);
         }
 
 
-        private static List<string> GetCsvLineValue(Issue issue, int custom_field_id)
+        private static List<string> GetCsvLineValue(RedmineIssue issue, int custom_field_id)
         {
             return GetValue(issue, custom_field_id).Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList();
         }
 
 
-        internal static List<string> GetCsvLineValue(Issue issue, International.CustomFieldType custom_field_type)
+        internal static List<string> GetCsvLineValue(RedmineIssue issue, International.CustomFieldType custom_field_type)
         {
             return GetCsvLineValue(issue, (int)custom_field_type);
         }
 
 
-        public static List<string> GetCsvLineValue(Issue issue, CustomFieldType custom_field_type)
+        public static List<string> GetCsvLineValue(RedmineIssue issue, CustomFieldType custom_field_type)
         {
             return GetCsvLineValue(issue, (int)custom_field_type);
         }
 
 
-        private Issue GetIssue(int issue_id)
+        private RedmineIssue GetIssue(int issue_id)
         {
-            return GetObject<Issue>(issue_id.ToString(), null);
+            return GetObject<RedmineIssue>(issue_id.ToString(), null);
         }
 
 
-        private List<Issue> GetIssues(NameValueCollection parameters)
+        private List<RedmineIssue> GetIssues(NameValueCollection parameters)
         {
-            return GetObjects<Issue>(parameters) ?? new List<Issue>();
+            return GetObjects<RedmineIssue>(parameters) ?? new List<RedmineIssue>();
         }
 
 
@@ -200,7 +206,7 @@ namespace Obrinex.Chemometrics.CID.SubstanceStructure
         /// </summary>
         public void UpdateIssueProperty(int issue_id, ProjectType project_type, string name, string value)
         {
-            Issue issue = GetIssue(issue_id);
+            RedmineIssue issue = GetIssue(issue_id);
 
             // map projectType to project_id
             if (issue.Project.Id != (int)project_type)

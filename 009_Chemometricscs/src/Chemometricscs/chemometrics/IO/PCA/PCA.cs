@@ -1,7 +1,7 @@
 using Obrinex.Chemometrics.Method;
 using Obrinex.Chemometrics.Method.PCA;
 using Obrinex.Spectroscopy;
-using Obrinex.Spectroscopy.DataSet;
+using static Obrinex.Spectroscopy.DataSet;
 using Obrinex.Spectroscopy.Method;
 using Obrinex.Unix;
 using MathNet.Numerics.LinearAlgebra;
@@ -908,7 +908,7 @@ namespace Obrinex.Chemometrics.IO.PCA
 
         public static PcaModel ReadVersion1_x(string file_path)
         {
-            return Read(file_path, false, false);
+            return ReadVersion1_x(file_path, false);
         }
 
         /// <summary>

@@ -3,7 +3,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Security.Cryptography;
 
-using Obrinex.Common.Cryptography.StandardAes;
+using static Obrinex.Common.Cryptography.StandardAes;
 using Obrinex.Chemometrics.Method.PCA;
 using Obrinex.SGS;
 

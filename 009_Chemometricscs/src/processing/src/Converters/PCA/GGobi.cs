@@ -6,6 +6,7 @@ using System.Linq;
 using System.Collections.Generic;
 using Obrinex.Chemometrics.CID.ModelStructure;
 using Obrinex.Chemometrics.CID.SubstanceStructure;
+using Substance = Obrinex.Chemometrics.CID.SubstanceStructure.Substance;
 
 
 

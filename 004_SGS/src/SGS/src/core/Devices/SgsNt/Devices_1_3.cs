@@ -5,16 +5,11 @@ using System.Text;
 
 using Obrinex.SGS.SerialInterface;
 using Obrinex.SGS.Common;
-using Obrinex.SGS.Common.Algorithms;
-using Obrinex.SGS.SgsNt.Datacube;
 using Obrinex.SGS.SgsNt.Protocol;
 using Obrinex.SGS.Splitter;
 using VersionInfo = Obrinex.SGS.Common.VersionInfo;
 using Obrinex.Unix;
 
-using Spectrum = Obrinex.Spectroscopy.ISpectrum;
-using DataPoint = Obrinex.Spectroscopy.DataPoint<double>;
-using SpectralMath = Obrinex.SGS.Common.Algorithms.SpectralMath;
 
 #endregion
 

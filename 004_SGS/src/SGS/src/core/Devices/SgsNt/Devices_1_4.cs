@@ -3,7 +3,6 @@
 
 using Obrinex.SGS.SerialInterface;
 using Obrinex.SGS.Common;
-using Obrinex.SGS.SgsNt.Datacube;
 using Obrinex.SGS.SgsNt.Protocol;
 using Obrinex.SGS.Splitter;
 using VersionInfo = Obrinex.SGS.Common.VersionInfo;

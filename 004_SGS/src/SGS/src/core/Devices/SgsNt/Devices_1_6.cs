@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using Obrinex.Unix;
 using Obrinex.SGS.SerialInterface;
 using Obrinex.SGS.Common;
-using Obrinex.SGS.SgsNt.Datacube;
 using Obrinex.SGS.SgsNt.Protocol;
 using Obrinex.SGS.Splitter;
 using VersionInfo = Obrinex.SGS.Common.VersionInfo;

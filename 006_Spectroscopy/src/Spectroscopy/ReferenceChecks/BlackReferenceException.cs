@@ -1,0 +1,9 @@
+using System;
+
+namespace Obrinex.Spectroscopy.ReferenceChecks
+{
+    public class BlackReferenceException : Exception
+    {
+        public BlackReferenceException(string msg) : base(msg) { }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Obrinex.Spectroscopy.ReferenceChecks
+{
+    public class WhiteReferenceException : Exception
+    {
+        public WhiteReferenceException(string msg) : base(msg) { }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Obrinex.Common.I18n
+{
+public enum MessageType
+{
+    Raw,
+    Debug,
+    LatinNameFASTA
+}
+}

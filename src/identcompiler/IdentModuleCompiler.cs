@@ -1,0 +1,112 @@
+using System;
+using System.IO;
+using Obrinex.AnalysisModule.Compiler;
+using Obrinex.AnalysisModule.Identification;
+using Obrinex.Common.IO;
+using Obrinex.Common.LogWriter;
+using Obrinex.Unix;
+using static Obrinex.Common.Cryptography.StandardAes;
+
+namespace Obrinex.IdentCompiler
+{
+    /// <summary>
+    /// Ident module data: the model structure is the file model_structure.xml of the model directory.
+    /// </summary>
+    public class IdentModuleADBData : IdentADBData
+    {
+        public const string MODEL_STRUCTURE_FILE = "model_structure.xml";
+
+        public IdentModuleADBData(IdentADBArgs args, CryptorArgs cryptor_args) : base(args, cryptor_args, true, false) {}
+
+        protected override void InitializeModelStructure()
+        {
+            LogWriter.AddEntry(LogType.Debug, Catalog.GetString("Initializing model structure ..."), true);
+            ModelStructure = Chemometrics.CID.ModelStructure.Structure.Read(Path.Combine(Args.ModelDir, MODEL_STRUCTURE_FILE));
+        }
+    }
+
+    public class IdentModuleCompiler : AnalysisModule.Identification.IdentCompiler
+    {
+        private IdentModuleCompiler(IdentADBArgs args) : base(args) {}
+
+        /// <summary>
+        /// Compiles the ident module: the steps of CompilerTemplate in their order.
+        /// </summary>
+        public static void Run(IdentADBArgs args)
+        {
+            var compiler = new IdentModuleCompiler(args);
+
+            compiler.CreateServerDTmpir(args.TemplateDir);
+            compiler.CheckVersion();
+            compiler.CreateADB(compiler.ADBData.OutFileSuffix);
+            compiler.SaveADB();
+            compiler.CopyValidationDocuments();
+            compiler.CopyAdditionalTestDocuments();
+            compiler.InitializeServerDlls();
+            compiler.GetVersionFromServer();
+            compiler.WriteServerInfo();
+            compiler.WriteVersions();
+
+            if (string.IsNullOrEmpty(compiler.ADBData.OutName))
+            {
+                compiler.ADBData.OutName = FileIOHelper.ConvertToValidFilename(compiler.ADBData.OutFileSuffix + "-" + compiler.ServerInfo.Version.FullVersion);
+                compiler.ADBData.CheckOverwriting();
+            }
+
+            compiler.MsiCreator = new IdentMsiCreator(compiler.ADBData, compiler.ServerInfo);
+            compiler.MsiCreator.CreateLicenseFiles();
+            compiler.CreateMsiInstaller();
+            compiler.CreateOutput();
+        }
+
+        protected override CryptorArgs InitializeCryptorArgs()
+        {
+            return DeviceKeyCryptorArgs.Create(IdentADBArgs);
+        }
+
+        protected override void InitializeADBData(CryptorArgs cryptor_args)
+        {
+            ADBData = new IdentModuleADBData(IdentADBArgs, cryptor_args);
+            ADBCreator = new IdentADBCreator(ADBData);
+        }
+
+        protected override string ServerName => "identserver";
+
+        /// <summary>
+        /// Copies the validation documents (PDF files named after the model classes) of --validation-doc-dir into the ADB.
+        /// </summary>
+        protected override void CopyValidationDocuments()
+        {
+            base.CopyValidationDocuments();
+
+            if (string.IsNullOrEmpty(IdentADBData.ValidationDocDir))
+            {
+                return;
+            }
+
+            Directory.CreateDirectory(ADBData.ADBValidationDocDir);
+            foreach (string file in Directory.GetFiles(IdentADBData.ValidationDocDir, "*.pdf"))
+            {
+                File.Copy(file, Path.Combine(ADBData.ADBValidationDocDir, Path.GetFileName(file)), true);
+            }
+        }
+
+        /// <summary>
+        /// Copies the server program and the assemblies it needs, which stand beside this program, into the install data.
+        /// </summary>
+        protected override void InitializeServerDlls()
+        {
+            LogWriter.AddEntry(LogType.Info, Catalog.GetString("Copying server files ..."));
+            string source_dir = AppContext.BaseDirectory;
+
+            foreach (string file in Directory.GetFiles(source_dir))
+            {
+                string name = Path.GetFileName(file);
+                if (name.EndsWith(".dll", StringComparison.Ordinal) || name.StartsWith(ServerName + ".", StringComparison.Ordinal) || name == ServerName)
+                {
+                    File.Copy(file, Path.Combine(ADBData.TmpInstallDataDir, name), true);
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,162 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Obrinex.AnalysisModule;
+using Obrinex.AnalysisModule.Authentication;
+using Obrinex.AnalysisModule.Identification;
+using Obrinex.Chemometrics.CID.ModelStructure;
+using Obrinex.Common.Checksum;
+using Obrinex.Common.Cryptography;
+using Obrinex.Common.I18n;
+using Obrinex.IdentCompiler;
+using Xunit;
+
+namespace Obrinex.Tests.Compiler
+{
+    /// <summary>
+    /// A small ident module source: model dir (model structure + one .pca model), substance structure,
+    /// access definitions for two devices, and the device key pads of the SGS key dir.
+    /// </summary>
+    public sealed class IdentModuleSource : IDisposable
+    {
+        public const string SERIAL = "E1234567";
+        public const string SERIAL_NO_ACCESS = "A7654321";
+
+        public IdentModuleSource(string access_definitions = null)
+        {
+            Root = Path.Combine(Path.GetTempPath(), "identcompiler-test-" + Guid.NewGuid().ToString("N"));
+            foreach (var dir in new[] { ModelDir, SgsDir, OutDir, ValidationDocDir })
+            {
+                Directory.CreateDirectory(dir);
+            }
+
+            MasterKey = new DeviceKey("master");
+            DeviceKey.Write(MasterKey, Path.Combine(SgsDir, "master.key"));
+            Device = new DeviceKey(SERIAL);
+            DeviceKey.Write(Device, Path.Combine(SgsDir, SERIAL + ".key"));
+            DeviceKey.Write(new DeviceKey(SERIAL_NO_ACCESS), Path.Combine(SgsDir, SERIAL_NO_ACCESS + ".key"));
+
+            File.WriteAllText(AccessDefinitionFile, access_definitions ?? $"{SERIAL}:Aspirin*\n{SERIAL_NO_ACCESS}:Paracetamol*\n");
+            File.WriteAllText(Path.Combine(ValidationDocDir, "Aspirin.pdf"), "%PDF-1.4 validation");
+
+            var substance_guid = Guid.NewGuid();
+            var structure = new Structure(substance_guid, "2026-01", "PCA: 3.2") { Locale = CatalogLocale.LocaleType.en_US };
+            var model_class = new ModelClass(structure, "MC1", "MCK1", "Aspirin") { ValidationDocument = true };
+            var model = new Model(structure, "M1", "MK1", "Aspirin primary") { ModelUsage = ModelUsageType.Classifier };
+            var classification = new Classification(model, "C1", "CK1", "Aspirin");
+            var substance = new Substance(classification, "S1", "SK1");
+            var identity = new Identity(substance, "I1");
+            identity.Samples.Add(new Sample(identity, "P1", "PK1") { SampleUsage = SampleUsageType.Calibration });
+            substance.Identities.Add(identity);
+            classification.Substances.Add(substance);
+            model.Classifications.Add(classification);
+            structure.Models.Add(model);
+            model_class.ModelIds.Add(model.Id);
+            model_class.VisibleSubstanceIds.Add(substance.Id);
+            structure.ModelClasses.Add(model_class);
+            Structure.Write(structure, Path.Combine(ModelDir, IdentModuleADBData.MODEL_STRUCTURE_FILE));
+            File.WriteAllText(Path.Combine(ModelDir, "M1.pca"), "PCA model M1");
+
+            File.WriteAllText(SubstanceStructureFile,
+                "<Structure xmlns=\"http://www.obrinex.com/cid/substance-structure\">" +
+                "<Locale>en_US</Locale><Guid>" + substance_guid + "</Guid><Substances><Substance>" +
+                "<Subject xmlns=\"http://www.obrinex.example/cid/substance-structure\">Aspirin</Subject>" +
+                "<Id>S1</Id><Samples/></Substance></Substances></Structure>");
+        }
+
+        public string[] Args(params string[] more)
+        {
+            return new[]
+            {
+                "--access-def-file", AccessDefinitionFile, "--sgs-dir", SgsDir, "--model-dir", ModelDir,
+                "--substance-structure-file", SubstanceStructureFile, "--validation-doc-dir", ValidationDocDir,
+                "--external-include-doc-dir", Path.Combine(TemplatesDir(), "include"),
+                "--template-dir", Path.Combine(TemplatesDir(), "identserver"),
+                "--output-dir", OutDir, "--output-file-name", "identmodule", "--no-signing", "--keep-temp-data",
+            }.Concat(more).ToArray();
+        }
+
+        public static string TemplatesDir([CallerFilePath] string path = "")
+        {
+            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(path), "../../011_AnalysisModule/src/Obrinex-Manager/Compiler/Templates"));
+        }
+
+        /// <summary>The device's response to a challenge, as IDevice.ReadMasterKey / ReadIndividualKey give it.</summary>
+        public static byte[] Respond(DeviceKey key, byte[] challenge)
+        {
+            return Response.Create(key.KeyPad, new Challenge(challenge)).Buffer;
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(Root, true);
+        }
+
+        public string Root { get; }
+        public string ModelDir => Path.Combine(Root, "models");
+        public string SgsDir => Path.Combine(Root, "sgs");
+        public string OutDir => Path.Combine(Root, "out");
+        public string ValidationDocDir => Path.Combine(Root, "validation");
+        public string AccessDefinitionFile => Path.Combine(Root, "access.def");
+        public string SubstanceStructureFile => Path.Combine(Root, "substance_structure.xml");
+        public DeviceKey MasterKey { get; }
+        public DeviceKey Device { get; }
+    }
+
+    [Collection("identcompiler")]
+    public class IdentCompilerTests
+    {
+        [Fact]
+        public void CompiledModuleIsServedToDevicesWithAccess()
+        {
+            using var source = new IdentModuleSource();
+            IdentModuleCompiler.Run(new IdentADBArgs("identcompiler", source.Args()));
+
+            Assert.True(File.Exists(Path.Combine(source.OutDir, "identmodule.exe")));
+            Assert.True(File.Exists(Path.Combine(source.OutDir, "identmodule.zip")));
+            string install_dir = Path.Combine(Path.GetTempPath(), DefaultNamesProduct, "InstallData");
+            Assert.True(new Checksum().Verify(install_dir));
+            string adb_dir = Path.Combine(install_dir, "ADB");
+            Assert.True(File.Exists(Path.Combine(adb_dir, "ValidationDocuments", "Aspirin.pdf")));
+            Assert.Matches(@"^0\.0\.0-2026-01-\d{4,6}$", AnalysisServerInfo.Read(Path.Combine(adb_dir, "module-version.xml")).Version.FullVersion);
+
+            var adb = new IdentServerADB(adb_dir);
+            var auth = Open(adb, source, IdentModuleSource.SERIAL);
+            Assert.True(auth.AccessDatabase.HasAccess);
+            auth.AccessDatabase.DeviceKey = IdentModuleSource.Respond(source.Device, auth.AccessDatabase.DeviceKey);
+            Assert.Equal(new[] { "Aspirin" }, adb.GetModelClassNames(auth));
+            auth.ModelClassName = "Aspirin";
+            var model_class = (IdentModelClass)adb.GetModelClass(auth);
+            Assert.Equal("P1", model_class.Classifications.Single().Substances.Single().Samples.Single().Id);
+            Assert.Equal("%PDF-1.4 validation", System.Text.Encoding.ASCII.GetString(adb.GetValidationDocument(auth)));
+
+            var other = Open(adb, source, IdentModuleSource.SERIAL_NO_ACCESS);
+            Assert.False(other.AccessDatabase.HasAccess);
+        }
+
+        [Fact]
+        public void RefusesDuplicateDeviceEntries()
+        {
+            using var source = new IdentModuleSource($"{IdentModuleSource.SERIAL}:Aspirin*\n{IdentModuleSource.SERIAL}:*\n");
+            var e = Assert.ThrowsAny<Exception>(() => IdentModuleCompiler.Run(new IdentADBArgs("identcompiler", source.Args())));
+            Assert.Contains("already exists", e.Message);
+        }
+
+        private const string DefaultNamesProduct = Obrinex.Common.DefaultNames.IdentServer.PRODUCTNAME;
+
+        private static AuthentificationSet Open(IdentServerADB adb, IdentModuleSource source, string serial)
+        {
+            var auth = new AuthentificationSet
+            {
+                Serial = serial,
+                AccessDatabase = new AccessDatabaseInfo("ADB", AccessDatabaseType.Master, AnalysisType.Identification)
+                {
+                    DeviceKey = IdentModuleSource.Respond(source.MasterKey, adb.GetMasterChallenge())
+                }
+            };
+            adb.Open(auth);
+            return auth;
+        }
+    }
+}
