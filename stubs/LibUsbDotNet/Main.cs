@@ -14,7 +14,6 @@ namespace LibUsbDotNet.Main
         IoTimedOut = -7,
         DeviceNotFound = -5,
         FullAccessDenied = -3,
-        Win32Error = -1,
     }
 
     public enum ReadEndpointID : byte

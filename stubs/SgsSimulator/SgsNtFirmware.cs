@@ -85,9 +85,11 @@ namespace SgsSimulator
         public byte[] ScanEngineVersion { get; set; } = { 1, 2 };
         public byte[] HardwareVersion { get; set; } = { 3, 0 };
         public bool HasFinder { get; set; }
+        /// <summary>Optics of the finder wheel and sample window (none: all positions reflect fully).</summary>
+        public FinderOptics Optics { get; set; }
         public bool LightOn { get; private set; }
         public int FinderPosition { get; private set; }
-        public bool InBootloader { get; private set; }
+        public bool InBootloader { get; set; }
         public byte FinderStatus { get; private set; }
         public byte TouchButtonLights { get; private set; }
         public byte HwLinkedLed { get; private set; }
@@ -437,7 +439,7 @@ namespace SgsSimulator
         {
             var lut = Lut(channel);
             bool lit = !HasFinder || LightOn;
-            return lut.Data.Select(l => (float) (50.0 + (lit ? 800.0 * Math.Exp(-Math.Pow((l - 1450.0) / 500.0, 2)) + 0.02 * (l - 1000.0) : 0.0))).ToArray();
+            return lut.Data.Select(l => (float) (50.0 + (lit ? (800.0 * Math.Exp(-Math.Pow((l - 1450.0) / 500.0, 2)) + 0.02 * (l - 1000.0)) * (Optics?.Reflectance(FinderPosition, l) ?? 1.0) : 0.0))).ToArray();
         }
 
         byte[] Intensity(byte channel)

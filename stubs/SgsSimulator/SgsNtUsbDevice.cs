@@ -2,8 +2,11 @@
 // USB bridge of its product id, a Silicon Labs CP2130 USB-to-SPI bridge (InnoNIR, PID 0x00) or the STM32 USB bulk
 // interface (ApoIdent, Finder X: PID 0x28, 0x29, 0x2D, 0x2F), as CP2130.cs and STM32.cs talk to them.
 using System;
+using System.IO;
+using System.Linq;
 using LibUsbDotNet;
 using LibUsbDotNet.Main;
+using Obrinex.Common.Cryptography;
 
 namespace SgsSimulator
 {
@@ -22,13 +25,41 @@ namespace SgsSimulator
         /// <summary>
         /// An SGS-NT spectrometer: protocol 1.0 to 1.8 (major 1), behind the bridge of the product id.
         /// </summary>
-        public static SgsNtUsbDevice Create(int product_id, string serial_number, byte protocol_minor, bool has_finder)
+        public static SgsNtUsbDevice Create(int product_id, string serial_number, byte protocol_minor, bool has_finder,
+                                            byte[] master_key_pad = null, byte[] individual_key_pad = null)
         {
-            var firmware = new SgsNtFirmware(serial_number, 1, protocol_minor, has_finder);
+            var firmware = new SgsNtFirmware(serial_number, 1, protocol_minor, has_finder, master_key_pad, individual_key_pad);
             if (product_id == 0x00) {
                 return new Cp2130UsbDevice(product_id, serial_number, firmware);
             }
             return new Stm32UsbDevice(product_id, serial_number, firmware);
+        }
+
+        /// <summary>
+        /// Called by the LibUsbDotNet stand-in when LIBUSB_SIMULATOR names this assembly: with SGS_SIMULATOR_PROTOCOL
+        /// "1.0" ... "1.8", attaches one SGS-NT device per &lt;serial&gt;.key file in SGS_SIMULATOR_DIR (key pads as for
+        /// SimulatedSgs1900): an InnoNIR on a CP2130 up to 1.1, a Finder X on an STM32 from 1.2 on.
+        /// </summary>
+        public static void AttachToUsbBus()
+        {
+            var dir = Environment.GetEnvironmentVariable(SimulatedSgs1900.DEVICES_VARIABLE);
+            var protocol = Environment.GetEnvironmentVariable(SimulatedSgs1900.PROTOCOL_VARIABLE);
+            if (string.IsNullOrEmpty(dir) || !Directory.Exists(dir) || protocol == null) {
+                return;
+            }
+
+            var version = new Obrinex.SGS.Common.Version(protocol);
+            if (version.Major != 1) {
+                return;
+            }
+
+            var master_file = Path.Combine(dir, SimulatedSgs1900.MASTER_KEY_FILE);
+            var master = File.Exists(master_file) ? DeviceKey.Read(master_file).KeyPad : null;
+            foreach (var file in Directory.GetFiles(dir, "*.key").Where(f => f != master_file)) {
+                var key = DeviceKey.Read(file);
+                bool finder = version.Minor >= 2;
+                UsbBus.Attach(Create(finder ? 0x2F : 0x00, key.Serial, (byte)version.Minor, finder, master, key.KeyPad));
+            }
         }
     }
 

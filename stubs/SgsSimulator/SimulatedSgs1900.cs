@@ -55,7 +55,8 @@ namespace SgsSimulator
 
         /// <summary>
         /// Called by the LibUsbDotNet stand-in when LIBUSB_SIMULATOR names this assembly: attaches one device per
-        /// &lt;serial&gt;.key file in SGS_SIMULATOR_DIR (protocol 0.SGS_SIMULATOR_PROTOCOL, default 0.20).
+        /// &lt;serial&gt;.key file in SGS_SIMULATOR_DIR, with the protocol version SGS_SIMULATOR_PROTOCOL ("0.12" ... "0.22",
+        /// default "0.20"; other major versions are left to the SGS-NT devices).
         /// </summary>
         public static void AttachToUsbBus()
         {
@@ -64,9 +65,12 @@ namespace SgsSimulator
                 return;
             }
 
-            int protocol = int.TryParse(Environment.GetEnvironmentVariable(PROTOCOL_VARIABLE), out var p) ? p : 20;
+            var protocol = new Obrinex.SGS.Common.Version(Environment.GetEnvironmentVariable(PROTOCOL_VARIABLE) ?? "0.20");
+            if (protocol.Major != 0) {
+                return;
+            }
             foreach (var file in Directory.GetFiles(dir, "*.key").Where(f => Path.GetFileName(f) != MASTER_KEY_FILE)) {
-                UsbBus.Attach(FromKeyDirectory(dir, DeviceKey.Read(file).Serial, protocol));
+                UsbBus.Attach(FromKeyDirectory(dir, DeviceKey.Read(file).Serial, protocol.Minor));
             }
         }
 
@@ -302,6 +306,13 @@ namespace SgsSimulator
 
         void ReadStatus(string command)
         {
+            if (ProtocolMinor == 13) {
+                // protocol 0.13: whole degrees, high byte first
+                var degrees = (short)Math.Round(Temperature);
+                Answer(command, new[] { (byte)(degrees >> 8), (byte)(degrees & 0xff) });
+                return;
+            }
+
             var temperature = BitConverter.GetBytes((short)Math.Round(Temperature * 100));
             // from protocol 0.20 on the firmware status follows the temperature
             Answer(command, ProtocolMinor >= 20 ? temperature.Concat(BitConverter.GetBytes((short)0)).ToArray() : temperature);

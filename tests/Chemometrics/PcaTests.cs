@@ -118,6 +118,10 @@ namespace Obrinex.Tests.Chemometrics
         }
 
 
+        // the model file keeps seven significant digits
+        static void Near(double expected, double actual) => Assert.InRange(Math.Abs(actual - expected), 0, 1e-5 * Math.Max(1, Math.Abs(expected)));
+
+
         [Fact]
         public void Epca_IdentServerReadsEncryptedModelAndClassifiesSpectrum()
         {
@@ -168,16 +172,16 @@ namespace Obrinex.Tests.Chemometrics
             foreach (string id in Centres.Keys)
             {
                 double d = Mahalanobis(p, id);
-                Assert.Equal(d, model.MahalanobisDistance(projection, model.Identities[id]), 6);
-                Assert.Equal(1.0 / (1.0 + 0.01 * d * d), result[id].Significance, 9);
+                Near(d, model.MahalanobisDistance(projection, model.Identities[id]));
+                Near(1.0 / (1.0 + 0.01 * d * d), result[id].Significance);
             }
             Assert.Equal(new[] { "A", "B", "C" }, Enumerable.Range(0, 3).Select(i => result[i].Id));
 
             // rating of the first match: confidence from the distance and the farthest training score
             double dist = Mahalanobis(p, "A");
             double dist_max = Scores("A").Max(s => Mahalanobis(s, "A"));
-            Assert.Equal(dist, result[0].Distance, 6);
-            Assert.Equal(dist * dist * (0.3 - 1.0) / Math.Pow(dist_max * 2.0, 2.0) + 1.0, result[0].Confidence, 6);
+            Near(dist, result[0].Distance);
+            Near(dist * dist * (0.3 - 1.0) / Math.Pow(dist_max * 2.0, 2.0) + 1.0, result[0].Confidence);
 
             // an outlier far from A still ranks A first, but fails the confidence threshold
             PcaResult outlier = model.Classify(SpectrumOf(new[] { 1.6, 0.0, 0.0 }));
@@ -282,7 +286,8 @@ namespace Obrinex.Tests.Chemometrics
             PcaModel copy = PcaModel.Read(path);
             Assert.Equal("M1", copy.ModelId);
             Assert.Equal(model.MatchFactor, copy.MatchFactor);
-            Assert.Equal(model.Identities.Count, copy.Identities.Count);
+            Assert.Equal(model.InputWavelengths, copy.InputWavelengths);
+            Assert.Equal(model.PcaDimension, copy.PcaDimension);
 
             string parameters = Path.Combine(dir, "parameters.txt");
             File.WriteAllText(parameters, "# PCA_VERSION=3.2\n# CULTURE=en-US\n# id\tmatch\toutlier\tsig\tconf\tcorr\trank\n" +
@@ -306,22 +311,44 @@ namespace Obrinex.Tests.Chemometrics
             Assert.Null(verification.Exception);
             Assert.Equal(1.0, verification.HitRate);
 
+            // spectra of 4712SI labelled 4711: misses, unless the model structure puts both samples in one classification
+            PcaModel samples = ReadModel(ModelText().Replace("\nA,", "\n4711,").Replace("\nB,", "\n4712SI,").Replace("\nC,", "\n0815,"));
+            var spectra = new Obrinex.Chemometrics.Method.SpectrumList(true);
+            var ids = new List<string>();
+            foreach (double[] score in Scores("B").Take(3))
+            {
+                var spectrum = SpectrumOf(score);
+                spectrum.Id = "x_y_" + ids.Count;
+                spectra.Add(spectrum);
+                ids.Add("4711");
+            }
+            spectra.Add(new Spectrum(SpectrumOf(Centres["C"])) { Id = "x_y_c" });
+            ids.Add("0815");
+            Assert.Equal(0.25, samples.Verify(spectra, ids, null, options).HitRate);
+            Structure structure = StructureTests.ModelStructure(Guid.NewGuid());
+            Assert.Equal(1.0, samples.Verify(spectra, ids, structure, options).HitRate);
+            Assert.Throws<Exception>(() => samples.Verify(spectra, ids.Take(2).ToList(), structure, options));
+
             model.ComputeNearestNeighborsMahalanobis(options);
             Assert.Equal("A", model.Identities["A"].NearestNeighborLists[0][0].Name);
 
-            // bundle: the first model whose match is one of its primary identities answers
+            // bundle: a model answers if it has no match, or if a match is one of its primary identities
             PcaModel second = ReadModel(ModelText().Replace("MODEL_ID=M1", "MODEL_ID=M2"));
             var first_assignment = new SubmodelAssignment("K1", "M1");
-            first_assignment.PrimaryModelIdentityIds.Add("A");
             var second_assignment = new SubmodelAssignment("K1", "M2");
             second_assignment.PrimaryModelIdentityIds.Add("B");
             var bundle = new ModelBundle(new List<PcaModel> { model, second }, new HashSet<SubmodelAssignment> { first_assignment, second_assignment });
 
             bundle.Classify(SpectrumOf(Centres["A"]), out PcaModel assigned);
-            Assert.Equal("M1", assigned.ModelId);
-            bundle.Classify(SpectrumOf(Centres["B"]), out assigned);
             Assert.Equal("M2", assigned.ModelId);
-            Assert.Throws<Exception>(() => bundle.Classify(SpectrumOf(Centres["C"])));
+            PcaResult no_match = bundle.Classify(SpectrumOf(new[] { 3.0, 3.0, 0.0 }), out assigned);
+            Assert.False(no_match.HasMatch);
+            Assert.Equal("M1", assigned.ModelId);
+
+            second_assignment.PrimaryModelIdentityIds.Clear();
+            Assert.Throws<Exception>(() => bundle.Classify(SpectrumOf(Centres["A"])));
+            var unassigned = new ModelBundle(new List<PcaModel> { second }, new HashSet<SubmodelAssignment> { first_assignment });
+            Assert.Throws<Exception>(() => unassigned.Classify(SpectrumOf(Centres["A"])));
         }
     }
 }

@@ -83,4 +83,34 @@ namespace Obrinex.Tests.Common
             Assert.Contains(File.ReadAllLines(log2), l => l.EndsWith(new string('x', 300)));
         }
     }
+
+    [Collection("Report log")]
+    public class ProcessDurationForecastTests
+    {
+        [Fact]
+        public void ForecastsOnTheConsole()
+        {
+            var console = Console.Out;
+            var output  = new StringWriter();
+            Console.SetOut(output);
+            try
+            {
+                var forecast = new Obrinex.Common.ProcessDurationForecast(4, 2, false, false, false, 0);
+                for (int i = 0; i < 4; i++)
+                {
+                    forecast.Increment();
+                }
+                forecast.WriteSummary();
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            var lines = output.ToString().Split('\n', StringSplitOptions.RemoveEmptyEntries);
+            Assert.StartsWith("Process (after   0.0%) started at: ", lines[0]);
+            Assert.Contains(lines, l => l.StartsWith("Process (after  50.0%) is still running about: "));
+            Assert.StartsWith("Process (after 100.0%) ran: ", lines.Last());
+        }
+    }
 }

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using Obrinex.Common.CommandLineArgsParser;
+using Obrinex.Common.HelpPrinter;
 using Xunit;
 
 namespace Obrinex.Tests.Common
@@ -52,9 +54,11 @@ namespace Obrinex.Tests.Common
         [Fact]
         public void ParsesOptionsAndKeepsTrailingParameters()
         {
-            var args = new ToolArgs(new[] { "-q", "--number", "7", "--name", "a,b", "--name", "c", "input.csv" });
+            var args = new ToolArgs(new[] { "-q", "--debug", "-l", "run.log", "--number", "7", "--name", "a,b", "--name", "c", "input.csv" });
 
             Assert.True(args.Quiet);
+            Assert.True(args.Debug);
+            Assert.Equal(Path.GetFullPath("run.log"), (string)args.LogFile);
             Assert.Equal(7, (int)args.Number);
             Assert.Equal("a+b+c/2", (string)args.Name);   // values split at commas, number of calls counted
             Assert.False(args.Verbose);
@@ -87,6 +91,7 @@ namespace Obrinex.Tests.Common
         [InlineData("--number", "-v")]         // an option where the parameter should be
         [InlineData("--number", "seven")]      // the option's parser refuses the value
         [InlineData("input.csv", "--verbose")] // parameters must follow the options
+        [InlineData("--log", "/")]             // the log file is a directory
         public void RefusesBadCalls(params string[] call)
         {
             Assert.Throws<ArgumentException>(() => new ToolArgs(call));
@@ -110,6 +115,29 @@ namespace Obrinex.Tests.Common
         public void RefusesBadProgramNames()
         {
             Assert.ThrowsAny<Exception>(() => new ToolArgs(new string[0], "Test_Tool"));
+        }
+    }
+
+    public class HelpPrinterTests
+    {
+        [Fact]
+        public void WritesAndRemovesABashCompletionFile()
+        {
+            var help = new HelpPrinter("sgs-tool");
+            help.Paragraphs.Add(new Paragraph
+            {
+                Header  = "Options:",
+                Options = { new OptionEntry { LongOption = "--serial", Parameter = "SERIAL" }, new OptionEntry { ShortOption = "-q", LongOption = "--quiet" } },
+            });
+            var file = Path.Combine(Directory.CreateTempSubdirectory("completion").FullName, "sgs-tool");
+
+            HelpPrinter.CreateAutoCompletionFile(help, file);
+            var script = File.ReadAllText(file);
+            Assert.Contains("compgen -W \"--serial --quiet\"", script);
+            Assert.Contains("complete -o filenames -F _sgs-tool sgs-tool", script);
+
+            HelpPrinter.RemoveAutoCompletionFile(help, file);
+            Assert.False(File.Exists(file));
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using Obrinex.AnalysisModule;
 using Obrinex.AnalysisModule.Authentication;
 using Obrinex.AnalysisModule.Identification;
+using Obrinex.AnalysisModule.Identification.Result;
 using Obrinex.Chemometrics.CID.ModelStructure;
 using Obrinex.Common.Checksum;
 using Obrinex.Common.Cryptography;
@@ -47,7 +48,7 @@ namespace Obrinex.Tests.Compiler
             var classification = new Classification(model, "C1", "CK1", "Aspirin");
             var substance = new Substance(classification, "S1", "SK1");
             var identity = new Identity(substance, "I1");
-            identity.Samples.Add(new Sample(identity, "P1", "PK1") { SampleUsage = SampleUsageType.Calibration });
+            identity.Samples.Add(new Sample(identity, "A", "PK1") { SampleUsage = SampleUsageType.Calibration });
             substance.Identities.Add(identity);
             classification.Substances.Add(substance);
             model.Classifications.Add(classification);
@@ -56,7 +57,7 @@ namespace Obrinex.Tests.Compiler
             model_class.VisibleSubstanceIds.Add(substance.Id);
             structure.ModelClasses.Add(model_class);
             Structure.Write(structure, Path.Combine(ModelDir, IdentModuleADBData.MODEL_STRUCTURE_FILE));
-            File.WriteAllText(Path.Combine(ModelDir, "M1.pca"), "PCA model M1");
+            File.WriteAllText(Path.Combine(ModelDir, "M1.pca"), Chemometrics.PcaTests.ModelText());
 
             File.WriteAllText(SubstanceStructureFile,
                 "<Structure xmlns=\"http://www.obrinex.com/cid/substance-structure\">" +
@@ -67,14 +68,21 @@ namespace Obrinex.Tests.Compiler
 
         public string[] Args(params string[] more)
         {
+            return CompilerArgs("identserver").Concat(new[]
+            {
+                "--substance-structure-file", SubstanceStructureFile, "--validation-doc-dir", ValidationDocDir,
+            }).Concat(more).ToArray();
+        }
+
+        public string[] CompilerArgs(string server)
+        {
             return new[]
             {
                 "--access-def-file", AccessDefinitionFile, "--sgs-dir", SgsDir, "--model-dir", ModelDir,
-                "--substance-structure-file", SubstanceStructureFile, "--validation-doc-dir", ValidationDocDir,
                 "--external-include-doc-dir", Path.Combine(TemplatesDir(), "include"),
-                "--template-dir", Path.Combine(TemplatesDir(), "identserver"),
-                "--output-dir", OutDir, "--output-file-name", "identmodule", "--no-signing", "--keep-temp-data",
-            }.Concat(more).ToArray();
+                "--template-dir", Path.Combine(TemplatesDir(), server),
+                "--output-dir", OutDir, "--output-file-name", "module", "--no-signing", "--keep-temp-data",
+            };
         }
 
         public static string TemplatesDir([CallerFilePath] string path = "")
@@ -104,18 +112,86 @@ namespace Obrinex.Tests.Compiler
         public DeviceKey Device { get; }
     }
 
-    [Collection("identcompiler")]
+    /// <summary>IdentADBArgs whose module temp dir (Path.GetTempPath()/OutFileSuffix) is this run's own, so that test runs may overlap.</summary>
+    public class UniqueIdentADBArgs : IdentADBArgs
+    {
+        readonly string suffix = Obrinex.Common.DefaultNames.IdentServer.PRODUCTNAME + "-" + Guid.NewGuid().ToString("N");
+
+        public UniqueIdentADBArgs(string[] args) : base("identcompiler", args) {}
+
+        public override string OutFileSuffix => suffix;
+    }
+
+    public class UniqueQuantifierADBArgs : Obrinex.AnalysisModule.Quantification.QuantifierADBArgs
+    {
+        readonly string suffix = Obrinex.Common.DefaultNames.QuantifierServer.PRODUCTNAME + "-" + Guid.NewGuid().ToString("N");
+
+        public UniqueQuantifierADBArgs(string[] args) : base("quantifiercompiler", args) {}
+
+        public override string OutFileSuffix => suffix;
+    }
+
+    /// <summary>
+    /// The compilers change the process's current directory while they build the installer (MsiCreator.EnterMsiDir):
+    /// their tests run alone.
+    /// </summary>
+    [CollectionDefinition("ModuleCompiler", DisableParallelization = true)]
+    public class ModuleCompilerCollection { }
+
+    [Collection("ModuleCompiler")]
     public class IdentCompilerTests
     {
+        /// <summary>Compiles the module and checks its install data.</summary>
+        static void Compile(string[] arguments, Action<string> check_install_dir)
+        {
+            var args = new UniqueIdentADBArgs(arguments);
+            string tmp_dir = Path.Combine(Path.GetTempPath(), args.OutFileSuffix);
+            try
+            {
+                IdentModuleCompiler.Run(args);
+                check_install_dir(Path.Combine(tmp_dir, "InstallData"));
+            }
+            finally
+            {
+                if (Directory.Exists(tmp_dir))
+                {
+                    Directory.Delete(tmp_dir, true);
+                }
+            }
+        }
+
+        static ResultSet Classify(IdentServerADB adb, AuthentificationSet auth)
+        {
+            return adb.Classify(new AnalysisRequest { Spectrum = Chemometrics.PcaTests.SpectrumOf(Chemometrics.PcaTests.Centres["A"]), AuthentificationSet = auth });
+        }
+
         [Fact]
         public void CompiledModuleIsServedToDevicesWithAccess()
         {
             using var source = new IdentModuleSource();
-            IdentModuleCompiler.Run(new IdentADBArgs("identcompiler", source.Args()));
+            Compile(source.Args(), install_dir => Serve(source, install_dir));
+        }
 
-            Assert.True(File.Exists(Path.Combine(source.OutDir, "identmodule.exe")));
-            Assert.True(File.Exists(Path.Combine(source.OutDir, "identmodule.zip")));
-            string install_dir = Path.Combine(Path.GetTempPath(), DefaultNamesProduct, "InstallData");
+        [Fact]
+        public void WithoutAccessDefinitionsEveryDeviceGetsTheModelsWithTheMasterKey()
+        {
+            using var source = new IdentModuleSource();
+            Compile(source.Args("--allow-no-access-definitions", "--no-archive"), install_dir =>
+            {
+                var adb = new IdentServerADB(Path.Combine(install_dir, "ADB"));
+                var auth = Open(adb, source, "X0000001");
+                Assert.True(auth.AccessDatabase.HasAccess);
+                Assert.Null(auth.AccessDatabase.DeviceKey);
+                Assert.Equal(new[] { "Aspirin" }, adb.GetModelClassNames(auth));
+                auth.ModelClassName = "Aspirin";
+                Assert.Equal("Test model", Classify(adb, auth).IdentifierName);
+            });
+        }
+
+        private static void Serve(IdentModuleSource source, string install_dir)
+        {
+            Assert.True(File.Exists(Path.Combine(source.OutDir, "module.exe")));
+            Assert.True(File.Exists(Path.Combine(source.OutDir, "module.zip")));
             Assert.True(new Checksum().Verify(install_dir));
             string adb_dir = Path.Combine(install_dir, "ADB");
             Assert.True(File.Exists(Path.Combine(adb_dir, "ValidationDocuments", "Aspirin.pdf")));
@@ -128,22 +204,27 @@ namespace Obrinex.Tests.Compiler
             Assert.Equal(new[] { "Aspirin" }, adb.GetModelClassNames(auth));
             auth.ModelClassName = "Aspirin";
             var model_class = (IdentModelClass)adb.GetModelClass(auth);
-            Assert.Equal("P1", model_class.Classifications.Single().Substances.Single().Samples.Single().Id);
+            Assert.Equal("A", model_class.Classifications.Single().Substances.Single().Samples.Single().Id);
             Assert.Equal("%PDF-1.4 validation", System.Text.Encoding.ASCII.GetString(adb.GetValidationDocument(auth)));
+            Assert.Equal("Test model", Classify(adb, auth).IdentifierName);
+
+            var forged = Open(adb, source, IdentModuleSource.SERIAL);
+            forged.AccessDatabase.DeviceKey = IdentModuleSource.Respond(source.MasterKey, forged.AccessDatabase.DeviceKey);
+            Assert.ThrowsAny<Exception>(() => adb.GetModelClassNames(forged));
 
             var other = Open(adb, source, IdentModuleSource.SERIAL_NO_ACCESS);
             Assert.False(other.AccessDatabase.HasAccess);
         }
 
-        [Fact]
-        public void RefusesDuplicateDeviceEntries()
+        [Theory]
+        [InlineData("E1234567:Aspirin*\nE1234567:*\n", "already exists")]
+        [InlineData("E123:Aspirin*\ne1234567:Aspirin*\n", "There is no definition in this file.")]
+        public void RefusesInvalidAccessDefinitions(string access_definitions, string message)
         {
-            using var source = new IdentModuleSource($"{IdentModuleSource.SERIAL}:Aspirin*\n{IdentModuleSource.SERIAL}:*\n");
-            var e = Assert.ThrowsAny<Exception>(() => IdentModuleCompiler.Run(new IdentADBArgs("identcompiler", source.Args())));
-            Assert.Contains("already exists", e.Message);
+            using var source = new IdentModuleSource(access_definitions);
+            var e = Assert.ThrowsAny<Exception>(() => IdentModuleCompiler.Run(new UniqueIdentADBArgs(source.Args())));
+            Assert.Contains(message, e.Message);
         }
-
-        private const string DefaultNamesProduct = Obrinex.Common.DefaultNames.IdentServer.PRODUCTNAME;
 
         private static AuthentificationSet Open(IdentServerADB adb, IdentModuleSource source, string serial)
         {

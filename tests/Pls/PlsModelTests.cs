@@ -81,6 +81,10 @@ namespace Obrinex.Tests.Pls
             var summary = Path.Combine(data.Dir, "summary.csv");
             validation.WriteSummaryCsv(summary, PlsTestData.EnUs);
             Assert.StartsWith("fat,Fat,None,Mean,6,3,", File.ReadAllLines(summary)[1]);
+
+            var observations = Path.Combine(data.Dir, "observations.csv");
+            validation.WriteAllObservationCsv(observations, PlsTestData.EnUs, model.PlsSampleSet);
+            Assert.Contains(File.ReadAllLines(observations), l => System.Text.RegularExpressions.Regex.IsMatch(l, @"^V2,(6\.[789]|7\.[012])\d,7\.00,"));   // predicted, actual, residue
         }
 
 
@@ -126,6 +130,10 @@ namespace Obrinex.Tests.Pls
                                             performance.FalsePositiveCount, performance.FalseNegativeCount));
             }
             Assert.Equal("Whey", validation.HitList["V1"].Keys.First());
+
+            var observations = Path.Combine(data.Dir, "observations.csv");
+            validation.WriteAllObservationCsv(observations, PlsTestData.EnUs, model.PlsSampleSet);
+            Assert.Contains(File.ReadAllLines(observations), l => l.StartsWith("V1,Whey,Whey,"));
         }
 
 

@@ -11,10 +11,16 @@ namespace Obrinex.Tests.Server
         public void ServesUntilStopped()
         {
             using var server = new ServerProcess("identserver");
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(server.InstallDir, "ADB"));
+            AnalysisServerInfo.Write(new AnalysisServerInfo { Version = new AnalysisModuleVersion("1.0.0-2026-12-0001"), ModelClassNames = new() { "Tablets" } },
+                                     System.IO.Path.Combine(server.InstallDir, "ADB", "module-version.xml"));
             string pong = null;
             server.Start(port => (pong = new GrpcClient<IIdentServer>(new GrpcClientConfiguration { Port = port }).Service.Ping()) != null);
 
             Assert.Contains(server.Port.ToString(), pong);
+            var info = new GrpcClient<IIdentServer>(new GrpcClientConfiguration { Port = server.Port }).Service.GetServerInfo();
+            Assert.Equal(server.Port, info.PortNumber);
+            Assert.Equal("1.0.0-2026-12-0001", info.Version.FullVersion);
             Assert.True(System.IO.File.Exists(System.IO.Path.Combine(server.InstallDir, "identserver.lock")));
             Assert.Equal(0, server.Stop());
         }

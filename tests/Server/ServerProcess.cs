@@ -42,6 +42,7 @@ namespace Obrinex.Tests.Server
                 RedirectStandardOutput = true,
                 RedirectStandardError  = true,
                 UseShellExecute        = false,
+                WorkingDirectory       = InstallDir,
             };
             info.Environment["HOME"] = InstallDir;
             if (debug)

@@ -93,6 +93,26 @@ namespace Obrinex.Tests.Spectroscopy
 
 
         [Fact]
+        public void DataContract_SpectrumRoundTripKeepsLinearDistortion()
+        {
+            Spectrum spectrum = Sample();
+            spectrum.SpectrumType = SpectrumType.Sample;          // a second name of SolidSpecimen
+            spectrum.LinearDistortion = new LinearDistortion(-4, 0.98);
+
+            var serializer = new System.Runtime.Serialization.DataContractSerializer(typeof(Spectrum));
+            using var stream = new MemoryStream();
+            serializer.WriteObject(stream, spectrum);
+            stream.Position = 0;
+            var read = (Spectrum)serializer.ReadObject(stream);
+
+            Assert.Equal(SpectrumType.SolidSpecimen, read.SpectrumType);
+            Assert.Equal(-4, read.LinearDistortion.Offset);
+            Assert.Equal(0.98, read.Reference.LinearDistortion.Factor);
+            Assert.Equal(spectrum.Absorbance.Y, read.Absorbance.Y);
+        }
+
+
+        [Fact]
         public void Csv_UsesTheSpectrumCultureForSeparatorAndDecimals()
         {
             Spectrum spectrum = Sample();
@@ -110,6 +130,9 @@ namespace Obrinex.Tests.Spectroscopy
             Assert.Equal("de-DE", read.CultureInfo.Name);
             Assert.Equal("a;b,c", read.Comment);
             Assert.Equal(spectrum.Absorbance.Y, read.Absorbance.Y);
+
+            // as SpectrumList reads spectra: the decimal comma is also guessed
+            Assert.Equal(spectrum.Absorbance.Y, CSV.Read(path, CSVParseOptions.GuessWhiteSpaceDecimalFormat).Absorbance.Y);
         }
 
 

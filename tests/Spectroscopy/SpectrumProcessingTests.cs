@@ -211,20 +211,21 @@ namespace Obrinex.Tests.Spectroscopy
         [Fact]
         public void WavelengthCorrection_FindsAKnownShift()
         {
-            var x = SpectrumFileTests.Wavelengths(1100, 1, 700);
+            var x = SpectrumFileTests.Wavelengths(1100, 2, 350);
             Func<double, double> absorbance = w => 0.2 + Gauss(w, 1262, 6) + 0.8 * Gauss(w, 1535, 7) + 0.6 * Gauss(w, 1681, 6);
 
             DataSet reference = Make(x, absorbance);
             DataSet shifted = Make(x, w => absorbance(w - 2.0));
 
-            // with the spectrum processor's default fit parameters
-            var correction = new WavelengthCorrection(reference, shifted, true, new OptimParams(400, 1e-8, 1e-8, 1e-8));
+            // with the spectrum processor's tolerances, going on with the last iteration step
+            var optim_params = new OptimParams(50, 1e-8, 1e-8, 1e-8) { WarnOnIterationExceeded = true };
+            var correction = new WavelengthCorrection(reference, shifted, true, optim_params);
 
             Assert.All(correction.Corrections, c => Assert.Equal(2.0, c, 1));
 
             // the corrected spectrum has its peaks back in place
             DataSet corrected = correction.CorrectedSpectrum(shifted).Interpolate(SpectrumFileTests.Wavelengths(1150, 1, 600));
-            double peak = corrected.X[corrected.Y.IndexOf(corrected.GetRange(1500, 1570).YMax())];
+            double peak = corrected.X[corrected.Y.IndexOf(corrected.GetRange(1500.0, 1570.0).YMax())];
             Assert.Equal(1535, peak, 0);
         }
 

@@ -444,7 +444,6 @@ namespace Obrinex.SGS.Common
         public enum State
         {
             Disconnected,
-            Closed = Disconnected,
             Idle,
             Waiting,
             Single,

@@ -34,7 +34,7 @@ namespace Obrinex.SGS.Sgs1900
 				this.IgnoreSgsExceptions = false;
 				try
 					{
-					if (this.GetState() == State.Closed)
+					if (this.GetState() == State.Disconnected)
 						{
 						try
 							{

@@ -186,7 +186,7 @@ namespace Obrinex.Spectroscopy.IO
 								throw new FormatException(Catalog.GetString("Missing ##XUNITS definition."));
 							}
 
-							string[] dataPoints = line.Split([' ', '\t', '+', '-'], StringSplitOptions.RemoveEmptyEntries);
+							string[] dataPoints = JcampValueSplitterRegex().Split(line).Where(p => p.Length > 0).ToArray();
 
 							if (dataPoints.Length < 2)
 							{
@@ -789,6 +789,12 @@ namespace Obrinex.Spectroscopy.IO
 			GeneratedRegex("\\$\\$.*")
 		]
 		private static partial Regex JcampLabelRegex();
+
+		// values are separated by white space or start with their sign (+/-), which belongs to the value
+		[
+			GeneratedRegex("\\s+|(?=[+-])")
+		]
+		private static partial Regex JcampValueSplitterRegex();
 
 		#endregion Regex
 	}

@@ -64,7 +64,7 @@ namespace Obrinex.Spectroscopy
         SampleInsertMode,
         SolidsInsertMode,
         SampleSpinnerMode,
-        Dip = StandardMode,
+        Dip = SpinnerMode,
         SampleSpinner = SampleSpinnerMode,
         InlineCuvetteHolder3x1ml = InVialMode,
         FinderXProbe = FinderXStandard,

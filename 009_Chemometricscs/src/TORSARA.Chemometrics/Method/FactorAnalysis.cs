@@ -633,7 +633,7 @@ namespace Obrinex.Chemometrics.Method
             for (int i = 0; i < pls_count; i++)
             {
                 double divisor = ((Matrix)u_vector.Transpose()).Multiply(u_vector)[0, 0];
-                u_vector.Multiply(1.0 / divisor);
+                u_vector.Multiply(1.0 / divisor, u_vector);
 
                 Matrix mtemp = (Matrix)((Matrix)x.Transpose()).Multiply(u_vector);
                 w.Add(mtemp);
@@ -656,7 +656,7 @@ namespace Obrinex.Chemometrics.Method
                 if (i+1 < pls_count)
                 {
                     Matrix temp_t = (Matrix)mtemp.Transpose();
-                    u_vector.Multiply(divisor);
+                    u_vector.Multiply(divisor, u_vector);
 
                     x = (Matrix)(x - u_vector.Multiply(temp_t));
 

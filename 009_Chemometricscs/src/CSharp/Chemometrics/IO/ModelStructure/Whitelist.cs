@@ -48,7 +48,7 @@ public class Whitelist : IdList
             return false;
         }
 
-        this.whitelist_ids.Add(entry);
+        this.whitelist_ids.Add(entry.EndsWith(".csv", StringComparison.InvariantCulture) ? entry[..^4] : entry);
         return true;
     }
 

@@ -49,7 +49,7 @@ namespace Obrinex.Chemometrics.IO.ModelStructure
 				return false;
 			}
 
-			this.no_ids.Add(id);
+			this.no_ids.Add(id.EndsWith(".csv", StringComparison.InvariantCulture) ? id[..^4] : id);
 
 			return true;
 		}
