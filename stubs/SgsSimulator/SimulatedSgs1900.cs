@@ -115,6 +115,12 @@ namespace SgsSimulator
 
         public int[] AdcCorrection { get; set; } = new int[9];
 
+        /// <summary>
+        /// Reflectance of what lies in the light path, per wavelength [nm]: 1.0 a white standard, 0.0 the path covered
+        /// (only the detector's dark signal remains), else the sample.
+        /// </summary>
+        public Func<double, double> Sample { get; set; } = wavelength => 1.0;
+
         public double Temperature { get; set; } = 31.5;
         public List<double> TemperatureHistory { get; } = new List<double> { 30.9, 31.1, 31.3, 31.5 };
         public ushort TemperatureHistoryInterval { get; set; } = 60000;
@@ -337,12 +343,13 @@ namespace SgsSimulator
         }
 
         /// <summary>
-        /// Intensity [V] at a wavelength: light source and detector response, proportional to the integration
-        /// time (ADC samples per readout), noise decreasing with the average count.
+        /// Intensity [V] at a wavelength: the dark signal plus the light source and detector response times the
+        /// reflectance in the light path, proportional to the integration time (ADC samples per readout), noise
+        /// decreasing with the average count.
         /// </summary>
         public double Intensity(double wavelength)
         {
-            double response = Math.Exp(-Math.Pow((wavelength - 1450.0) / 380.0, 2));
+            double response = Math.Exp(-Math.Pow((wavelength - 1450.0) / 380.0, 2)) * Sample(wavelength);
             double signal = 0.05 + 3.0 * response * Samples / 5000.0;
             double n = (noise.NextDouble() - 0.5) * 0.004 / Math.Sqrt(Average);
             return Math.Min(4.095, Math.Max(0.001, signal + n));

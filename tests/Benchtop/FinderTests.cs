@@ -42,6 +42,7 @@ namespace Obrinex.Tests.Benchtop
             Assert.NotNull(dev);
             dev.DisableInternalExceptionHandling = true;
             dev.Open();
+            dev.LightSourceDelay = 0;   // the simulated lamp is stable at once
             return dev;
         }
 
@@ -233,7 +234,7 @@ namespace Obrinex.Tests.Benchtop
             finder.Acquire(true);
             var processed = finder.Process(true);
             Assert.Equal(SpectrumType.ProcessedFluidSpecimen, processed.SpectrumType);
-            int i = processed.Reflectance.X.IndexOf(1450.0);
+            int i = processed.Reflectance.X.FindIndex(x => x >= 1450.0);
             Assert.Equal((0.3 - FinderOptics.BLACK) / (insert(1450.0) - FinderOptics.BLACK), processed.Reflectance.Y[i], 2);
         }
     }

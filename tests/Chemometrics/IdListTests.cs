@@ -35,7 +35,7 @@ namespace Obrinex.Tests.Chemometrics
                 "  1234_1_3.csv\t# spike\n" +
                 "\n" +
                 "^99[0-9]+$ # test samples\n" +
-                "555_1-2_customer # customer validation\n");
+                "shop__SGS42__a # customer spectrum\n");
 
             Blacklist blacklist = Blacklist.Read(path);
 
@@ -51,7 +51,9 @@ namespace Obrinex.Tests.Chemometrics
             Assert.False(blacklist.Contains("1234_1_4.csv"));
             Assert.True(blacklist.Contains("9912_1_1.csv", out message));
             Assert.Equal("[^99[0-9]+$] test samples", message);
-            Assert.True(blacklist.Contains("555_1-2_customer.csv"));
+            Assert.True(blacklist.Contains("shop__SGS42__a.csv", out message));
+            Assert.Equal("[shop__SGS42__a] customer spectrum", message);
+            Assert.False(blacklist.Contains("shop__SGS42__b.csv"));
             Assert.Throws<Exception>(() => blacklist.Contains("not a spectrum.csv"));
 
             string copy = Path.Combine(dir, "copy.txt");
@@ -100,7 +102,6 @@ namespace Obrinex.Tests.Chemometrics
             Assert.True(whitelist.Contains("9999"));
             Assert.Throws<Exception>(() => whitelist.Merge(new Whitelist(new[] { "4711" })));
 
-            Assert.True(new Whitelist(new[] { "555_1-2_customer" }).IsTypeC);
             Assert.Throws<FormatException>(() => new Whitelist(new[] { "no spaces" }));
         }
 

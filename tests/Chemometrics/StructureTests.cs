@@ -3,7 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading.Tasks;
 using Obrinex.Chemometrics.CID.SubstanceStructure;
@@ -185,6 +188,58 @@ namespace Obrinex.Tests.Chemometrics
         }
 
         [Fact]
+        public void SubstanceStructure_HttpsWithAndWithoutCertificateCheck()
+        {
+            var redmine = new RedmineApi("http://redmine.test/" + Guid.NewGuid().ToString("N"), "key");
+            string path = Path.Combine(dir, "substances.xml");
+            Structure.Write(SubstanceStructure(redmine), path);
+            byte[] body = File.ReadAllBytes(path);
+
+            // a self-signed server on 127.0.0.1, answering each connection with the structure
+            using RSA rsa = RSA.Create(2048);
+            var request = new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            using X509Certificate2 generated = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+            using X509Certificate2 certificate = X509CertificateLoader.LoadPkcs12(generated.Export(X509ContentType.Pfx), null);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            Task server = Task.Run(async () =>
+            {
+                for (int i = 0; i < 2; i++)
+                {
+                    using TcpClient client = await listener.AcceptTcpClientAsync();
+                    using var ssl = new SslStream(client.GetStream());
+                    try
+                    {
+                        await ssl.AuthenticateAsServerAsync(certificate);
+                        var buffer = new byte[4096];
+                        string header = string.Empty;
+                        while (!header.Contains("\r\n\r\n"))
+                        {
+                            int n = await ssl.ReadAsync(buffer);
+                            if (n == 0) break;
+                            header += Encoding.ASCII.GetString(buffer, 0, n);
+                        }
+                        await ssl.WriteAsync(Encoding.ASCII.GetBytes($"HTTP/1.1 200 OK\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n"));
+                        await ssl.WriteAsync(body);
+                    }
+                    catch (Exception)
+                    {
+                        // the client refused the certificate
+                    }
+                }
+            });
+
+            var uri = new Uri($"https://127.0.0.1:{port}/substance-structure.xml");
+            var refused = Assert.ThrowsAny<Exception>(() => Structure.Read(uri));
+            Assert.IsType<System.Security.Authentication.AuthenticationException>(refused.InnerException);
+            Structure read = Structure.Read(uri, false);
+            Assert.Equal("S1", read.GetSubstanceId("4711"));
+            Assert.True(server.Wait(5000));
+            listener.Stop();
+        }
+
+        [Fact]
         public void Redmine_UpdateIssuePropertyAndIssueRules()
         {
             var redmine = new RedmineApi("http://redmine.test/" + Guid.NewGuid().ToString("N"), "key");
@@ -211,6 +266,33 @@ namespace Obrinex.Tests.Chemometrics
             Assert.Throws<TypeLoadException>(() => new Sample(substance_issue));
             Assert.Throws<FormatException>(() => new Sample(NewIssue(7, 15, "x", new() { [CustomFieldType.SubstanceClassName] = "Sugars", [CustomFieldType.AcquisitionType] = "Transflexion" })));
             Assert.Throws<ArgumentException>(() => new Sample(NewIssue(7, 15, "x", new() { [CustomFieldType.SubstanceClassName] = "Sugars [K1]" })));
+
+            // an issue of the Brazilian project: its own field, status and assignee IDs, mapped by name
+            var brazil = new RedmineIssue
+            {
+                Subject = "Lactose 4711",
+                Author = new IdentifiableName { Name = "Lab" },
+                Project = new IdentifiableName { Id = (int)ProjectType.Brazil },
+                Tracker = new IdentifiableName { Id = 19 },
+                Status = new IdentifiableName { Id = 54 },         // Released
+                Priority = new IdentifiableName { Id = (int)PriorityType.High },
+                AssignedTo = new IdentifiableName { Id = 149 },    // Service
+                CustomFields = Enumerable.Range(96, 31).Select(f => new IssueCustomField
+                {
+                    Id = f,
+                    Values = new List<CustomFieldValue> { new CustomFieldValue { Info = f switch { 99 => "Açúcares [K1]", 110 => "4711", 111 => "L-9", 112 => "Fornecedor", 115 => "Sample insert", _ => "" } } },
+                }).ToList(),
+            };
+            var international = new Sample(brazil);
+            Assert.False(international.IsPrimarySubstanceStructure);
+            Assert.Equal(SampleStatusType.Released, international.Status);
+            Assert.Equal(AssignedToType.Service, international.AssignedTo);
+            Assert.Equal(AcquisitionType.SampleInsert, international.AcquisitionType);
+            Assert.Equal("4711SI", international.Id);
+            Assert.Equal("Fornecedor", international.Supplier);
+            Assert.Equal("Açúcares", international.SubstanceClassName);
+            brazil.Tracker.Id = 7;
+            Assert.Throws<TypeLoadException>(() => new Sample(brazil));
 
             Assert.Equal(ProjectType.Brazil, RedmineApi.GetProjectType(Obrinex.Common.I18n.CatalogLocale.LocaleType.pt_BR));
             Assert.True(RedmineApi.IsPrimarySubstanceStructure(ProjectType.TestEnvironment));
@@ -247,6 +329,18 @@ namespace Obrinex.Tests.Chemometrics
             read.GetModel("M1").Name = "Renamed";
             MS.Structure.Update(read, path);
             Assert.Equal("Renamed", MS.Structure.Read(path).GetModel("M1").Name);
+
+            // a model class file; its primary model is the one classifier among its models
+            MS.ModelClass model_class = read.GetModelClass("K1");
+            model_class.SubmodelAssignments.Add(new MS.SubmodelAssignment("K1", "M1"));
+            string class_path = Path.Combine(dir, "model-class.xml");
+            MS.ModelClass.Write(model_class, class_path);
+            MS.ModelClass class_copy = MS.ModelClass.Read(class_path);
+            Assert.Equal(model_class, class_copy);
+            Assert.Equal(new[] { "M1" }, class_copy.ModelIds);
+            Assert.Throws<Exception>(() => model_class.PrimaryModel);
+            model.ModelUsage = MS.ModelUsageType.Classifier;
+            Assert.Equal("M1", model_class.PrimaryModel.Id);
 
             // the ID lists a model structure hands to the trainer
             model.ExcludedCalibrationSpectrumIds = new HashSet<string> { "4711_1_2", "0815_1_1" };

@@ -9,6 +9,8 @@ using Obrinex.Common.Remoting;
 using Obrinex.IdentCompiler;
 using Obrinex.QuantifierCompiler;
 using Obrinex.SGS;
+using Obrinex.Spectroscopy;
+using Obrinex.Tests.Chemometrics;
 using Obrinex.Tests.Server;
 using SgsSimulator;
 using Xunit;
@@ -72,6 +74,25 @@ namespace Obrinex.Tests.Compiler
             return device;
         }
 
+        /// <summary>
+        /// Takes a sample's spectrum as an application does with a plain device: dark intensity with the light path covered,
+        /// the reference on a white standard, then the sample (here one whose absorbance follows the test model's scores).
+        /// </summary>
+        Spectrum Measure(IDevice device, double[] scores)
+        {
+            plugged.Sample = wavelength => 0.0;
+            var dark = device.Single();
+            device.CurrentConfig.DarkIntensity = new DarkIntensity(dark.RawIntensity.YMean(), dark.RawIntensity.YSigma());
+            plugged.Sample = wavelength => 1.0;
+            device.CurrentConfig.ReferenceSpectrum = device.Single();
+
+            double[] absorbance = PcaTests.Absorbance(scores);
+            plugged.Sample = wavelength => Math.Pow(10, -(PcaTests.Input.Contains(wavelength) ? absorbance[PcaTests.Input.IndexOf(wavelength)] : 0.4));
+            var sample = device.Single();
+            device.SetAbsorbance(sample);
+            return sample;
+        }
+
         public void Dispose()
         {
             DeviceList.Close();
@@ -93,7 +114,8 @@ namespace Obrinex.Tests.Compiler
                 connector.Start();
                 Assert.True(connector.IsConnected, connector.State.Message);
 
-                connector.RegisterDevice(OpenDevice(IdentModuleSource.SERIAL));
+                var device = OpenDevice(IdentModuleSource.SERIAL);
+                connector.RegisterDevice(device);
                 Assert.True(connector.State.NoError, connector.State.Message);
                 int progress = 0;
                 connector.LoadingDataProgressed += (s, e) => progress++;
@@ -103,9 +125,9 @@ namespace Obrinex.Tests.Compiler
                 Assert.Equal(("Aspirin", 1), (model_class.Name, progress));
 
                 connector.UpdateAuthentificationSet(model_class);
-                connector.Analyse(Chemometrics.PcaTests.SpectrumOf(Chemometrics.PcaTests.Centres["A"]));
+                connector.Analyse(Measure(device, PcaTests.Centres["A"]));
                 Assert.True(connector.HasValidResult);
-                Assert.Equal("Test model", connector.Result.IdentifierName);
+                Assert.Equal(("Test model", "A"), (connector.Result.IdentifierName, connector.Result.MatchId));
                 Assert.Equal("%PDF-1.4 validation", System.Text.Encoding.ASCII.GetString(connector.GetValidationDocument(model_class)));
             }
             finally

@@ -216,9 +216,11 @@ namespace Obrinex.SGS
             Obrinex.Common.OperatingSystem.DisableSystemStandbyForCurrentThread();
 
             ConnectOnlyToRemoteDevices = only_remote_devices;
-            DeviceFinder               = UsbDeviceFinder.GetInstance(usb_configs);
-            DeviceFinder.Added        += OnDeviceAdded;
-            DeviceFinder.Removed      += OnDeviceRemoved;
+            lock (UsbDeviceFinder.InstanceSync) {
+                DeviceFinder               = UsbDeviceFinder.GetInstance(usb_configs);
+                DeviceFinder.Added        += OnDeviceAdded;
+                DeviceFinder.Removed      += OnDeviceRemoved;
+            }
         }
 
         public void ResetBlacklist()

@@ -48,7 +48,7 @@ namespace Obrinex.AnalysisModule.Server
       lock(AccessDatabaseSync)
       {
         Console.WriteLine("OpenDatabase() called");
-        ServerAdb adb = FindADB(authentication);
+        ServerAdb adb = CheckAccessToDatabases(authentication);
 
         try
         {
@@ -148,15 +148,12 @@ namespace Obrinex.AnalysisModule.Server
     }
 
 
-    /// <summary>The ADB the authentication names, once the device has been given access to it</summary>
+    /// <summary>The ADB the authentication names; its methods authenticate the device</summary>
     protected ServerAdb CheckAccessToDatabases( AuthentificationSet authentication )
     {
-      ServerAdb adb = FindADB(authentication);
-
-      if(!authentication.AccessDatabase.HasAccess)
+      if(authentication?.AccessDatabase == null || !Databases.TryGetValue(authentication.AccessDatabase, out ServerAdb adb))
       {
-        throw new UnauthorizedAccessException(string.Format(Catalog.GetString("Device {0} has no access to database {1}."), 
-                                                            authentication.Serial, authentication.AccessDatabase.DirName));
+        throw new ArgumentException(Catalog.GetString("Unknown access database."));
       }
 
       return adb;
@@ -173,17 +170,6 @@ namespace Obrinex.AnalysisModule.Server
       }
 
       return File.ReadAllBytes(path);
-    }
-
-
-    private ServerAdb FindADB( AuthentificationSet authentication )
-    {
-      if(authentication?.AccessDatabase == null || !Databases.TryGetValue(authentication.AccessDatabase, out ServerAdb adb))
-      {
-        throw new ArgumentException(Catalog.GetString("Unknown access database."));
-      }
-
-      return adb;
     }
 
 

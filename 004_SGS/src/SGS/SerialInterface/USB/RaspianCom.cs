@@ -317,7 +317,7 @@ namespace Obrinex.SGS.SerialInterface.USB
 
                 var timeout = new SplitterProtocol.SplitterUsbTimeoutData();
                 timeout.UsbReadTimeout = (uint) read_timeout;
-                timeout.UsbReadTimeout = (uint) write_timeout;
+                timeout.UsbWriteTimeout = (uint) write_timeout;
                 cmd.TransferStructValue = BaseProtocol.TransferStruct.GetBytes(timeout);
                 cmd.UpdateChecksum();
 

@@ -404,7 +404,6 @@ namespace Obrinex.AnalysisModule.Remoting
 
             Authentication.AccessDatabase = db_info;
             Authentication = Client.Service.OpenDatabase(Authentication);
-            db_info.HasAccess = Authentication.AccessDatabase.HasAccess;
             Console.WriteLine("Open database:\n{0}", Authentication.ToString());
 
             if (!Authentication.AccessDatabase.HasAccess)

@@ -27,7 +27,7 @@ namespace Obrinex.Common.RegularExpressions
             public const string SequenceId                 = SampleId + "_[0-9]+";
             public const string SpectrumId                 = SequenceId + "_[0-9]+(SI)?";
             public const string Identity                   = SampleId + ":=" + SampleId;
-            public const string CustomerValidationFilename = SampleId + "_[0-9]+-[0-9]+_.+";
+            public const string CustomerValidationFilename = SampleId + "_[0-9]{4}-[0-9]{2}-[0-9]{2}_[0-9]{2}-[0-9]{2}-[0-9]{2}_.+";
         }
     }
 }
