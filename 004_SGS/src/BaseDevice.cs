@@ -1733,13 +1733,13 @@ namespace Obrinex.SGS
             }
             if (FinderVersion.Casing == 5) {                
                 if (FinderVersion.Peripheral == Benchtop.FinderSetup.FinderPeripheralType.SampleSpinner) {
-                    return ProbeType.SampleSpinner;
+                    return ProbeType.SampleSpinnerMode;
                 }
                 else {
-                    return ProbeType.InlineCuvetteHolder3x1ml;
+                    return ProbeType.InVialMode;
                 }
             }
-            return ProbeType.Dip;
+            return ProbeType.SpinnerMode;
         }
 
         public Common.SpectrumQueue SpectrumQueue {

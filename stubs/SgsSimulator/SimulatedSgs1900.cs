@@ -1,9 +1,14 @@
 // Stand-in for an SGS1900 spectrometer (the hardware can't be had here): an FTDI device on the LibUsbDotNet stand-in's bus
 // that answers the version handshake and the "parameter" protocol of Device0_10 ... Device0_22 from its own state
-// (EEPROM, configuration, LUT, hardware properties, temperatures, key pads). Its key pads are DeviceKey files:
-// <dir>/master.key (master key pad) and <dir>/<serial>.key (individual key pad); GR/KR answer Response.Create.
+// (EEPROM, configuration, LUT, hardware properties, temperatures, key pads, what lies in its light path). Its key pads
+// are DeviceKey files: <dir>/master.key (master key pad) and <dir>/<serial>.key (individual key pad); GR/KR answer
+// Response.Create. Optionally a finder is attached (Finder, off by default): then FD answers its versions, the finder
+// commands of Device0_10 ... Device0_20 (FL, FP, FF, SU, SI, HR, FT, LR, FE) are answered, the light comes from the
+// finder's light source over its wheel position, and the acquisition's status word (AddData[2]) carries the dark signal
+// that the benchtop classes read from it.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -18,9 +23,13 @@ namespace SgsSimulator
         public const string MASTER_KEY_FILE = "master.key";
         public const string DEVICES_VARIABLE = "SGS_SIMULATOR_DIR";
         public const string PROTOCOL_VARIABLE = "SGS_SIMULATOR_PROTOCOL";
+        public const string LIGHT_PATH_FILE = "light-path";
 
         const int HEADER_LENGTH = 4;
         const int LUT_LENGTH = 2501;
+        const double DARK_SIGNAL = 0.05;
+
+        static readonly HashSet<string> FINDER_COMMANDS = new HashSet<string> { "FL", "FP", "FF", "SU", "SI", "HR", "FT", "LR", "FE" };
 
         readonly List<byte> input = new List<byte>();
         readonly Random noise;
@@ -70,7 +79,9 @@ namespace SgsSimulator
                 return;
             }
             foreach (var file in Directory.GetFiles(dir, "*.key").Where(f => Path.GetFileName(f) != MASTER_KEY_FILE)) {
-                UsbBus.Attach(FromKeyDirectory(dir, DeviceKey.Read(file).Serial, protocol.Minor));
+                var device = FromKeyDirectory(dir, DeviceKey.Read(file).Serial, protocol.Minor);
+                device.LightPathFile = Path.Combine(dir, LIGHT_PATH_FILE);
+                UsbBus.Attach(device);
             }
         }
 
@@ -120,6 +131,25 @@ namespace SgsSimulator
         /// (only the detector's dark signal remains), else the sample.
         /// </summary>
         public Func<double, double> Sample { get; set; } = wavelength => 1.0;
+
+        /// <summary>
+        /// For programs: a file that stands for what a person places in the light path (AttachToUsbBus sets
+        /// &lt;dir&gt;/light-path); read at each acquisition when it exists: one reflectance, or lines "wavelength reflectance"
+        /// (the nearest wavelength's line counts).
+        /// </summary>
+        public string LightPathFile { get; set; }
+
+        /// <summary>
+        /// The attached finder's optics (reference wheel and sample window); null: no finder.
+        /// </summary>
+        public FinderOptics Finder { get; set; }
+
+        /// <summary>
+        /// The finder's (stabilized) light source is on from power-up; 'FL' switches it.
+        /// </summary>
+        public bool FinderLightOn { get; private set; } = true;
+        public int FinderPosition { get; private set; }
+        public double FinderTemperature { get; set; } = 30.5;
 
         public double Temperature { get; set; } = 31.5;
         public List<double> TemperatureHistory { get; } = new List<double> { 30.9, 31.1, 31.3, 31.5 };
@@ -220,7 +250,7 @@ namespace SgsSimulator
 
         void Execute(string command, byte[] payload)
         {
-            if (RefusedCommands.Contains(command)) {
+            if (RefusedCommands.Contains(command) || (Finder == null && FINDER_COMMANDS.Contains(command))) {
                 Status(command, false);
                 return;
             }
@@ -242,6 +272,11 @@ namespace SgsSimulator
                 case "SV": Maintained(command, () => HardwareVersion = payload); return;
                 case "TW": Maintained(command, () => AdcCorrection = Ints(payload)); return;
                 case "LW": Maintained(command, () => WriteLut(payload)); return;
+                case "FL": FinderLightOn = payload[0] != 0; Status(command, true); return;
+                case "FP": FinderPosition = payload[0]; Status(command, true); return;
+                case "FF":                                      // fan speed
+                case "SU":                                      // finder status (LEDs)
+                case "SI": Status(command, true); return;       // finder idle time
 
                 // ----- reads: answered with data -----
                 case "CR": Answer(command, BitConverter.GetBytes(Samples)); return;
@@ -256,7 +291,11 @@ namespace SgsSimulator
                 case "KP": Answer(command, new[] { IndividualKeyPad != null ? (byte)1 : (byte)0 }); return;
                 case "DL": Answer(command, BitConverter.GetBytes(LutTimestamp)); return;
                 case "AO": Answer(command, BitConverter.GetBytes(AcquisitionOffset)); return;
-                case "FD": Answer(command, new byte[] { 0 }); return; // no finder attached
+                case "FD": Answer(command, FinderVersion()); return;
+                case "FE": Answer(command, new byte[] { 1, 0, 1, 0 }); return;  // finder PCB hardware versions
+                case "FT": Answer(command, BitConverter.GetBytes((short)Math.Round(FinderTemperature * 100))); return;
+                case "HR": Answer(command, new byte[] { 1, 0 }.Concat(BitConverter.GetBytes((short)3500)).ToArray()); return; // control version 1, target 35 °C
+                case "LR": Answer(command, BitConverter.GetBytes((short)0)); return;    // light source stable: ready in 0 s
                 case "JR": Answer(command, HardwareProperties); return;
                 case "TR": Answer(command, AdcCorrection.SelectMany(BitConverter.GetBytes).ToArray()); return;
                 case "ER": Answer(command, Eeprom.Skip(payload[0] * 4).Take(4).ToArray()); return;
@@ -272,6 +311,16 @@ namespace SgsSimulator
                     Status(command, false);
                     return;
             }
+        }
+
+        // board 4 (light source monitor), reference wheel 3 (zenith, OEM), light source 1, casing 1;
+        // from protocol 0.20 on followed by the finder's protocol and firmware versions
+        byte[] FinderVersion()
+        {
+            if (Finder == null) {
+                return new byte[] { 0 };
+            }
+            return ProtocolMinor >= 20 ? new byte[] { 4, 3, 1, 1, 1, 0, 1, 0 } : new byte[] { 4, 3, 1, 1 };
         }
 
         void Maintained(string command, Action write)
@@ -349,8 +398,9 @@ namespace SgsSimulator
         /// </summary>
         public double Intensity(double wavelength)
         {
-            double response = Math.Exp(-Math.Pow((wavelength - 1450.0) / 380.0, 2)) * Sample(wavelength);
-            double signal = 0.05 + 3.0 * response * Samples / 5000.0;
+            double reflectance = Finder == null ? Sample(wavelength) : FinderLightOn ? Finder.Reflectance(FinderPosition, wavelength) : 0.0;
+            double response = Math.Exp(-Math.Pow((wavelength - 1450.0) / 380.0, 2)) * reflectance;
+            double signal = DARK_SIGNAL + 3.0 * response * Samples / 5000.0;
             double n = (noise.NextDouble() - 0.5) * 0.004 / Math.Sqrt(Average);
             return Math.Min(4.095, Math.Max(0.001, signal + n));
         }
@@ -360,6 +410,12 @@ namespace SgsSimulator
             if (!LutIsProgrammed) {
                 Status(command, false);
                 return;
+            }
+
+            if (LightPathFile != null && File.Exists(LightPathFile)) {
+                var lines = File.ReadAllLines(LightPathFile).Select(l => l.Split((char[])null, StringSplitOptions.RemoveEmptyEntries))
+                    .Where(f => f.Length > 0).Select(f => f.Select(v => double.Parse(v, CultureInfo.InvariantCulture)).ToArray()).ToArray();
+                Sample = wavelength => lines.OrderBy(f => Math.Abs(f[0] - wavelength)).First().Last();
             }
 
             AcquisitionCount++;
@@ -375,7 +431,7 @@ namespace SgsSimulator
             w.Write((ushort)Math.Round(MinWavelength * 10));
             w.Write((ushort)Math.Round(WavelengthIncrement * 10));
             if (ProtocolMinor >= 13) {
-                w.Write((ushort)Math.Round(Temperature * 100));
+                w.Write((ushort)Math.Round(Finder == null ? Temperature * 100 : DARK_SIGNAL * 10000));
             }
             foreach (var v in intensities) {
                 w.Write((ushort)Math.Round(v * 10000));

@@ -94,7 +94,7 @@ namespace Obrinex.Tests.Benchtop
             var sim = Plug(STM32_FINDER_X, "FX000017", 7);
             sim.Firmware.Optics.Gain = 2.0;
             var dev = Open("FX000017");
-            var finder = new StabilizedFinderX(dev, ReferenceWheelVersion.SgsNt_Standard, "tests") {
+            var finder = new StabilizedFinderX(dev, ReferenceWheelVersion.TitaniumDioxideZenithFinderX, "tests") {
                 LightSourceWaitSpan = TimeSpan.Zero, ReferencingAverage = 10
             };
 
@@ -169,7 +169,7 @@ namespace Obrinex.Tests.Benchtop
         {
             var sim = Plug(STM32_FINDER_X, "FX000018", 7);
             var dev = Open("FX000018");
-            var finder = new StabilizedFinderX(dev, ReferenceWheelVersion.SgsNt_Standard, "tests") {
+            var finder = new StabilizedFinderX(dev, ReferenceWheelVersion.TitaniumDioxideZenithFinderX, "tests") {
                 LightSourceWaitSpan = TimeSpan.Zero, ReferencingAverage = 10
             };
             bool? finished = null;

@@ -32,8 +32,8 @@ namespace Obrinex.Tests.Chemometrics
             spectrum.Creator = "Apo-Ident IdentModule 4.2.1";
             spectrum.Serial = "SGS42";
             spectrum.Timestamp = time;
-            spectrum.ProbeType = ProbeType.RamanSpot;
-            spectrum.SpectrumType = SpectrumType.Substance;
+            spectrum.ProbeType = ProbeType.FinderStandard;
+            spectrum.SpectrumType = SpectrumType.SolidSpecimen;
             spectrum.HardwareInfo = new byte[] { 1, 7, 2, 3 };
             string path = Path.Combine(dir, name);
             CSV.Write(spectrum, path);

@@ -38,8 +38,8 @@ namespace Obrinex.Tests.Common
         public void LocaleNamesAndTypes()
         {
             Assert.Equal(CatalogLocale.LocaleType.pt_BR, CatalogLocale.ConvertToLocaleType("pt-BR.UTF-8"));
-            Assert.Equal(CatalogLocale.LocaleType.German, CatalogLocale.GetLocaleType("de"));
-            Assert.Equal("de-DE", CatalogLocale.ConvertToCultureInfo(CatalogLocale.LocaleType.German).Name);
+            Assert.Equal(CatalogLocale.LocaleType.de_DE, CatalogLocale.GetLocaleType("de"));
+            Assert.Equal("de-DE", CatalogLocale.ConvertToCultureInfo(CatalogLocale.LocaleType.de_DE).Name);
             Assert.Throws<Exception>(() => CatalogLocale.GetLocaleType("en"));   // en_GB and en_US
             Assert.True(CatalogLocale.IsValidLocaleName("de-DE"));
             Assert.False(CatalogLocale.IsValidLocaleName("german"));

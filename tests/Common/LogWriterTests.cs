@@ -22,10 +22,10 @@ namespace Obrinex.Tests.Common
                 LogWriter.Init(file, true, "Compiler");
                 LogWriter.WriteHeader(new[] { "--model-dir", "models", "--password", "secret" });
 
-                LogWriter.AddEntry(LogType.INFO, "Initializing model classes ...", fixed_position: false);
-                LogWriter.AddEntry(LogType.WARNING, "4711", "SampleID", "renamed as", "4712\nchecked");
+                LogWriter.AddEntry(LogType.Info, "Initializing model classes ...", fixed_position: false);
+                LogWriter.AddEntry(LogType.Warning, "4711", "SampleID", "renamed as", "4712\nchecked");
                 LogWriter.AddEntry(LogType.Error, "Cannot read model");
-                LogWriter.AddEntry(LogType.CriticalError, "Substance 12");
+                LogWriter.AddEntry(LogType.Critical, "Substance 12");
                 LogWriter.AddEntry(LogType.Debug, "Encrypting ADB ...");
                 LogWriter.WriteSummary();
             }

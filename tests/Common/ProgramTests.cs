@@ -14,17 +14,10 @@ namespace Obrinex.Tests.Common
         /// <summary>identserver installed into a temp dir with its gettext catalogs; runs with the given locale.</summary>
         sealed class Program : IDisposable
         {
+            readonly ServerProcess server = new ServerProcess("identserver");
+
             public Program()
             {
-                InstallDir = Directory.CreateTempSubdirectory("identserver").FullName;
-                foreach (var file in Directory.GetFiles(AppContext.BaseDirectory))
-                {
-                    var name = Path.GetFileName(file);
-                    if (name.EndsWith(".dll") || name.StartsWith("identserver."))
-                    {
-                        File.Copy(file, Path.Combine(InstallDir, name));
-                    }
-                }
                 foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Messages"), "*.mo", SearchOption.AllDirectories))
                 {
                     var target = Path.Combine(InstallDir, Path.GetRelativePath(AppContext.BaseDirectory, file));
@@ -33,25 +26,7 @@ namespace Obrinex.Tests.Common
                 }
             }
 
-            public Process Start(string arguments, string lang = "C")
-            {
-                var info = new ProcessStartInfo("dotnet", $"{Path.Combine(InstallDir, "identserver.dll")} {arguments}")
-                {
-                    RedirectStandardOutput = true,
-                    RedirectStandardError  = true,
-                    UseShellExecute        = false,
-                };
-                info.Environment["HOME"]              = InstallDir;
-                info.Environment["LANG"]              = lang;
-                info.Environment["LC_ALL"]            = lang;
-                info.Environment["IDENTMODULE_DEBUG"] = "1";
-                var process = Process.Start(info);
-                process.OutputDataReceived += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
-                process.ErrorDataReceived  += (s, e) => { lock (Output) Output.AppendLine(e.Data); };
-                process.BeginOutputReadLine();
-                process.BeginErrorReadLine();
-                return process;
-            }
+            public Process Start(string arguments, string lang = "C") => server.Run(arguments, lang: lang);
 
             public int Run(string arguments, string lang = "C")
             {
@@ -75,8 +50,8 @@ namespace Obrinex.Tests.Common
                 try { Directory.Delete(InstallDir, true); } catch (IOException) { }
             }
 
-            public string        InstallDir { get; }
-            public StringBuilder Output     { get; } = new();
+            public string        InstallDir => server.InstallDir;
+            public StringBuilder Output     => server.Output;
         }
 
         [Fact]

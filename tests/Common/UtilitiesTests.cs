@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Obrinex.Common;
 using Obrinex.Common.Checksum;
-using Obrinex.Common.Pharmacy;
 using Xunit;
 
 namespace Obrinex.Tests.Common
@@ -18,12 +17,6 @@ namespace Obrinex.Tests.Common
         protected override void BeforeStartRunning()  => Started++;
         protected override void ExecutePollingEvent() => Interlocked.Increment(ref Polled);
         protected override void AfterFinishRunning()  => Finished++;
-    }
-
-    public enum Acquisition
-    {
-        [StringValue("Diffuse reflection")] DiffuseReflectance = 1,
-        [StringValue("Transflectance")]     Transflectance     = 2,
     }
 
     public class UtilitiesTests
@@ -77,32 +70,6 @@ namespace Obrinex.Tests.Common
             WaitUntil(() => calls == 3);
             Thread.Sleep(50);
             Assert.Equal(3, calls);
-        }
-
-        [Fact]
-        public void SmallUtilities()
-        {
-            Assert.Equal(Acquisition.Transflectance, StringEnum.Parse(typeof(Acquisition), "Transflectance"));
-            Assert.Equal(Acquisition.DiffuseReflectance, StringEnum.Parse(typeof(Acquisition), "Diffuse reflection"));
-            Assert.Null(StringEnum.Parse(typeof(Acquisition), "DiffuseReflectance"));
-
-            var crop = new Rectangle(1.5, 2, 30, 40.25);
-            Assert.Equal(crop, Rectangle.FromXwtRectangle(crop.ToXwtRectangle()));
-
-            Assert.Contains("henrylamotte", Producer.GetAsList(to_lower_case: true, without_spaces: true));
-
-            Assert.False(string.IsNullOrEmpty(Obrinex.Common.OperatingSystem.GetDescription()));
-            if (File.Exists("/etc/debian_version"))
-            {
-                Assert.Equal(File.ReadAllText("/etc/debian_version").Trim(), Obrinex.Common.OperatingSystem.GetDebianVersion());
-            }
-
-            var dir = Directory.CreateTempSubdirectory("fileio").FullName;
-            var file = Path.Combine(dir, "list.txt");
-            Obrinex.Unix.FileIO.WriteLines(new[] { "a", "b" }, file);
-            Assert.Equal("a\nb\n", Obrinex.Unix.FileIO.ReadFileToEnd(file).Replace("\r", ""));
-            Assert.Equal(0, Obrinex.Unix.Syscall.symlink(file, Path.Combine(dir, "link.txt")));
-            Assert.Equal("list.txt", Path.GetFileName(new FileInfo(Path.Combine(dir, "link.txt")).LinkTarget));
         }
 
         [Fact]

@@ -35,7 +35,7 @@ namespace Obrinex.Tests.Server
             return port;
         }
 
-        public Process Run(string arguments, bool debug = true)
+        public Process Run(string arguments, bool debug = true, string lang = null)
         {
             var info = new ProcessStartInfo("dotnet", $"{Path.Combine(InstallDir, Program + ".dll")} {arguments}")
             {
@@ -45,6 +45,11 @@ namespace Obrinex.Tests.Server
                 WorkingDirectory       = InstallDir,
             };
             info.Environment["HOME"] = InstallDir;
+            if (lang != null)
+            {
+                info.Environment["LANG"]   = lang;
+                info.Environment["LC_ALL"] = lang;
+            }
             if (debug)
             {
                 info.Environment["IDENTMODULE_DEBUG"]      = "1";

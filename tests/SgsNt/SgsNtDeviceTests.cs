@@ -37,20 +37,12 @@ namespace Obrinex.Tests.SgsNt
         }
 
         /// <summary>
-        /// The device from a new DeviceList. Its device finder may scan the bus before the list has subscribed to it
-        /// (UsbDeviceFinder starts scanning in its constructor): then the list misses the device, and starts over.
+        /// The device from a new DeviceList.
         /// </summary>
         internal static IDevice Find(string serial)
         {
-            for (int attempt = 0; attempt < 3; attempt++) {
-                DeviceList.Init();
-                var dev = DeviceList.Get()[serial];
-                if (dev != null) {
-                    return dev;
-                }
-                DeviceList.Close();
-            }
-            return null;
+            DeviceList.Init();
+            return DeviceList.Get()[serial];
         }
 
         static IDevice Open(string serial)

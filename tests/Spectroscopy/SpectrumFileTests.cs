@@ -96,7 +96,7 @@ namespace Obrinex.Tests.Spectroscopy
         public void DataContract_SpectrumRoundTripKeepsLinearDistortion()
         {
             Spectrum spectrum = Sample();
-            spectrum.SpectrumType = SpectrumType.Sample;          // a second name of SolidSpecimen
+            spectrum.SpectrumType = SpectrumType.SolidSpecimen;
             spectrum.LinearDistortion = new LinearDistortion(-4, 0.98);
 
             var serializer = new System.Runtime.Serialization.DataContractSerializer(typeof(Spectrum));

@@ -60,7 +60,7 @@ namespace Obrinex.PlsnLib
                 {
                     // If there were parsing errors, log them.
                     foreach (string error in current_property_list.Errors)
-                        LogWriter.AddEntry(LogType.ERROR, error);
+                        LogWriter.AddEntry(LogType.Error, error);
                 }
 
                 if (combined_property_list.IsEmpty)

@@ -561,7 +561,7 @@ public abstract class PlsModel: IPlsModel, IChemometryCalc
 			if (is_valid)
 				new_property_list.Properties.Add(kvp.Key, kvp.Value);
 			else
-				LogWriter.AddEntry(LogType.WARNING, kvp.Key, "", "", Catalog.GetString("Removed from property list due to missing property entries."), false);
+				LogWriter.AddEntry(LogType.Warning, kvp.Key, "", "", Catalog.GetString("Removed from property list due to missing property entries."), false);
 		}
 
 		return new_property_list;

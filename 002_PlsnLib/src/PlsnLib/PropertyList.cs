@@ -105,7 +105,7 @@ public partial class PropertyList
           splitted[i] = Regex.Replace(splitted[i], invalid[j].ToString(), string.Empty);
         }
 
-        LogWriter.AddEntry(LogType.WARNING,
+        LogWriter.AddEntry(LogType.Warning,
           splitted[i],
           Unix.Catalog.GetString("in properties.csv"),
           Unix.Catalog.GetString("in properties.csv"),

@@ -229,7 +229,7 @@ namespace Obrinex.PlsnLib
 
             if (String.IsNullOrEmpty(prefix))
             {
-                LogWriter.AddEntry(LogType.WARNING, Catalog.GetString("Null or empty string for prefix found. Prefix set to empty string."));
+                LogWriter.AddEntry(LogType.Warning, Catalog.GetString("Null or empty string for prefix found. Prefix set to empty string."));
                 prefix = "";
             }
 
@@ -262,7 +262,7 @@ namespace Obrinex.PlsnLib
                     string new_key = prefix + id_counter.ToString() + add_char + "_" + spectrum_id_count.ToString();
                     Spectrum el = entry.Spectra[spectrum_keys[j]];
 
-                    LogWriter.AddEntry(LogType.INFO, spectrum_keys[j], "", "renamed as", String.Format("{0}", new_key));
+                    LogWriter.AddEntry(LogType.Info, spectrum_keys[j], "", "renamed as", String.Format("{0}", new_key));
                     Console.WriteLine(String.Format("'{0}' => '{1}'", spectrum_keys[j], new_key));
 
                     entry.Spectra.Remove(spectrum_keys[j]);
@@ -719,7 +719,7 @@ namespace Obrinex.PlsnLib
                 }
                 else
                 {
-                    LogWriter.AddEntry(LogType.WARNING, spectrum_files[i].Name, "", "", Catalog.GetString("File skipped due to file name format mismatch."));
+                    LogWriter.AddEntry(LogType.Warning, spectrum_files[i].Name, "", "", Catalog.GetString("File skipped due to file name format mismatch."));
                 }
             }
         }

@@ -23,7 +23,7 @@ namespace Obrinex.SGS.Benchtop
         if (sample is not null)
         {
           sample.ProbeType = ProbeType;
-          sample.SpectrumType = IsFluid ? SpectrumType.Fluid : SpectrumType.Texture;
+          sample.SpectrumType = IsFluid ? SpectrumType.FluidSpecimen : SpectrumType.SolidSpecimen;
         }
       }
     }

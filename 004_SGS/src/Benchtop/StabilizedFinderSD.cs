@@ -191,8 +191,8 @@ namespace Obrinex.SGS.Benchtop
       // cut away influence of the internal reference spotlights
       var idx = dark_master.RawIntensity.Find('x', '<', 1450);
       dark_master.RawIntensity = dark_master.RawIntensity[idx];
-      dark_master.SpectrumType = SpectrumType.IntDark;
-      SaveReferenceSpectrum(dark_master, SpectrumType.IntDark, false, "intdarkmaster");
+      dark_master.SpectrumType = SpectrumType.InternalDark;
+      SaveReferenceSpectrum(dark_master, SpectrumType.InternalDark, false, "intdarkmaster");
 
       // calc normalized dark
       di0     = dark_master.RawIntensity.YMean();
@@ -205,8 +205,8 @@ namespace Obrinex.SGS.Benchtop
       white_master.DarkIntensity = new DarkIntensity(di0, sigma0);
 
       // save master spectrum
-      white_master.SpectrumType = SpectrumType.IntWhite;
-      SaveReferenceSpectrum(white_master, SpectrumType.IntWhite, false, "intwhitemaster");
+      white_master.SpectrumType = SpectrumType.InternalWhite;
+      SaveReferenceSpectrum(white_master, SpectrumType.InternalWhite, false, "intwhitemaster");
 
       // restore averaging
       Device.CurrentConfig.Average = average_backup;
@@ -312,7 +312,7 @@ namespace Obrinex.SGS.Benchtop
       // acquire internal white in measurement position
       Device.SetFinderPosition(1, idle_task_handler, false); // 1 -- measure
       internal_white_spectrum = Device.Single(auto_finder_light, idle_task_handler);
-      SaveReferenceSpectrum(internal_white_spectrum, SpectrumType.IntWhite, false);
+      SaveReferenceSpectrum(internal_white_spectrum, SpectrumType.InternalWhite, false);
 
       if (!internal_white_spectrum.HasSystemFunctionCorrection)
       {
@@ -333,16 +333,16 @@ namespace Obrinex.SGS.Benchtop
         internal_dark_spectrum.Id = "1_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss_") + Device.Info.SerialNumber;
         internal_dark_spectrum.RawIntensity *= 0;
         internal_dark_spectrum.RawIntensity += dark;
-        internal_dark_spectrum.SpectrumType = SpectrumType.IntDark;
+        internal_dark_spectrum.SpectrumType = SpectrumType.InternalDark;
 
-        SaveReferenceSpectrum(internal_dark_spectrum, SpectrumType.IntDark, false, "intdark");
+        SaveReferenceSpectrum(internal_dark_spectrum, SpectrumType.InternalDark, false, "intdark");
       }
       else
       {
         internal_dark_spectrum = dark_spectrum.Clone();
       }
 
-      SaveReferenceSpectrum(internal_dark_spectrum, SpectrumType.IntDark, false);
+      SaveReferenceSpectrum(internal_dark_spectrum, SpectrumType.InternalDark, false);
 
       if (!internal_dark_spectrum.HasSystemFunctionCorrection)
       {

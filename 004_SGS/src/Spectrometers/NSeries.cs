@@ -351,7 +351,7 @@ public override Spectrum Single(bool auto_finder_light, IdleTaskHandler idle_tas
 		spectrum.AverageCount         = (int)CurrentConfig.Average;
 		spectrum.SpectrumType         = Spectroscopy.SpectrumType.Single;
 
-		if (IsFinder) spectrum.ProbeType = Spectroscopy.ProbeType.Finder;
+		if (IsFinder) spectrum.ProbeType = Spectroscopy.ProbeType.FinderStandard;
 
 		spectrum.Timestamp            = ts;
 		spectrum.Id                   = "1_" + ts.ToString("yyyy-MM-dd_HH-mm-ss_") + info.SerialNumber;
@@ -680,9 +680,9 @@ private void DoRunTimed()
 					spectrum.LutTimestamp         = LutTimestamp.ToString("yyyy-MM-ddTHH:mm:sszzz");
 					spectrum.SpectralResolution   = HardwareProperties.SpectralResolution;
 					spectrum.AverageCount         = (int)CurrentConfig.Average;
-					spectrum.SpectrumType         = Spectroscopy.SpectrumType.Timed;
+					spectrum.SpectrumType         = Spectroscopy.SpectrumType.Stream;
 
-					if (IsFinder) spectrum.ProbeType = Spectroscopy.ProbeType.Finder;
+					if (IsFinder) spectrum.ProbeType = Spectroscopy.ProbeType.FinderStandard;
 
 					spectrum.Id                   = "5_stream" + info.SerialNumber;
 					spectrum.Label                = SGS.Common.Spectrometer.State.Stream + " " + CurrentConfig.Name;
@@ -856,7 +856,7 @@ private void DoRunQuick()
 					spectrum.AverageCount         = (int)CurrentConfig.Average;
 					spectrum.SpectrumType         = Spectroscopy.SpectrumType.QuickStream;
 
-					if (IsFinder) spectrum.ProbeType = Spectroscopy.ProbeType.Finder;
+					if (IsFinder) spectrum.ProbeType = Spectroscopy.ProbeType.FinderStandard;
 
 					spectrum.Id                   = "5_stream" + info.SerialNumber;
 					spectrum.Label                = SGS.Common.Spectrometer.State.QuickStream + " " + CurrentConfig.Name;

@@ -514,7 +514,7 @@ internal class Device0_0 : BaseDevice
       spectrum.LutTimestamp = LutTimestamp.ToString("yyyy-MM-ddTHH:mm:sszzz");
       spectrum.SpectralResolution = HardwareProperties.SpectralResolution;
       spectrum.AverageCount = (int)CurrentConfig.Average;
-      spectrum.SpectrumType = Spectroscopy.SpectrumType.SingleScan;
+      spectrum.SpectrumType = Spectroscopy.SpectrumType.Single;
       if (IsFinder)
       {
         spectrum.ProbeType = GetFinderProbeType();
@@ -804,7 +804,7 @@ internal class Device0_0 : BaseDevice
           spectrum.FirmwareRevision = FirmwareRevision;
           spectrum.LutTimestamp = LutTimestamp.ToString("yyyy-MM-ddTHH:mm:sszzz");
           spectrum.AverageCount = (int)CurrentConfig.Average;
-          spectrum.SpectrumType = Spectroscopy.SpectrumType.Continuous;
+          spectrum.SpectrumType = Spectroscopy.SpectrumType.Stream;
           if(IsFinder)
           {
             spectrum.ProbeType = GetFinderProbeType();
@@ -926,7 +926,7 @@ internal class Device0_0 : BaseDevice
           spectrum.LutTimestamp = LutTimestamp.ToString("yyyy-MM-ddTHH:mm:sszzz");
           spectrum.SpectralResolution = HardwareProperties.SpectralResolution;
           spectrum.AverageCount = (int)CurrentConfig.Average;
-          spectrum.SpectrumType = Spectroscopy.SpectrumType.Continuous;
+          spectrum.SpectrumType = Spectroscopy.SpectrumType.Stream;
           if (IsFinder) {
             spectrum.ProbeType = GetFinderProbeType();
           }
@@ -1108,7 +1108,7 @@ internal class Device0_0 : BaseDevice
           spectrum.LutTimestamp = LutTimestamp.ToString("yyyy-MM-ddTHH:mm:sszzz");
           spectrum.SpectralResolution = HardwareProperties.SpectralResolution;
           spectrum.AverageCount = (int)CurrentConfig.Average;
-          spectrum.SpectrumType = Spectroscopy.SpectrumType.Quick;
+          spectrum.SpectrumType = Spectroscopy.SpectrumType.QuickStream;
           if (IsFinder) {
             spectrum.ProbeType = GetFinderProbeType();
           }

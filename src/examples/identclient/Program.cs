@@ -1,10 +1,11 @@
 // Example: identify a sample with the installed ident module (/usr/bin/identserver) and the first connected spectrometer.
-// Usage: identclient [PORT]
+// Usage: identclient [PORT]; it asks for the dark intensity (light path covered), the white reference and the sample.
 using System;
 using System.Linq;
 using Obrinex.AnalysisModule.Remoting;
 using Obrinex.Common.Remoting;
 using Obrinex.SGS;
+using Obrinex.Spectroscopy;
 
 namespace Obrinex.Examples.IdentClient
 {
@@ -39,13 +40,15 @@ namespace Obrinex.Examples.IdentClient
                 var model_class = connector.ModelClasses.First();
                 connector.UpdateAuthentificationSet(model_class);
 
-                Console.WriteLine("Measuring the sample ({0}) ...", model_class.Name);
+                // dark intensity and reference first, then the sample: its absorbance against them
+                Prompt("Cover the light path");
+                var dark = device.Single();
+                device.CurrentConfig.DarkIntensity = new DarkIntensity(dark.RawIntensity.YMean(), dark.RawIntensity.YSigma());
+                Prompt("Place the white standard");
+                device.CurrentConfig.ReferenceSpectrum = device.Single();
+                Prompt(string.Format("Place the sample ({0})", model_class.Name));
                 var sample = device.Single();
-                if (!sample.HasReference || !sample.HasDarkIntensity)
-                {
-                    Console.Error.WriteLine("Spectrometer {0} has no reference and dark intensity: calibrate it first.", device.Info.SerialNumber);
-                    return 1;
-                }
+                device.SetAbsorbance(sample);
                 connector.Analyse(sample);
 
                 var result = connector.Result;
@@ -59,6 +62,12 @@ namespace Obrinex.Examples.IdentClient
                 connector.Stop();
                 DeviceList.Close();
             }
+        }
+
+        static void Prompt(string what)
+        {
+            Console.WriteLine("{0}, then press Enter.", what);
+            Console.ReadLine();
         }
     }
 }

@@ -100,7 +100,7 @@ namespace Obrinex.SGS.Benchtop.Transformations
 
 		public static void ApplyTransformation(Spectrum spectrum)
 		{
-			if(spectrum.SpectrumType != SpectrumType.SampleProcessedLiquid && spectrum.SpectrumType != SpectrumType.SampleProcessed)
+			if(spectrum.SpectrumType != SpectrumType.ProcessedFluidSpecimen && spectrum.SpectrumType != SpectrumType.ProcessedSolidSpecimen)
 			{
 				throw new ArgumentException(Catalog.GetString("Spectrum must be a processed spectrum"));
 			}
@@ -112,7 +112,7 @@ namespace Obrinex.SGS.Benchtop.Transformations
 			
 			// only correct the FinderSD spectra
             // skip already corrected spectra
-			if(spectrum.ProbeType == ProbeType.FixTwoGlassProbe || spectrum.SpectrumType == SpectrumType.SampleProcessedLiquid)
+			if(spectrum.ProbeType == ProbeType.FixTwoGlassProbe || spectrum.SpectrumType == SpectrumType.ProcessedFluidSpecimen)
 			{
 				return;
 			}

@@ -31,12 +31,12 @@ namespace Obrinex.SGS.Benchtop
 			__finder    = new StabilizedFinderX(dev, wheel_version, creator_name);
 			__processor_for_correction = new ReferenceBlockProcessor(creator_name);
 			__processor_for_processing = new ReferenceBlockProcessor(creator_name);
-			__processor_for_correction.ReferenceWheelVersion = ReferenceWheelVersion.SgsNt_Standard;
-			__processor_for_processing.ReferenceWheelVersion = ReferenceWheelVersion.SgsNt_Standard;
+			__processor_for_correction.ReferenceWheelVersion = ReferenceWheelVersion.TitaniumDioxideZenithFinderX;
+			__processor_for_processing.ReferenceWheelVersion = ReferenceWheelVersion.TitaniumDioxideZenithFinderX;
 			__processor_for_correction.MaxIterationReachedBehavior = SpectrumProcessor.WlcMaxIterationReachedBehavior.UseLastValidIterationStep;
-			__processor_for_processing.MaxIterationReachedBehavior = SpectrumProcessor.WlcMaxIterationReachedBehavior.Error;
+			__processor_for_processing.MaxIterationReachedBehavior = SpectrumProcessor.WlcMaxIterationReachedBehavior.ThrowException;
 
-			this.ProbeType = ProbeType.Dry;
+			this.ProbeType = ProbeType.FinderXStandard;
 
 			do_run_device_loop = new Thread(this.__DoRunDeviceLoop);
 		}
@@ -1205,7 +1205,7 @@ namespace Obrinex.SGS.Benchtop
 
 			__finder.Device.SetFinderPosition((int)FinderLightPathType.Sample, null, true);
 
-			this.__dark_master.SpectrumType = SpectrumType.MasterDark;
+			this.__dark_master.SpectrumType = SpectrumType.InternalDark;
 			this.SaveReferenceSpectrum(this.__dark_master, "darkmaster", "Dark Master");
 
 			__di0 =    this.__dark_master.RawIntensity.YMean();
@@ -1213,7 +1213,7 @@ namespace Obrinex.SGS.Benchtop
 			__add_data_di0 = this.__white_master.AddData[2] * 0.00001;
 
 			this.__white_master.DarkIntensity = new DarkIntensity(__di0, __sigma0);
-			this.__white_master.SpectrumType = SpectrumType.MasterWhite;
+			this.__white_master.SpectrumType = SpectrumType.FixTwoGlassWhite;
 			this.SaveReferenceSpectrum(this.__white_master, "extzenithmaster", "White Master");
 
 			State = StateType.Busy;
@@ -1353,7 +1353,7 @@ namespace Obrinex.SGS.Benchtop
 			__current_fix2glass_white = __processor_for_correction.FixTwoGlassWhiteReference;
 			__current_fix2glass_oxide = __processor_for_correction.FixTwoGlassOxideReference;
 			__current_transflectance_reference_spectrum = __processor_for_correction.ExternalTransflectanceWhiteReference;
-			__current_transflectance_reference_spectrum.SpectrumType = SpectrumType.ReferenceIntensityTransflectAccessory;
+			__current_transflectance_reference_spectrum.SpectrumType = SpectrumType.ExternalFluidWhite;
 
 			if(__auto_save_spectra == true && string.IsNullOrEmpty(__output_dir_path) == false)
 			{
@@ -1454,7 +1454,7 @@ namespace Obrinex.SGS.Benchtop
 
 				__finder.Device.SetFinderStatus(FinderStatusType.Acquisition);
 
-				if(this.TransflectanceMode == false && __finder.ProbeType == ProbeType.Dry)
+				if(this.TransflectanceMode == false && __finder.ProbeType == ProbeType.FinderXStandard)
 				{
 					Device.SetFinderPosition((int)FinderLightPathType.EmptySlide, null, false);
 
@@ -1505,9 +1505,9 @@ namespace Obrinex.SGS.Benchtop
 			AddComment(sample);
 
 			if(this.TransflectanceMode == false)
-				sample.SpectrumType = SpectrumType.Sample;
+				sample.SpectrumType = SpectrumType.SolidSpecimen;
 			else
-				sample.SpectrumType = SpectrumType.SampleFluid;
+				sample.SpectrumType = SpectrumType.FluidSpecimen;
 
 			__processor_for_correction.SetSampleRawspectrumData(sample);
 			sample.Label = series_name;
@@ -1517,7 +1517,7 @@ namespace Obrinex.SGS.Benchtop
 
 			Spectrum processed_sample = __ProcessSampleSpectrum(sample);
 
-			processed_sample.SpectrumType = this.TransflectanceMode == false ? SpectrumType.ProcessedSample : SpectrumType.ProcessedSampleFluid;
+			processed_sample.SpectrumType = this.TransflectanceMode == false ? SpectrumType.ProcessedSolidSpecimen : SpectrumType.ProcessedFluidSpecimen;
 
 			if(NewProcessedSpectrum != null)
 				NewProcessedSpectrum(processed_sample);
@@ -1570,9 +1570,9 @@ namespace Obrinex.SGS.Benchtop
 				Device.CurrentConfig.Average = average_count;
 				Device.WriteConfig();
 
-				black = __AcquireReferenceSpectrum(SpectrumType.ReferenceIntensityBlack, probe_type);
-				oxide = __AcquireReferenceSpectrum(SpectrumType.ReferenceIntensityOxide, probe_type);
-				white = __AcquireReferenceSpectrum(SpectrumType.ReferenceIntensityWhite, probe_type);
+				black = __AcquireReferenceSpectrum(SpectrumType.FixTwoGlassBlackMeasurement, probe_type);
+				oxide = __AcquireReferenceSpectrum(SpectrumType.FixTwoGlassOxide, probe_type);
+				white = __AcquireReferenceSpectrum(SpectrumType.FixTwoGlassWhite, probe_type);
 
 				TimeSpan elapsed = DateTime.Now - start_time;
 			}
@@ -1605,13 +1605,13 @@ namespace Obrinex.SGS.Benchtop
 
 			switch(spectrum_type)
 			{
-			case SpectrumType.ReferenceIntensityOxide:
+			case SpectrumType.FixTwoGlassOxide:
 				lightpath = (int)FinderLightPathType.Oxide;
 				break;
-			case SpectrumType.ReferenceIntensityBlack:
+			case SpectrumType.FixTwoGlassBlackMeasurement:
 				lightpath = (int)FinderLightPathType.Black;
 				break;
-			case SpectrumType.ReferenceIntensityWhite:
+			case SpectrumType.FixTwoGlassWhite:
 				lightpath = (int)FinderLightPathType.White;
 				break;
 			default:

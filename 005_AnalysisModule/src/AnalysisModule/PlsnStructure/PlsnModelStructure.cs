@@ -46,7 +46,7 @@ namespace Obrinex.AnalysisModule.PlsnStructure
 
             foreach (var error in errors)
             {
-                LogWriter.AddEntry(LogType.Fatal, error, true);
+                LogWriter.AddEntry(LogType.Critical, error, true);
             }
 
             if(errors.Count > 0)

@@ -11,10 +11,9 @@ namespace Obrinex.Spectroscopy
         LinearDistortion    = 16,
         WavelengthLimits    = 32,
         All                 = 59,
-        AdcCorrection       = Adc,
         LinearityCorrection = 64,
         Absorbance          = 128,
-        ExternalWhiteReference = Absorbance
+        ExternalWhiteReference = 256
     }
 
     public enum DataType
@@ -63,20 +62,7 @@ namespace Obrinex.Spectroscopy
         InVialMode,
         SampleInsertMode,
         SolidsInsertMode,
-        SampleSpinnerMode,
-        Dip = SpinnerMode,
-        SampleSpinner = SampleSpinnerMode,
-        InlineCuvetteHolder3x1ml = InVialMode,
-        FinderXProbe = FinderXStandard,
-        Dry = FinderXStandard,
-        Finder = FinderStandard,
-        Undefined = Unknown,
-        DRIFT = FinderStandard,
-        RamanSpot = FinderStandard,
-        TransmissiveRaman = FinderSDStandard,
-        SpotBreakDetection = FinderSDSampleSpinner,
-        RamanFiberInsert = FinderInsert,
-        TransmissionInsert = FinderSDInsert
+        SampleSpinnerMode
     }
 
     public enum SpectrumType
@@ -103,48 +89,6 @@ namespace Obrinex.Spectroscopy
         ExternalWhiteInsert,
         FixTwoGlassWhite,
         FixTwoGlassBlackMeasurement,
-        FixTwoGlassOxide,
-        IntWhite = InternalWhite,
-        MasterWhite = FixTwoGlassWhite,
-        IntDark = InternalDark,
-        MasterDark = InternalDark,
-        IntOxid = InternalOxid,
-        InternalOxide = InternalOxid,
-        ExtWhite = ExternalWhite,
-        ExtEmpty = ExternalEmpty,
-        ExternalBlack = ExternalEmpty,
-        ExternalTransflectance = ExternalFluidWhite,
-        TfliTransflectanceInsert = ExternalFluidWhite,
-        ReferenceIntensityTransflectAccessory = ExternalFluidWhite,
-        EmptyDie = ExternalFluidWhite,
-        Sample = SolidSpecimen,
-        SampleRaw = SolidSpecimen,
-        Texture = SolidSpecimen,
-        ReflectanceFinderDataAbs = SolidSpecimen,
-        Liquid = FluidSpecimen,
-        Fluid = FluidSpecimen,
-        SampleFluid = FluidSpecimen,
-        SampleRawFluid = FluidSpecimen,
-        TransflectanceFinderDataAbs = FluidSpecimen,
-        Processed = ProcessedSolidSpecimen,
-        ProcessedSample = ProcessedSolidSpecimen,
-        SampleProcessed = ProcessedSolidSpecimen,
-        ProcessedProbe = ProcessedSolidSpecimen,
-        ReflectanceNew = ProcessedSolidSpecimen,
-        ProcessedLiquid = ProcessedFluidSpecimen,
-        ProcessedSampleFluid = ProcessedFluidSpecimen,
-        SampleProcessedLiquid = ProcessedFluidSpecimen,
-        ProcessedFluid = ProcessedFluidSpecimen,
-        TransflectanceNew = ProcessedFluidSpecimen,
-        ReferenceIntensityWhite = FixTwoGlassWhite,
-        ReferenceIntensityBlack = FixTwoGlassBlackMeasurement,
-        ReferenceIntensityOxide = FixTwoGlassOxide,
-        Fix2GlassReference = ReferenceSet,
-        SingleScan = Single,
-        Timed = Single,
-        Continuous = Stream,
-        Quick = QuickStream,
-        Substance = SolidSpecimen,
-        Material = FluidSpecimen
+        FixTwoGlassOxide
     }
 }

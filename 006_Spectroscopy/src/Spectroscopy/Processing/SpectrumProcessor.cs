@@ -119,8 +119,6 @@ namespace Obrinex.Spectroscopy.Processing
       /// Proceed with the wavelength correction of the last iteration step
       /// </summary>
       UseLastValidIterationStep,
-
-      Error = ThrowException,
     }
 
 
@@ -1119,7 +1117,7 @@ namespace Obrinex.Spectroscopy.Processing
 
       result.Comment                += "origin_has_adc_correction=" + raw_sample_spectrum.HasAdcCorrection + "\n";
 
-      result.SpectrumType            = IsFluid ? SpectrumType.ProcessedFluid : SpectrumType.ProcessedProbe;
+      result.SpectrumType            = IsFluid ? SpectrumType.ProcessedFluidSpecimen : SpectrumType.ProcessedSolidSpecimen;
 
       result.ProbeType               = corrected_sample_spectrum.ProbeType;
 

@@ -445,7 +445,7 @@ namespace Obrinex.Chemometrics.CID.SubstanceStructure
                         if (write_log)
                         {
                             string msg = Catalog.GetString( "Invalid entry in Additional Substance Info (format: header - empty line - info text)." );
-                            LogWriter.AddEntry( LogType.CriticalError,
+                            LogWriter.AddEntry( LogType.Critical,
                                                            substance.Id,
                                                            "SubstanceID",
                                                            substance.GetPrimaryName() + " (IssueId " + substance.IssueId.ToString() + ")",
@@ -461,7 +461,7 @@ namespace Obrinex.Chemometrics.CID.SubstanceStructure
                         if (write_log)
                         {
                             string msg = Catalog.GetString( "Invalid number of new lines or empty spaces in Additional Substance Info." );
-                            LogWriter.AddEntry( LogType.CriticalError,
+                            LogWriter.AddEntry( LogType.Critical,
                                                            substance.Id,
                                                            "SubstanceId",
                                                            substance.GetPrimaryName() + " (IssueId " + substance.IssueId.ToString() + ")", msg );
@@ -476,7 +476,7 @@ namespace Obrinex.Chemometrics.CID.SubstanceStructure
                         if (write_log)
                         {
                             string msg = Catalog.GetString( "Invalid character sequence '{{' or '}}' in Additional Substance Info." );
-                            LogWriter.AddEntry( LogType.CriticalError,
+                            LogWriter.AddEntry( LogType.Critical,
                                                            substance.Id,
                                                            "SubstanceId",
                                                            substance.GetPrimaryName() + " (IssueId " + substance.IssueId.ToString() + ")", msg );

@@ -158,10 +158,7 @@ public static class CatalogLocale
         de_DE,
         en_GB,
         en_US,
-        pt_BR,
-
-        German     = de_DE,
-        Portuguese = pt_BR
+        pt_BR
     }
     
     private const string LANGUAGE  = "LANGUAGE";

@@ -31,7 +31,7 @@ namespace Obrinex.AnalysisModule.Quantification
 
     private void InitPlsStructure()
     {
-      LogWriter.AddEntry(LogType.INFO, Catalog.GetString("Initializing PLS model structure ..."), fixed_position: true);
+      LogWriter.AddEntry(LogType.Info, Catalog.GetString("Initializing PLS model structure ..."), fixed_position: true);
       ModelStructure                        = new(QuantifierArgs.ModelDir);
 
       // meta data from model structure

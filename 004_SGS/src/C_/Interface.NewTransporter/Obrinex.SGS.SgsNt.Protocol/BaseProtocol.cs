@@ -55,7 +55,6 @@ namespace Obrinex.SGS.SgsNt.Protocol
 		public enum AddressType : byte
 		{
 			DEV_ADDRESS = 0x00,
-			Device = DEV_ADDRESS,
 			Peripheral = 0x01,
 			Splitter = 0x02
 		}
@@ -79,7 +78,6 @@ namespace Obrinex.SGS.SgsNt.Protocol
 		public enum Errno : ushort
 		{
 			Success = 0x0000,
-			NoError = Success,
 			ChecksumError = 0x0001,
 			UnknownCommand = 0x0002,
 			InvalidLength = 0x0003,

@@ -539,7 +539,7 @@ namespace Obrinex.SGS.Benchtop
             // di is calculated from all these values
             List<int> ii = __dark_master.RawIntensity.Find('x', '<', 1450);
             __dark_master.RawIntensity = __dark_master.RawIntensity[ii];
-            __dark_master.SpectrumType = SpectrumType.IntDark;
+            __dark_master.SpectrumType = SpectrumType.InternalDark;
             SaveReferenceSpectrum(__dark_master, "intdark");
 
             __di0 = __dark_master.RawIntensity.YMean();
@@ -547,7 +547,7 @@ namespace Obrinex.SGS.Benchtop
             __add_data_di0 = __white_master.AddData[2] * 0.0001;
 
             __white_master.DarkIntensity = new DarkIntensity(__di0, __sigma0);
-            __white_master.SpectrumType = SpectrumType.IntWhite;
+            __white_master.SpectrumType = SpectrumType.InternalWhite;
             SaveReferenceSpectrum(__white_master, "intwhite");
         }
 
@@ -1003,7 +1003,7 @@ namespace Obrinex.SGS.Benchtop
                 return;
             }
 
-            spectrum.SpectrumType = SpectrumType.ExtWhite;
+            spectrum.SpectrumType = SpectrumType.ExternalWhite;
             spectrum.WavelengthCorrection = wlc;
 
             __finder.__SetSpectra(null, null, null, null, spectrum, null, null, null, null, null);
@@ -1073,7 +1073,7 @@ namespace Obrinex.SGS.Benchtop
                 return;
             }
 
-            spectrum.SpectrumType = SpectrumType.ExtEmpty;
+            spectrum.SpectrumType = SpectrumType.ExternalEmpty;
             spectrum.WavelengthCorrection = wlc;
 
             __finder.__SetSpectra(null, null, null, null, null, null, spectrum, null, null, null);
@@ -1133,7 +1133,7 @@ namespace Obrinex.SGS.Benchtop
                 return;
             }
 
-            __current_transflectance_reference_spectrum.SpectrumType = SpectrumType.EmptyDie;
+            __current_transflectance_reference_spectrum.SpectrumType = SpectrumType.ExternalFluidWhite;
             __current_transflectance_reference_spectrum.WavelengthCorrection = wlc;
 
             __finder.__SetSpectra(null, null, null, null, null, __current_transflectance_reference_spectrum, null, null, null, null);
@@ -1269,7 +1269,7 @@ namespace Obrinex.SGS.Benchtop
                 }
 
                 AddComment(spectrum);
-                spectrum.SpectrumType = (TransflectanceMode ? SpectrumType.TransflectanceFinderDataAbs : SpectrumType.ReflectanceFinderDataAbs);
+                spectrum.SpectrumType = (TransflectanceMode ? SpectrumType.FluidSpecimen : SpectrumType.SolidSpecimen);
 
                 try
                 {
@@ -1327,7 +1327,7 @@ namespace Obrinex.SGS.Benchtop
                 __finder.__SetSpectra(spectrum, white, dark, oxid, null, null, null, null, null, null);
                 Console.WriteLine(__finder.ToString());
                 Spectrum processed_spectrum = __finder.Process(TransflectanceMode, false);
-                processed_spectrum.SpectrumType = (TransflectanceMode ? SpectrumType.TransflectanceNew : SpectrumType.ReflectanceNew);
+                processed_spectrum.SpectrumType = (TransflectanceMode ? SpectrumType.ProcessedFluidSpecimen : SpectrumType.ProcessedSolidSpecimen);
 
                 if (NewProcessedSpectrum != null)
                 {
@@ -1625,16 +1625,16 @@ namespace Obrinex.SGS.Benchtop
                 dark.Id = "1_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss_") + __finder.Device.Info.SerialNumber;
                 dark.RawIntensity = dark.RawIntensity * 0 + di;
                 dark.Timestamp = DateTime.Now;
-                dark.SpectrumType = SpectrumType.IntDark;
+                dark.SpectrumType = SpectrumType.InternalDark;
                 SaveReferenceSpectrum(dark, "intdark");
 
                 white.DarkIntensity = new DarkIntensity(di, __sigma0);
-                white.SpectrumType = SpectrumType.IntWhite;
+                white.SpectrumType = SpectrumType.InternalWhite;
                 SaveReferenceSpectrum(white, "intwhite");
 
                 oxid.Reference = white.Clone();
                 oxid.DarkIntensity = new DarkIntensity(di, __sigma0);
-                oxid.SpectrumType = SpectrumType.IntOxid;
+                oxid.SpectrumType = SpectrumType.InternalOxid;
                 SaveReferenceSpectrum(oxid, "intoxid");
 
                 __current_int_dark = dark.Clone();

@@ -357,7 +357,7 @@ namespace Obrinex.SGS.SerialInterface.USB
                     var response = new BaseProtocol.Response(rx_bytes_hdr.Concat(rx_bytes_data).ToArray(), cmd.ResponseDataType);
                     var e = response.Check(cmd);
 
-                    if (e != BaseProtocol.Errno.NoError)
+                    if (e != BaseProtocol.Errno.Success)
                     {
                         throw new Exception(String.Format(Catalog.GetString("Reading response returned error {0} ({1})."), e, (int) e));
                     }

@@ -207,7 +207,7 @@ namespace Obrinex.SGS.Benchtop
         // <summary>
         // signal processing corrections
         // </summary>
-        public CorrectionMask correction_mask = CorrectionMask.AdcCorrection | CorrectionMask.LinearDistortion | CorrectionMask.Absorbance | CorrectionMask.LinearityCorrection | CorrectionMask.SystemFunction;
+        public CorrectionMask correction_mask = CorrectionMask.Adc | CorrectionMask.LinearDistortion | CorrectionMask.Absorbance | CorrectionMask.LinearityCorrection | CorrectionMask.SystemFunction;
 
         // <summary>
         // settings
@@ -737,7 +737,7 @@ namespace Obrinex.SGS.Benchtop
             if ((HardwareFeatures & HardwareFeatures.LightSourceStabilization) == 0)
             {
                 device.BeforeDisconnect += (IDevice device) => {
-                    device.SetFinderLightSource(false, idle_task_handler);
+                    device.SetFinderLightSource(false);
                 };
             }
         }
@@ -839,7 +839,7 @@ namespace Obrinex.SGS.Benchtop
             }
             catch (MaxIterationNumberException)
             {
-                SaveReferenceSpectrum(internal_oxid_spectrum, SpectrumType.InternalOxide, true);
+                SaveReferenceSpectrum(internal_oxid_spectrum, SpectrumType.InternalOxid, true);
                 if (InternalCalibrationFailed != null)
                 {
                     InternalCalibrationFailed();
@@ -850,7 +850,7 @@ namespace Obrinex.SGS.Benchtop
             device.SetWavelengthCorrection(internal_white_spectrum);
 
             CheckReference(internal_oxid_spectrum);
-            SaveReferenceSpectrum(internal_oxid_spectrum, SpectrumType.InternalOxide);
+            SaveReferenceSpectrum(internal_oxid_spectrum, SpectrumType.InternalOxid);
 
             if (!internal_oxid_spectrum.HasSystemFunctionCorrection)
             {
@@ -963,7 +963,7 @@ namespace Obrinex.SGS.Benchtop
                     device.SetAbsorbance(external_black_spectrum);
                     device.SetWavelengthCorrection(external_black_spectrum);
                     CheckBlackReference(external_black_spectrum);
-                    SaveReferenceSpectrum(external_black_spectrum, SpectrumType.ExternalBlack);
+                    SaveReferenceSpectrum(external_black_spectrum, SpectrumType.ExternalEmpty);
                     if (!external_black_spectrum.HasSystemFunctionCorrection)
                     {
                         external_black_spectrum.SystemFunctionCorrection = DataSet.GetDefaultSystemFunctionCorrectionCoefficients();
@@ -1073,7 +1073,7 @@ namespace Obrinex.SGS.Benchtop
                 }
                 calibration_is_valid = true;
 
-                SaveReferenceSpectrum(external_transflectance_reference_spectrum, SpectrumType.ExternalTransflectance);
+                SaveReferenceSpectrum(external_transflectance_reference_spectrum, SpectrumType.ExternalFluidWhite);
                 if (!external_transflectance_reference_spectrum.HasSystemFunctionCorrection)
                 {
                     external_transflectance_reference_spectrum.SystemFunctionCorrection = DataSet.GetDefaultSystemFunctionCorrectionCoefficients();
@@ -1190,7 +1190,7 @@ namespace Obrinex.SGS.Benchtop
                 retval.SystemFunctionCorrection = DataSet.GetDefaultSystemFunctionCorrectionCoefficients();
             }
 
-            if ((this.CorrectionMask & CorrectionMask.AdcCorrection) == 0)
+            if ((this.CorrectionMask & CorrectionMask.Adc) == 0)
             {
                 retval.AdcCorrection = null;
                 corrected_ext_int_white_spectrum.AdcCorrection = null;
@@ -1312,7 +1312,7 @@ namespace Obrinex.SGS.Benchtop
             processed_spectrum.Comment += "origin_has_adc_correction=" + CurrentSampleSpectrum.HasAdcCorrection.ToString() + "\n";
 
 #pragma warning disable CS0618 // Type or member is obsolete
-            processed_spectrum.SpectrumType = fluid ? SpectrumType.ProcessedLiquid : SpectrumType.Processed;
+            processed_spectrum.SpectrumType = fluid ? SpectrumType.ProcessedFluidSpecimen : SpectrumType.ProcessedSolidSpecimen;
 #pragma warning restore CS0618 // Type or member is obsolete
             processed_spectrum.ProbeType = retval.ProbeType;
             processed_spectrum.SpectralResolution = retval.SpectralResolution;
@@ -1401,7 +1401,7 @@ namespace Obrinex.SGS.Benchtop
             {
                 if (!CheckReferenceExternal(spectrum))
                 {
-                    SaveReferenceSpectrum(spectrum, SpectrumType.InternalOxide, true);
+                    SaveReferenceSpectrum(spectrum, SpectrumType.InternalOxid, true);
                     throw new Exception(Catalog.GetString("The internal recalibration reference is faulty. This may be a hardware problem."));
                 }
             }
@@ -1418,7 +1418,7 @@ namespace Obrinex.SGS.Benchtop
             }
             if (spectrum.Intensity.YMean() > 0.3)
             {
-                SaveReferenceSpectrum(spectrum, SpectrumType.ExternalBlack, true);
+                SaveReferenceSpectrum(spectrum, SpectrumType.ExternalEmpty, true);
                 if (!no_reference_reset_on_failed_check)
                 {
                     ResetReferences();
@@ -1450,7 +1450,7 @@ namespace Obrinex.SGS.Benchtop
             Boolean ok = FinderSetup.TransflectanceInsert.Check(transflectance_reference_spectrum, ext_white_spectrum, dark_intensity);
             if (!ok)
             {
-                SaveReferenceSpectrum(transflectance_reference_spectrum, SpectrumType.ExternalTransflectance, true);
+                SaveReferenceSpectrum(transflectance_reference_spectrum, SpectrumType.ExternalFluidWhite, true);
                 if (throw_exception)
                 {
                     throw new InvalidTransflectReferenceException(FinderSetup.TransflectanceInsert.ExceptionMessage);
@@ -1643,7 +1643,7 @@ namespace Obrinex.SGS.Benchtop
         public void SaveReferenceSpectrum(Spectrum spectrum, SpectrumType spectrum_type, Boolean error = false, string name = "")
         {
             spectrum.SpectrumType = spectrum_type;
-            if (spectrum_type == SpectrumType.ExternalWhite || spectrum_type == SpectrumType.Sample)
+            if (spectrum_type == SpectrumType.ExternalWhite || spectrum_type == SpectrumType.SolidSpecimen)
             {
                 spectrum.ProbeType = this.ProbeType;
             }
@@ -1671,12 +1671,12 @@ namespace Obrinex.SGS.Benchtop
                     spectrum.Label += " " + Catalog.GetString("Dark");
                     name_tag = "Dark";
                     break;
-                case SpectrumType.InternalOxide:
+                case SpectrumType.InternalOxid:
                     sample_name = SpectrumFileNames.GetInternalOxide(spectrum);
                     spectrum.Label += " " + Catalog.GetString("Oxide");
                     name_tag = "Oxide";
                     break;
-                case SpectrumType.ExternalBlack:
+                case SpectrumType.ExternalEmpty:
                     sample_name = SpectrumFileNames.GetExternalBlack(spectrum);
                     spectrum.Label += " " + Catalog.GetString("Black reference");
                     name_tag = "Black Reference";
@@ -1709,19 +1709,19 @@ namespace Obrinex.SGS.Benchtop
 
                     spectrum.Label += " " + Catalog.GetString("White reference");
                     break;
-                case SpectrumType.Sample:
+                case SpectrumType.SolidSpecimen:
                     sample_name = SpectrumFileNames.GetSample(spectrum);
                     spectrum.Label += " " + Catalog.GetString("Sample (solids)");
                     name_tag = "Sample";
                     break;
 #pragma warning disable CS0618 // Type or member is obsolete
-                case SpectrumType.Liquid:
+                case SpectrumType.FluidSpecimen:
 #pragma warning restore CS0618 // Type or member is obsolete
                     sample_name = SpectrumFileNames.GetSample(spectrum);
                     spectrum.Label += " " + Catalog.GetString("Sample (liquids)");
                     name_tag = "Sample";
                     break;
-                case SpectrumType.ExternalTransflectance:
+                case SpectrumType.ExternalFluidWhite:
                     sample_name = SpectrumFileNames.GetExternalTransflectance(spectrum);
                     spectrum.Label += " " + Catalog.GetString("Transflectance insert");
                     name_tag = "Transflectance Insert";
@@ -1732,12 +1732,12 @@ namespace Obrinex.SGS.Benchtop
                     name_tag = "ReferenceSet";
                     sample_name += ".csv";
                     break;
-                case SpectrumType.Processed:
+                case SpectrumType.ProcessedSolidSpecimen:
                     sample_name = SpectrumFileNames.GetSample(spectrum);
                     name_tag = "Processed";
                     break;
 #pragma warning disable CS0618 // Type or member is obsolete
-                case SpectrumType.ProcessedLiquid:
+                case SpectrumType.ProcessedFluidSpecimen:
 #pragma warning restore CS0618 // Type or member is obsolete
                     sample_name = SpectrumFileNames.GetSample(spectrum);
                     name_tag = "Processed";
@@ -2179,7 +2179,7 @@ namespace Obrinex.SGS.Benchtop
                     device.SetAbsorbance(external_black_spectrum);
                     device.SetWavelengthCorrection(external_black_spectrum);
                     CheckBlackReference(external_black_spectrum);
-                    SaveReferenceSpectrum(external_black_spectrum, SpectrumType.ExternalBlack);
+                    SaveReferenceSpectrum(external_black_spectrum, SpectrumType.ExternalEmpty);
                     if (!external_black_spectrum.HasSystemFunctionCorrection)
                     {
                         external_black_spectrum.SystemFunctionCorrection = DataSet.GetDefaultSystemFunctionCorrectionCoefficients();
@@ -2262,7 +2262,7 @@ namespace Obrinex.SGS.Benchtop
                     SetFinderStatus(FinderStatus.AcquireInternalDark);
 
                     device.SetFinderPosition(1, idle_task_handler, false);
-                    device.SetFinderLightSource(false, idle_task_handler);
+                    device.SetFinderLightSource(false);
                     external_black_spectrum = device.Single(false, idle_task_handler);
                 }
                 else
@@ -2278,7 +2278,7 @@ namespace Obrinex.SGS.Benchtop
                 device.SetWavelengthCorrection(external_black_spectrum);
 
                 CheckBlackReference(external_black_spectrum);
-                SaveReferenceSpectrum(external_black_spectrum, SpectrumType.ExternalBlack);
+                SaveReferenceSpectrum(external_black_spectrum, SpectrumType.ExternalEmpty);
                 if (!external_black_spectrum.HasSystemFunctionCorrection)
                 {
                     external_black_spectrum.SystemFunctionCorrection = DataSet.GetDefaultSystemFunctionCorrectionCoefficients();

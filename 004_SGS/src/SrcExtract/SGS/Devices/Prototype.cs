@@ -45,18 +45,18 @@ namespace Obrinex.SGS.SgsNt
 			{
 			}
 
-			public static readonly BaseProtocol.Command Connect                    = new BaseProtocol.Command(BaseProtocol.AddressType.Device, 'S', 'C', null, 0, null);
-			public static readonly BaseProtocol.Command Disconnect                 = new BaseProtocol.Command(BaseProtocol.AddressType.Device, 'D', 'C', null, 0, null);
+			public static readonly BaseProtocol.Command Connect                    = new BaseProtocol.Command(BaseProtocol.AddressType.DEV_ADDRESS, 'S', 'C', null, 0, null);
+			public static readonly BaseProtocol.Command Disconnect                 = new BaseProtocol.Command(BaseProtocol.AddressType.DEV_ADDRESS, 'D', 'C', null, 0, null);
 
-			public static readonly BaseProtocol.Command AcquireSpectrum            = new BaseProtocol.Command(BaseProtocol.AddressType.Device, 'A', 'S', typeof(byte[]), 3, typeof(byte));
-			public static readonly BaseProtocol.Command ReadIntensity              = new BaseProtocol.Command(BaseProtocol.AddressType.Device, 'R', 'I', typeof(byte), 1, typeof(BaseProtocol.IntensityReadData));
+			public static readonly BaseProtocol.Command AcquireSpectrum            = new BaseProtocol.Command(BaseProtocol.AddressType.DEV_ADDRESS, 'A', 'S', typeof(byte[]), 3, typeof(byte));
+			public static readonly BaseProtocol.Command ReadIntensity              = new BaseProtocol.Command(BaseProtocol.AddressType.DEV_ADDRESS, 'R', 'I', typeof(byte), 1, typeof(BaseProtocol.IntensityReadData));
 
-			public static readonly BaseProtocol.Command SetMaintenanceMode         = new BaseProtocol.Command(BaseProtocol.AddressType.Device, 'M', 'M', typeof(byte[]), 20, null);
-			public static readonly BaseProtocol.Command ReadLookupTable            = new BaseProtocol.Command(BaseProtocol.AddressType.Device, 'R', 'L', typeof(byte), 1, typeof(BaseProtocol.LutReadData));
-			public static readonly BaseProtocol.Command WriteLookupTable           = new BaseProtocol.Command(BaseProtocol.AddressType.Device, 'L', 'W', typeof(BaseProtocol.LutWriteData), (ushort)Marshal.SizeOf(typeof(BaseProtocol.LutWriteData)), null);
-			public static readonly BaseProtocol.Command ReadMsaFactor              = new BaseProtocol.Command(BaseProtocol.AddressType.Device, 'S', 'Y', null, 0, typeof(ushort));
-			public static readonly BaseProtocol.Command WriteMsaFactor             = new BaseProtocol.Command(BaseProtocol.AddressType.Device, 'S', 'X', typeof(ushort), 2, null);
-			public static readonly BaseProtocol.Command ReadFirmwareInfo           = new BaseProtocol.Command(BaseProtocol.AddressType.Device, 'V', 'R', null, 0, typeof(BaseProtocol.FirmwareInfoReadData));
+			public static readonly BaseProtocol.Command SetMaintenanceMode         = new BaseProtocol.Command(BaseProtocol.AddressType.DEV_ADDRESS, 'M', 'M', typeof(byte[]), 20, null);
+			public static readonly BaseProtocol.Command ReadLookupTable            = new BaseProtocol.Command(BaseProtocol.AddressType.DEV_ADDRESS, 'R', 'L', typeof(byte), 1, typeof(BaseProtocol.LutReadData));
+			public static readonly BaseProtocol.Command WriteLookupTable           = new BaseProtocol.Command(BaseProtocol.AddressType.DEV_ADDRESS, 'L', 'W', typeof(BaseProtocol.LutWriteData), (ushort)Marshal.SizeOf(typeof(BaseProtocol.LutWriteData)), null);
+			public static readonly BaseProtocol.Command ReadMsaFactor              = new BaseProtocol.Command(BaseProtocol.AddressType.DEV_ADDRESS, 'S', 'Y', null, 0, typeof(ushort));
+			public static readonly BaseProtocol.Command WriteMsaFactor             = new BaseProtocol.Command(BaseProtocol.AddressType.DEV_ADDRESS, 'S', 'X', typeof(ushort), 2, null);
+			public static readonly BaseProtocol.Command ReadFirmwareInfo           = new BaseProtocol.Command(BaseProtocol.AddressType.DEV_ADDRESS, 'V', 'R', null, 0, typeof(BaseProtocol.FirmwareInfoReadData));
 
 			public static readonly BaseProtocol.Command DetectPeripheral           = new BaseProtocol.Command(BaseProtocol.AddressType.Peripheral, 'F', 'D', null, 0, typeof(BaseProtocol.PeripheralInfoReadData));
 			public static readonly BaseProtocol.Command PeripheralConnect          = new BaseProtocol.Command(BaseProtocol.AddressType.Peripheral, 'S', 'C', null, 0, typeof(byte));
@@ -389,7 +389,7 @@ namespace Obrinex.SGS.SgsNt
 				spectrum.AverageCount        = (int)CurrentConfig.Average;
 				spectrum.SpectrumType        = SpectrumType.Single;
 
-				if (IsFinder) spectrum.ProbeType = ProbeType.Finder;
+				if (IsFinder) spectrum.ProbeType = ProbeType.FinderStandard;
 
 				spectrum.Timestamp      = now;
 				spectrum.Id             = "1_" + now.ToString("yyyy-MM-dd_HH-mm-ss_") + info.SerialNumber;
@@ -612,10 +612,10 @@ namespace Obrinex.SGS.SgsNt
 							spectrum.LutTimestamp       = LutTimestamp.ToString("yyyy-MM-ddTHH:mm:sszzz");
 							spectrum.SpectralResolution = HardwareProperties.SpectralResolution;
 							spectrum.AverageCount       = (int)CurrentConfig.Average;
-							spectrum.SpectrumType       = SpectrumType.Timed;
+							spectrum.SpectrumType       = SpectrumType.Stream;
 							spectrum.AddData            = add_data;
 
-							if (IsFinder) spectrum.ProbeType = ProbeType.Finder;
+							if (IsFinder) spectrum.ProbeType = ProbeType.FinderStandard;
 
 							spectrum.Id             = "5_stream" + info.SerialNumber;
 							spectrum.Label          = Enum.GetName(typeof(State), State.Stream) + " " + CurrentConfig.Name;

@@ -267,7 +267,7 @@ namespace Obrinex.Spectroscopy.ReferenceChecks
 			double intensity_max  = EXTERNAL_INTERT_WHITE_INTENSITY_MAX_THRESHOLD;
 			double correlation    = EXTERNAL_WHITE_CORRELATION_THRESHOLD;
 
-			if (this.SpectrumProcessor.ReferenceWheelVersion == ReferenceWheelVersion.TiO2)
+			if (this.SpectrumProcessor.ReferenceWheelVersion == ReferenceWheelVersion.TitaniumDioxide)
 			{
 				correlation = EXTERNAL_WHITE_CORRELATION_THRESHOLD_TIO2;
 			}
@@ -334,7 +334,7 @@ namespace Obrinex.Spectroscopy.ReferenceChecks
 		{
 			double correlation    = EXTERNAL_WHITE_CORRELATION_THRESHOLD_SAMPLE_SPINNER;
 
-			if (this.SpectrumProcessor.ReferenceWheelVersion == ReferenceWheelVersion.TiO2)
+			if (this.SpectrumProcessor.ReferenceWheelVersion == ReferenceWheelVersion.TitaniumDioxide)
 			{
 				correlation = EXTERNAL_WHITE_CORRELATION_THRESHOLD_TIO2;
 			}
@@ -402,7 +402,7 @@ namespace Obrinex.Spectroscopy.ReferenceChecks
 		{
 			double correlation    = EXTERNAL_WHITE_CORRELATION_THRESHOLD;
 
-			if (this.SpectrumProcessor.ReferenceWheelVersion == ReferenceWheelVersion.TiO2)
+			if (this.SpectrumProcessor.ReferenceWheelVersion == ReferenceWheelVersion.TitaniumDioxide)
 			{
 				correlation = EXTERNAL_WHITE_CORRELATION_THRESHOLD_TIO2;
 			}

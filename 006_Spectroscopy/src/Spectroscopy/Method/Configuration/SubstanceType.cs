@@ -12,9 +12,5 @@ namespace Obrinex.Spectroscopy.Method
 
         Solid,
 
-        // Names used for the virtual "no identity" model class
-        MIXTURE     = NotMeasurable,
-        Any         = NotMeasurable,
-        Unspecified = NotMeasurable,
     }
 }

@@ -25,8 +25,6 @@ namespace Obrinex.Spectroscopy.Processing
         TitaniumDioxideZenithApoIdentES20,
         TitaniumDioxideOEM = 254,
         Auto               = 255,
-        TiO2               = TitaniumDioxide,
-        SgsNt_Standard     = TitaniumDioxideZenithFinderX,
     }
 
     public enum ExternalWhiteReferenceType

@@ -73,12 +73,12 @@ public class ExtendedCustomerSpectrumFileInfo : ExtendedSpectrumFileInfo
         this.Supplier               = spectrum.xSupplier();
         this.ExpiryDate             = spectrum.xExpiryDate();
 
-        if (this.ProbeType == ProbeType.Undefined)
+        if (this.ProbeType == ProbeType.Unknown)
         {
             // Backwards compatibility for spectra which have no info about the measurement device:
             // Older examples are defaulted to Zenith ATR, but DRIFT spectra are acquired with Zenith ATR as well.
             // Assuming DRIFT seems to be the better option from a scientific point in hindsight.
-            this.ProbeType = ProbeType.DRIFT;
+            this.ProbeType = ProbeType.FinderStandard;
         }
 
         this.SpectrumName = this.ValidationName;

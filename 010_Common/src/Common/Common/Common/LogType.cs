@@ -10,13 +10,6 @@ namespace Obrinex.Common.LogWriter
         Critical,
         Abort,
         Debug,
-
-        INFO          = Info,
-        WARNING       = Warning,
-        ERROR         = Error,
-        DEBUG         = Debug,
-        CriticalError = Critical,
-        Fatal         = Critical,
     }
 
     public enum LogLevelType

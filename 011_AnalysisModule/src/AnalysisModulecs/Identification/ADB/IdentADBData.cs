@@ -55,7 +55,7 @@ namespace Obrinex.AnalysisModule.Identification
 
         private void InitializeSubstanceSturcutures()
         {
-            LogWriter.AddEntry(LogType.DEBUG, Catalog.GetString("Initializing substance structure ..."), true);
+            LogWriter.AddEntry(LogType.Debug, Catalog.GetString("Initializing substance structure ..."), true);
             this.SubstanceStructure = Obrinex.Chemometrics.CID.SubstanceStructure.Structure.Read(this.IdentADBArgs.SubstanceStructureFile);
         }
     }

@@ -30,19 +30,19 @@ namespace Obrinex.AnalysisModule.Identification
         {
             if (this.ADBData.HasCustomClassifier == false)
             {
-                LogWriter.AddEntry(LogType.DEBUG, Catalog.GetString("No definition for custom classifier"), true);
+                LogWriter.AddEntry(LogType.Debug, Catalog.GetString("No definition for custom classifier"), true);
                 return;
             }
 
             this.Classifier = this.ADBData.CustomClassifierInstance;
             string message = string.Empty;
             message = string.Format(Catalog.GetString("Custom classifier test mode: {0}"), this.Classifier.IsTestMode);
-            LogWriter.AddEntry(LogType.DEBUG, message, true);
+            LogWriter.AddEntry(LogType.Debug, message, true);
 
             if (this.Classifier.GetInfo().Count == 0)
             {
                 message = string.Format(Catalog.GetString("Custom classifier has no classifiers."));
-                LogWriter.AddEntry(LogType.WARNING, message, true);
+                LogWriter.AddEntry(LogType.Warning, message, true);
                 return;
             }
 
@@ -55,12 +55,12 @@ namespace Obrinex.AnalysisModule.Identification
                 if (string.IsNullOrEmpty(customClassificationInfos[i].ParentModelName))
                 {
                     message = string.Format(Catalog.GetString("Custom classifier with parent model ID {0} has no reference to existing models."), customClassificationInfos[i].ModelClassId);
-                    LogWriter.AddEntry(LogType.WARNING, message, true);
+                    LogWriter.AddEntry(LogType.Warning, message, true);
                     continue;
                 }
 
                 message = string.Format(Catalog.GetString("Add custom classofier: {0}"), customClassificationInfos[i]);
-                LogWriter.AddEntry(LogType.DEBUG, message, true);
+                LogWriter.AddEntry(LogType.Debug, message, true);
             }
         }
 

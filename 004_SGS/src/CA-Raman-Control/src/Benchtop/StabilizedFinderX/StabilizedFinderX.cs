@@ -141,7 +141,7 @@ namespace Obrinex.SGS.Benchtop
 		{
 			Device = dev;
 			this.creator_name = creator_name ?? string.Empty;
-			ProbeType = ProbeType.FinderXProbe;
+			ProbeType = ProbeType.FinderXStandard;
 			SpectrumProcessor = new ReferenceBlockProcessor(creator_name);
 			ProcessorForCorrection = new ReferenceBlockProcessor(creator_name);
 
@@ -172,7 +172,7 @@ namespace Obrinex.SGS.Benchtop
 			Device.ReadStatus();
 			
 			Device.SetFinderPosition(4, idle_task_handler);
-			Device.SetFinderLightSource(true, idle_task_handler);
+			Device.SetFinderLightSource(true);
 			WaitForLightSource(this.LightSourceWaitSpan);
 
 			Device.SetFinderPosition(1, idle_task_handler);
@@ -182,10 +182,10 @@ namespace Obrinex.SGS.Benchtop
 			Device.CurrentConfig.Average = ReferencingAverage;
 			Device.WriteConfig();
 
-			Device.SetFinderLightSource(false, idle_task_handler);			
+			Device.SetFinderLightSource(false);			
 			System.Threading.Thread.Sleep(TimeSpan.FromMilliseconds(500));
 			dark_master = Device.Single(idle_task_handler);
-			Device.SetFinderLightSource(true, idle_task_handler);
+			Device.SetFinderLightSource(true);
 
 			Device.SetFinderPosition(4, idle_task_handler);
 			dark_master.SpectrumType = SpectrumType.InternalDark;
@@ -557,37 +557,37 @@ namespace Obrinex.SGS.Benchtop
 					spectrum_dir = "Dark";
 					break;
 
-				case SpectrumType.TfliTransflectanceInsert:
+				case SpectrumType.ExternalFluidWhite:
 					filename = SpectrumFileNames.GetExternalTransflectance(spectrum);
 					spectrum.Label += " " + Catalog.GetString("Transflectance insert");
 					spectrum_dir = "Transflectance Insert";
 					break;
 
-				case SpectrumType.SampleRaw:
+				case SpectrumType.SolidSpecimen:
 					filename = SpectrumFileNames.GetSample(spectrum);
 					spectrum.Label += " " + Catalog.GetString("Sample (solids)");
 					spectrum_dir = "Sample";
 					break;
 				
-				case SpectrumType.SampleRawFluid:
+				case SpectrumType.FluidSpecimen:
 					filename = SpectrumFileNames.GetSample(spectrum);
 					spectrum.Label += " " + Catalog.GetString("Sample (liquids)");
 					spectrum_dir = "Sample";
 					break;
 
-				case SpectrumType.Fix2GlassReference:
+				case SpectrumType.ReferenceSet:
 					invoke_save_spectrum = false;
 					filename = name;
 					spectrum_dir = "ReferenceSet";
 					filename += ".csv";
 					break;
 
-				case SpectrumType.SampleProcessed:
+				case SpectrumType.ProcessedSolidSpecimen:
 					filename = SpectrumFileNames.GetSample(spectrum);
 					spectrum_dir = "Processed";
 					break;
 
-				case SpectrumType.SampleProcessedLiquid:
+				case SpectrumType.ProcessedFluidSpecimen:
 					filename = SpectrumFileNames.GetSample(spectrum);
 					spectrum_dir = "Processed";
 					break;

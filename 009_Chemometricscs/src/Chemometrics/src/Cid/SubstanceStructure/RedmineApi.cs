@@ -605,7 +605,7 @@ namespace Obrinex.Chemometrics.CID.SubstanceStructure
                 if (substance.SubstanceClassId != sample.SubstanceClassId)
                 {
                     string message = string.Format(Catalog.GetString("Sample issue has not the same substance class as the parent substance issue: {0}"), sample.ToString());
-                    LogWriter.AddEntry(LogType.Fatal, message, true);
+                    LogWriter.AddEntry(LogType.Critical, message, true);
                 }
             }
 

@@ -164,19 +164,19 @@ namespace Obrinex.Chemometrics.IO.ApoIdent
 
         public AcquisitionType ReadAcquisitionType(Spectrum spectrum)
         {
-            if (spectrum.ProbeType == ProbeType.RamanFiberInsert || spectrum.ProbeType == ProbeType.TransmissionInsert)
+            if (spectrum.ProbeType == ProbeType.FinderInsert || spectrum.ProbeType == ProbeType.FinderSDInsert)
             {
-                if (spectrum.SpectrumType == SpectrumType.Substance)
+                if (spectrum.SpectrumType == SpectrumType.SolidSpecimen)
                     return AcquisitionType.SampleInsert;
 
                 throw new Exception(string.Format(Catalog.GetString("Spectrum {0} with ProbeType …Insert has invalid SpectrumType {1}."), spectrum.FileInfo.Name, spectrum.SpectrumType));
             }
 
-            if (spectrum.ProbeType == ProbeType.RamanSpot || spectrum.ProbeType == ProbeType.TransmissiveRaman || spectrum.ProbeType == ProbeType.SpotBreakDetection)
+            if (spectrum.ProbeType == ProbeType.FinderStandard || spectrum.ProbeType == ProbeType.FinderSDStandard || spectrum.ProbeType == ProbeType.FinderSDSampleSpinner)
             {
-                if (spectrum.SpectrumType == SpectrumType.Substance)
+                if (spectrum.SpectrumType == SpectrumType.SolidSpecimen)
                     return AcquisitionType.DiffuseReflectance;
-                if (spectrum.SpectrumType == SpectrumType.Material)
+                if (spectrum.SpectrumType == SpectrumType.FluidSpecimen)
                     return AcquisitionType.Transflectance;
 
                 if (this is ExtendedCustomerSpectrumFileInfo)
