@@ -64,6 +64,9 @@ namespace Obrinex.Tests.Spectroscopy
             string path = Path.Combine(dir, "abc-001");
             CSV.Write(spectrum, path);
             Assert.True(File.Exists(path + ".csv"));
+            string text = File.ReadAllText(path + ".csv");
+            Assert.Contains("ProcessedSolidSpecimen", text);
+            Assert.Contains("FinderSDInsert", text);
 
             Spectrum read = CSV.Read(path + ".csv");
 

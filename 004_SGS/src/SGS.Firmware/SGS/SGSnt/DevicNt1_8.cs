@@ -94,8 +94,8 @@ namespace Obrinex.SGS.SgsNt
       switch (Info.DeviceType)
       {
         case DeviceType.Sgs1900: 
-        case DeviceType.Apo: 
-        case DeviceType.FinderApo:
+        case DeviceType.ApoIdent: 
+        case DeviceType.ApoIdent2X:
           CanReadExtendedData = false;
           FinderPositionType = Benchtop.FinderPositionType.FinderWheelPosition;
           break;
@@ -220,8 +220,8 @@ namespace Obrinex.SGS.SgsNt
       switch (info.DeviceType) 
       {
         case DeviceType.Sgs1900: 
-        case DeviceType.Apo: 
-        case DeviceType.FinderApo:
+        case DeviceType.ApoIdent: 
+        case DeviceType.ApoIdent2X:
           CanReadExtendedData = false;
           break;
 
@@ -241,8 +241,8 @@ namespace Obrinex.SGS.SgsNt
       switch (info.DeviceType)
       {
         case DeviceType.Sgs1900: 
-        case DeviceType.Apo: 
-        case DeviceType.FinderApo:
+        case DeviceType.ApoIdent: 
+        case DeviceType.ApoIdent2X:
           ReadSpectrumApoIdent(out lambdas, out intensities, out add_data, out lut, out average, idle_task);
           break;
 
@@ -259,8 +259,8 @@ namespace Obrinex.SGS.SgsNt
       switch (info.DeviceType)
       {
         case DeviceType.Sgs1900: 
-        case DeviceType.Apo: 
-        case DeviceType.FinderApo:
+        case DeviceType.ApoIdent: 
+        case DeviceType.ApoIdent2X:
           return FinderButtonPressedApoIdent();
 
         case DeviceType.FinderX:
@@ -445,8 +445,8 @@ namespace Obrinex.SGS.SgsNt
       switch (info.DeviceType)
       {
         case DeviceType.Sgs1900: 
-        case DeviceType.Apo: 
-        case DeviceType.FinderApo:
+        case DeviceType.ApoIdent: 
+        case DeviceType.ApoIdent2X:
           InitHeatersApoIdent();
           break;
 
@@ -463,8 +463,8 @@ namespace Obrinex.SGS.SgsNt
       switch (info.DeviceType)
       {
         case DeviceType.Sgs1900: 
-        case DeviceType.Apo: 
-        case DeviceType.FinderApo:
+        case DeviceType.ApoIdent: 
+        case DeviceType.ApoIdent2X:
           InitPeripheryApoIdent();
           break;
 

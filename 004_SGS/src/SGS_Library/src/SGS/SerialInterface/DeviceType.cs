@@ -13,10 +13,6 @@ namespace Obrinex.SGS.SerialInterface
         [StringValue("Calibration Device")] CalibrationDevice = 6,
         [StringValue("ApoIdent")]       ApoIdent         = 7,
         [StringValue("ApoIdent")]       ApoIdent2X       = 8,
-        [StringValue("Finder X")]       FinderX          = 9,
-
-        // Names used by the SGS-NT devices
-        [StringValue("ApoIdent")]       Apo              = ApoIdent,
-        [StringValue("ApoIdent")]       FinderApo        = ApoIdent2X
+        [StringValue("Finder X")]       FinderX          = 9
     }
 }
