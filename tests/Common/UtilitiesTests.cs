@@ -73,6 +73,28 @@ namespace Obrinex.Tests.Common
         }
 
         [Fact]
+        public void SmallUtilities()
+        {
+            var crop = new Rectangle(1.5, 2, 30, 40.25);
+            Assert.Equal(crop, Rectangle.FromXwtRectangle(crop.ToXwtRectangle()));
+
+            Assert.Contains("henrylamotte", Obrinex.Common.Pharmacy.Producer.GetAsList(to_lower_case: true, without_spaces: true));
+
+            Assert.False(string.IsNullOrEmpty(Obrinex.Common.OperatingSystem.GetDescription()));
+            if (File.Exists("/etc/debian_version"))
+            {
+                Assert.Equal(File.ReadAllText("/etc/debian_version").Trim(), Obrinex.Common.OperatingSystem.GetDebianVersion());
+            }
+
+            var dir = Directory.CreateTempSubdirectory("fileio").FullName;
+            var file = Path.Combine(dir, "list.txt");
+            Obrinex.Unix.FileIO.WriteLines(new[] { "a", "b" }, file);
+            Assert.Equal("a\nb\n", Obrinex.Unix.FileIO.ReadFileToEnd(file).Replace("\r", ""));
+            Assert.Equal(0, Obrinex.Unix.Syscall.symlink(file, Path.Combine(dir, "link.txt")));
+            Assert.Equal("list.txt", Path.GetFileName(new FileInfo(Path.Combine(dir, "link.txt")).LinkTarget));
+        }
+
+        [Fact]
         public void ChecksumOfAnInstallationDetectsChangedFiles()
         {
             var dir = Directory.CreateTempSubdirectory("install").FullName;
