@@ -52,7 +52,7 @@ namespace Obrinex.Tests.Server
             string classifier_file = Path.Combine(Source.Root, "CustomClassifier.dll");
             File.Copy(Path.Combine(AppContext.BaseDirectory, "CustomClassifier.dll"), classifier_file);
 
-            Compile(Source.Args("--custom-classifier-file", classifier_file));
+            Compile(Source.Args("--custom-classifier-file", classifier_file, "--activate-log", "--list-accessed-devices", "--list-no-accessed-devices"));
 
             Server = new ServerProcess("identserver", Path.Combine(Source.Root, "tmp", Obrinex.Common.DefaultNames.IdentServer.PRODUCTNAME, "InstallData"));
             Server.Start(port => Client(port).Ping() != null, "--activate-server-log", debug: false);
@@ -157,6 +157,14 @@ namespace Obrinex.Tests.Server
 
             auth.ModelClassName = "Paracetamol";
             Assert.Throws<RpcException>(() => Module.Service.GetModelClass(auth));
+        }
+
+        [Fact]
+        public void CompilerListsWhatTheAccessDefinitionsGrant()
+        {
+            string log = File.ReadAllText(Path.Combine(Module.Source.OutDir, "module.log"));
+            Assert.Contains($"Device {IdentModuleSource.SERIAL} can access some model class.", log);
+            Assert.Contains($"Device {IdentModuleSource.SERIAL_NO_ACCESS} cannot access any model class.", log);
         }
 
         [Fact]
