@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using Obrinex.AnalysisModule.Compiler;
 using Obrinex.AnalysisModule.Identification;
-using Obrinex.Common.IO;
 using Obrinex.Common.LogWriter;
 using Obrinex.Unix;
 using static Obrinex.Common.Cryptography.StandardAes;
@@ -35,28 +34,7 @@ namespace Obrinex.IdentCompiler
         public static void Run(IdentADBArgs args)
         {
             var compiler = new IdentModuleCompiler(args);
-
-            compiler.CreateServerDTmpir(args.TemplateDir);
-            compiler.CheckVersion();
-            compiler.CreateADB(compiler.ADBData.OutFileSuffix);
-            compiler.SaveADB();
-            compiler.CopyValidationDocuments();
-            compiler.CopyAdditionalTestDocuments();
-            compiler.InitializeServerDlls();
-            compiler.GetVersionFromServer();
-            compiler.WriteServerInfo();
-            compiler.WriteVersions();
-
-            if (string.IsNullOrEmpty(compiler.ADBData.OutName))
-            {
-                compiler.ADBData.OutName = FileIOHelper.ConvertToValidFilename(compiler.ADBData.OutFileSuffix + "-" + compiler.ServerInfo.Version.FullVersion);
-                compiler.ADBData.CheckOverwriting();
-            }
-
-            compiler.MsiCreator = new IdentMsiCreator(compiler.ADBData, compiler.ServerInfo);
-            compiler.MsiCreator.CreateLicenseFiles();
-            compiler.CreateMsiInstaller();
-            compiler.CreateOutput();
+            compiler.Compile(args.TemplateDir, () => new IdentMsiCreator(compiler.ADBData, compiler.ServerInfo));
         }
 
         protected override CryptorArgs InitializeCryptorArgs()

@@ -19,28 +19,7 @@ namespace Obrinex.QuantifierCompiler
         public static void Run(QuantifierADBArgs args)
         {
             var compiler = new QuantifierModuleCompiler(args);
-
-            compiler.CreateServerDTmpir(args.TemplateDir);
-            compiler.CheckVersion();
-            compiler.CreateADB(compiler.ADBData.OutFileSuffix);
-            compiler.SaveADB();
-            compiler.CopyValidationDocuments();
-            compiler.CopyAdditionalTestDocuments();
-            compiler.InitializeServerDlls();
-            compiler.GetVersionFromServer();
-            compiler.WriteServerInfo();
-            compiler.WriteVersions();
-
-            if (string.IsNullOrEmpty(compiler.ADBData.OutName))
-            {
-                compiler.ADBData.OutName = FileIOHelper.ConvertToValidFilename(compiler.ADBData.OutFileSuffix + "-" + compiler.ServerInfo.Version.FullVersion);
-                compiler.ADBData.CheckOverwriting();
-            }
-
-            compiler.MsiCreator = new QuantifierMsiCreator(compiler.ADBData, compiler.ServerInfo);
-            compiler.MsiCreator.CreateLicenseFiles();
-            compiler.CreateMsiInstaller();
-            compiler.CreateOutput();
+            compiler.Compile(args.TemplateDir, () => new QuantifierMsiCreator(compiler.ADBData, compiler.ServerInfo));
         }
 
         protected override CryptorArgs InitializeCryptorArgs()

@@ -22,6 +22,32 @@ namespace Obrinex.AnalysisModule.Compiler {
 
         protected CompilerTemplate() { }
 
+        /// <summary>
+        /// Compiles the module: the steps in their order; the installer is made by the MsiCreator the module asks for.
+        /// </summary>
+        protected void Compile(string template_dir, Func<MsiCreator> create_msi_creator) {
+            CreateServerDTmpir(template_dir);
+            CheckVersion();
+            CreateADB(ADBData.OutFileSuffix);
+            SaveADB();
+            CopyValidationDocuments();
+            CopyAdditionalTestDocuments();
+            InitializeServerDlls();
+            GetVersionFromServer();
+            WriteServerInfo();
+            WriteVersions();
+
+            if (string.IsNullOrEmpty(ADBData.OutName)) {
+                ADBData.OutName = FileIOHelper.ConvertToValidFilename(ADBData.OutFileSuffix + "-" + ServerInfo.Version.FullVersion);
+                ADBData.CheckOverwriting();
+            }
+
+            MsiCreator = create_msi_creator();
+            MsiCreator.CreateLicenseFiles();
+            CreateMsiInstaller();
+            CreateOutput();
+        }
+
         public void SaveADB() {
             LogWriter.AddEntry(LogType.Info, Catalog.GetString("Saving encrypted access database ..."));
             ADB.Write(ADBData);
