@@ -69,22 +69,9 @@ namespace Obrinex.IdentCompiler
             }
         }
 
-        /// <summary>
-        /// Copies the server program and the assemblies it needs, which stand beside this program, into the install data.
-        /// </summary>
         protected override void InitializeServerDlls()
         {
-            LogWriter.AddEntry(LogType.Info, Catalog.GetString("Copying server files ..."));
-            string source_dir = AppContext.BaseDirectory;
-
-            foreach (string file in Directory.GetFiles(source_dir))
-            {
-                string name = Path.GetFileName(file);
-                if (name.EndsWith(".dll", StringComparison.Ordinal) || name.StartsWith(ServerName + ".", StringComparison.Ordinal) || name == ServerName)
-                {
-                    File.Copy(file, Path.Combine(ADBData.TmpInstallDataDir, name), true);
-                }
-            }
+            CopyServerFiles();
         }
     }
 }

@@ -72,21 +72,9 @@ namespace Obrinex.QuantifierCompiler
             File.Copy(file, Path.Combine(dir, FileIOHelper.ConvertToValidFilename(model_class_name) + ".pdf"), true);
         }
 
-        /// <summary>
-        /// Copies the server program and the assemblies it needs, which stand beside this program, into the install data.
-        /// </summary>
         protected override void InitializeServerDlls()
         {
-            LogWriter.AddEntry(LogType.Info, Catalog.GetString("Copying server files ..."));
-
-            foreach (string file in Directory.GetFiles(AppContext.BaseDirectory))
-            {
-                string name = Path.GetFileName(file);
-                if (name.EndsWith(".dll", StringComparison.Ordinal) || name.StartsWith(ServerName + ".", StringComparison.Ordinal) || name == ServerName)
-                {
-                    File.Copy(file, Path.Combine(ADBData.TmpInstallDataDir, name), true);
-                }
-            }
+            CopyServerFiles();
         }
     }
 }

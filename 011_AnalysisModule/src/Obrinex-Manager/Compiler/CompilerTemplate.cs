@@ -77,6 +77,20 @@ namespace Obrinex.AnalysisModule.Compiler {
 
         protected abstract void InitializeServerDlls();
 
+        /// <summary>
+        /// Copies the server program and the assemblies it needs, which stand beside the compiler, into the install data.
+        /// </summary>
+        protected void CopyServerFiles() {
+            LogWriter.AddEntry(LogType.Info, Catalog.GetString("Copying server files ..."));
+
+            foreach (string file in Directory.GetFiles(AppContext.BaseDirectory)) {
+                string name = Path.GetFileName(file);
+                if (name.EndsWith(".dll", StringComparison.Ordinal) || name.StartsWith(ServerName + ".", StringComparison.Ordinal) || name == ServerName) {
+                    File.Copy(file, Path.Combine(ADBData.TmpInstallDataDir, name), true);
+                }
+            }
+        }
+
         protected virtual void WriteServerInfo() {
             ServerInfo.ModelClassNames.AddRange(ADB.ModelClassTable.Keys);
             string message = string.Format(
