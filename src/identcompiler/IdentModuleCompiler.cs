@@ -69,6 +69,32 @@ namespace Obrinex.IdentCompiler
             }
         }
 
+        /// <summary>
+        /// Copies additional-tests.pdf and update-changes.pdf of --validation-doc-dir, where present, to where the server reads them.
+        /// </summary>
+        protected override void CopyAdditionalTestDocuments()
+        {
+            base.CopyAdditionalTestDocuments();
+
+            if (string.IsNullOrEmpty(IdentADBData.ValidationDocDir))
+            {
+                return;
+            }
+
+            CopyDocument("additional-tests.pdf", ADBData.ADBAdditionalTestDocDir);
+            CopyDocument("update-changes.pdf", ADBData.ADBTmpDir);
+        }
+
+        private void CopyDocument(string name, string dir)
+        {
+            string file = Path.Combine(IdentADBData.ValidationDocDir, name);
+            if (File.Exists(file))
+            {
+                Directory.CreateDirectory(dir);
+                File.Copy(file, Path.Combine(dir, name), true);
+            }
+        }
+
         protected override void InitializeServerDlls()
         {
             CopyServerFiles();

@@ -169,6 +169,15 @@ namespace Obrinex.Tests.Compiler
         public void CompiledModuleIsServedToDevicesWithAccess()
         {
             using var source = new IdentModuleSource();
+            // a second model class with the same primary model
+            string structure_file = Path.Combine(source.ModelDir, IdentModuleADBData.MODEL_STRUCTURE_FILE);
+            var structure = Structure.Read(structure_file);
+            var tablets = new ModelClass(structure, "MC2", "MCK2", "Aspirin tablets");
+            tablets.ModelIds.Add("M1");
+            tablets.VisibleSubstanceIds.Add("S1");
+            structure.ModelClasses.Add(tablets);
+            Structure.Write(structure, structure_file);
+
             Compile(source.Args(), install_dir => Serve(source, install_dir));
         }
 
@@ -198,10 +207,24 @@ namespace Obrinex.Tests.Compiler
             Assert.Matches(@"^0\.0\.0-2026-01-\d{4,6}$", AnalysisServerInfo.Read(Path.Combine(adb_dir, "module-version.xml")).Version.FullVersion);
 
             var adb = new IdentServerADB(adb_dir);
+            Assert.False(Open(adb, source, IdentModuleSource.SERIAL_NO_ACCESS).AccessDatabase.HasAccess);
+
+            // a granted device that skipped its challenge
+            var skipped = new AuthentificationSet
+            {
+                Serial = IdentModuleSource.SERIAL,
+                AccessDatabase = new AccessDatabaseInfo("ADB", AccessDatabaseType.Master, AnalysisType.Identification) { DeviceKey = new byte[71] }
+            };
+            Assert.ThrowsAny<Exception>(() => adb.GetModelClassNames(skipped));
+
             var auth = Open(adb, source, IdentModuleSource.SERIAL);
             Assert.True(auth.AccessDatabase.HasAccess);
             auth.AccessDatabase.DeviceKey = IdentModuleSource.Respond(source.Device, auth.AccessDatabase.DeviceKey);
-            Assert.Equal(new[] { "Aspirin" }, adb.GetModelClassNames(auth));
+            Assert.Equal(new[] { "Aspirin", "Aspirin tablets" }, adb.GetModelClassNames(auth).OrderBy(n => n));
+
+            // the class whose model entry was not the encrypted one first, on this fresh server
+            auth.ModelClassName = "Aspirin tablets";
+            Assert.Equal("Test model", Classify(adb, auth).IdentifierName);
             auth.ModelClassName = "Aspirin";
             var model_class = (IdentModelClass)adb.GetModelClass(auth);
             Assert.Equal("A", model_class.Classifications.Single().Substances.Single().Samples.Single().Id);
@@ -211,9 +234,6 @@ namespace Obrinex.Tests.Compiler
             var forged = Open(adb, source, IdentModuleSource.SERIAL);
             forged.AccessDatabase.DeviceKey = IdentModuleSource.Respond(source.MasterKey, forged.AccessDatabase.DeviceKey);
             Assert.ThrowsAny<Exception>(() => adb.GetModelClassNames(forged));
-
-            var other = Open(adb, source, IdentModuleSource.SERIAL_NO_ACCESS);
-            Assert.False(other.AccessDatabase.HasAccess);
         }
 
         [Theory]

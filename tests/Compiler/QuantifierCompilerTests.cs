@@ -46,6 +46,12 @@ namespace Obrinex.Tests.Compiler
                         DeviceKey = IdentModuleSource.Respond(source.MasterKey, adb.GetMasterChallenge())
                     }
                 };
+                adb.Open(new AuthentificationSet { Serial = "X0000000", AccessDatabase = auth.AccessDatabase });
+
+                // a granted device that skipped its challenge
+                var skipped = new AuthentificationSet { Serial = IdentModuleSource.SERIAL, AccessDatabase = new AccessDatabaseInfo("ADB", AccessDatabaseType.Master, AnalysisType.Quantification) { DeviceKey = new byte[71] } };
+                Assert.ThrowsAny<Exception>(() => adb.GetModelClassNames(skipped));
+
                 adb.Open(auth);
                 auth.AccessDatabase.DeviceKey = IdentModuleSource.Respond(source.Device, auth.AccessDatabase.DeviceKey);
 

@@ -52,9 +52,19 @@ namespace Obrinex.Tests.Server
             string classifier_file = Path.Combine(Source.Root, "CustomClassifier.dll");
             File.Copy(Path.Combine(AppContext.BaseDirectory, "CustomClassifier.dll"), classifier_file);
 
+            File.WriteAllText(Path.Combine(Source.ValidationDocDir, "additional-tests.pdf"), "%PDF-1.4 additional tests");
+            File.WriteAllText(Path.Combine(Source.ValidationDocDir, "update-changes.pdf"), "%PDF-1.4 update changes");
+
             Compile(Source.Args("--custom-classifier-file", classifier_file, "--activate-log", "--list-accessed-devices", "--list-no-accessed-devices"));
 
-            Server = new ServerProcess("identserver", Path.Combine(Source.Root, "tmp", Obrinex.Common.DefaultNames.IdentServer.PRODUCTNAME, "InstallData"));
+            // installed from its setup, as a user does: <name>.exe DIR
+            string setup_dir = Path.Combine(Source.Root, "setup");
+            using (var setup = Process.Start(Path.Combine(Source.OutDir, "module.exe"), setup_dir))
+            {
+                setup.WaitForExit();
+                Assert.Equal(0, setup.ExitCode);
+            }
+            Server = new ServerProcess("identserver", Path.Combine(setup_dir, "Program Files", "Obrinex", "IdentModule"));
             Server.Start(port => Client(port).Ping() != null, "--activate-server-log", debug: false);
         }
 
@@ -257,8 +267,8 @@ namespace Obrinex.Tests.Server
             var auth = Module.Open(IdentModuleSource.SERIAL);
             auth.ModelClassName = "Aspirin";
             Assert.Equal("%PDF-1.4 validation", Encoding.ASCII.GetString(Module.Service.GetValidationDocument(auth)));
-            Assert.Empty(Module.Service.GetAdditionalTestPdf());
-            Assert.Empty(Module.Service.GetUpdateChangesFile());
+            Assert.Equal("%PDF-1.4 additional tests", Encoding.ASCII.GetString(Module.Service.GetAdditionalTestPdf()));
+            Assert.Equal("%PDF-1.4 update changes", Encoding.ASCII.GetString(Module.Service.GetUpdateChangesFile()));
 
             Assert.Equal(File.ReadAllBytes(Path.Combine(Module.Server.InstallDir, "license.txt")), Module.Service.GetLicense());
             Assert.NotEmpty(Module.Service.GetLicense());
@@ -266,6 +276,33 @@ namespace Obrinex.Tests.Server
             Assert.Equal(Module.Server.Port, info.PortNumber);
             Assert.Equal(new[] { "Aspirin", CompiledIdentModule.CUSTOM_CLASS }, info.ModelClassNames.OrderBy(n => n));
             Assert.Contains(Module.Service.GetLogfiles().Values, log => Encoding.UTF8.GetString(log).Contains("GetServerInfo() called"));
+        }
+
+        [Fact]
+        public void ModuleInstallsTheServerProgram()
+        {
+            Assert.True(File.Exists(Path.Combine(Module.Server.InstallDir, "Messages", "de_DE", "LC_MESSAGES", "Obrinex.mo")));
+            Assert.False(File.Exists(Path.Combine(Module.Server.InstallDir, "identcompiler.dll")));
+
+            using var help = Module.Server.Run("--help", lang: "de_DE.UTF-8");
+            Assert.True(help.WaitForExit(60000));
+            help.WaitForExit();
+            Assert.Contains("Einen eigenen TCP-PORT angeben", Module.Server.Output.ToString());
+        }
+
+        [Fact]
+        public void RefusesToStartWithAChangedLicense()
+        {
+            string install_dir = Directory.CreateTempSubdirectory("identserver").FullName;
+            Obrinex.Common.IO.FileIOHelper.CopyDirectory(Module.Server.InstallDir, install_dir);
+            File.AppendAllText(Path.Combine(install_dir, "license.txt"), "changed");
+
+            using var server = new ServerProcess("identserver", install_dir);
+            using var run = server.Run($"--port {server.Port}", debug: false);
+            Assert.True(run.WaitForExit(60000));
+            run.WaitForExit();
+            Assert.Equal(1, run.ExitCode);
+            Directory.Delete(install_dir, true);
         }
     }
 }

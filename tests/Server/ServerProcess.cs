@@ -15,8 +15,8 @@ namespace Obrinex.Tests.Server
             InstallDir = install_dir ?? Directory.CreateTempSubdirectory(program).FullName;
             Port       = FreePort();
 
-            // the server's own files, as an install puts them
-            foreach (var file in Directory.GetFiles(AppContext.BaseDirectory))
+            // the server's own files, as an install puts them (an installed module brings its own)
+            foreach (var file in install_dir == null ? Directory.GetFiles(AppContext.BaseDirectory) : [])
             {
                 var name = Path.GetFileName(file);
                 if (name.EndsWith(".dll") || name.StartsWith(program + "."))
@@ -37,7 +37,7 @@ namespace Obrinex.Tests.Server
 
         public Process Run(string arguments, bool debug = true, string lang = null)
         {
-            var info = new ProcessStartInfo("dotnet", $"{Path.Combine(InstallDir, Program + ".dll")} {arguments}")
+            var info = new ProcessStartInfo("dotnet", $"\"{Path.Combine(InstallDir, Program + ".dll")}\" {arguments}")
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError  = true,

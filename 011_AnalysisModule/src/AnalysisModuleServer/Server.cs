@@ -226,7 +226,7 @@ namespace Obrinex.AnalysisModule.Server
           return;
         }
 
-        if(deviceEntry.LastAccessTime < DateTime.Now.AddHours(5))
+        if(deviceEntry.LastAccessTime <= DateTime.Now && deviceEntry.LastAccessTime > DateTime.Now.AddHours(-5))
         {
           // within last 5 hours we use the same authentication
           return;

@@ -23,6 +23,7 @@ namespace Obrinex.AnalysisModule.Access
         {
             var encryptor = new FileEncryptor(adb_data);
             encryptor.EncryptModels();
+            encryptor.SetFileNames(adb_data.ModelTable.Values);
             encryptor.AddDeviceKeys();
         }
         #endregion
@@ -55,6 +56,22 @@ namespace Obrinex.AnalysisModule.Access
                 LogWriter.AddEntry(LogType.Debug, string.Format(Catalog.GetString("Encrypting model {0} ..."), source), true);
                 Encrypt(this.ADBData.ModelDir[source], Path.Combine(this.ADBData.ADBTmpDir, entry.FileName), file_key);
                 this.FileKeys.Add(entry.Id, file_key);
+            }
+        }
+
+        /// <summary>
+        /// Gives every entry of a model, wherever the model table names it, the name of the model's encrypted file.
+        /// </summary>
+        private void SetFileNames(IEnumerable<ModelCryptorEntry> entries)
+        {
+            foreach (var entry in entries)
+            {
+                if (this.ADBData.FlattenModelTable.TryGetValue(entry.Id, out ModelCryptorEntry encrypted))
+                {
+                    entry.FileName = encrypted.FileName;
+                }
+
+                this.SetFileNames(entry.SubModels);
             }
         }
 

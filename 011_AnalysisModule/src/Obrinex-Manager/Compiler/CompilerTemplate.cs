@@ -35,7 +35,6 @@ namespace Obrinex.AnalysisModule.Compiler {
             InitializeServerDlls();
             GetVersionFromServer();
             WriteServerInfo();
-            WriteVersions();
 
             if (string.IsNullOrEmpty(ADBData.OutName)) {
                 ADBData.OutName = FileIOHelper.ConvertToValidFilename(ADBData.OutFileSuffix + "-" + ServerInfo.Version.FullVersion);
@@ -44,6 +43,7 @@ namespace Obrinex.AnalysisModule.Compiler {
 
             MsiCreator = create_msi_creator();
             MsiCreator.CreateLicenseFiles();
+            WriteVersions();
             CreateMsiInstaller();
             CreateOutput();
         }
@@ -78,17 +78,11 @@ namespace Obrinex.AnalysisModule.Compiler {
         protected abstract void InitializeServerDlls();
 
         /// <summary>
-        /// Copies the server program and the assemblies it needs, which stand beside the compiler, into the install data.
+        /// Copies the server program's own files (its build output, in the folder Server/ServerName beside the compiler) into the install data.
         /// </summary>
         protected void CopyServerFiles() {
             LogWriter.AddEntry(LogType.Info, Catalog.GetString("Copying server files ..."));
-
-            foreach (string file in Directory.GetFiles(AppContext.BaseDirectory)) {
-                string name = Path.GetFileName(file);
-                if (name.EndsWith(".dll", StringComparison.Ordinal) || name.StartsWith(ServerName + ".", StringComparison.Ordinal) || name == ServerName) {
-                    File.Copy(file, Path.Combine(ADBData.TmpInstallDataDir, name), true);
-                }
-            }
+            FileIOHelper.CopyDirectory(Path.Combine(AppContext.BaseDirectory, "Server", ServerName), ADBData.TmpInstallDataDir);
         }
 
         protected virtual void WriteServerInfo() {
