@@ -225,7 +225,7 @@ namespace SgsSimulator
         void Handshake(byte request)
         {
             switch (request) {
-                case 0x00: Send(new byte[] { 0, (byte)ProtocolMinor }); break;
+                case 0x00: Send(ProtocolMinor == 22 ? new byte[] { 0xc8, 0x16 } : new byte[] { 0, (byte)ProtocolMinor }); break;   // 0.22 reports 0xc816
                 case 0x01: Send(FirmwareVersion); break;
                 case 0x02: Send(ScanEngineVersion); break;
                 case 0x04: Send(HardwareVersion); break;
@@ -259,8 +259,8 @@ namespace SgsSimulator
                 // ----- writes: answered with a status byte -----
                 case "SC":
                 case "DC": Status(command, true); return;
-                case "CW": Samples = BitConverter.ToUInt16(payload, 0); Status(command, Samples > 0); return;
-                case "AW": Average = BitConverter.ToUInt16(payload, 0); Status(command, Average > 0); return;
+                case "CW": WriteCount(command, payload, count => Samples = count); return;
+                case "AW": WriteCount(command, payload, count => Average = count); return;
                 case "NW": DeviceName = Encoding.ASCII.GetString(payload); Status(command, true); return;
                 case "QW": OemSerial = Encoding.ASCII.GetString(payload).Trim(); Status(command, true); return;
                 case "MM": MaintenanceMode = payload.SequenceEqual(MaintenanceKey); Status(command, MaintenanceMode); return;
@@ -321,6 +321,16 @@ namespace SgsSimulator
                 return new byte[] { 0 };
             }
             return ProtocolMinor >= 20 ? new byte[] { 4, 3, 1, 1, 1, 0, 1, 0 } : new byte[] { 4, 3, 1, 1 };
+        }
+
+        // a count of 0 is refused, and the device keeps the one it had
+        void WriteCount(string command, byte[] payload, Action<ushort> write)
+        {
+            ushort count = BitConverter.ToUInt16(payload, 0);
+            if (count > 0) {
+                write(count);
+            }
+            Status(command, count > 0);
         }
 
         void Maintained(string command, Action write)

@@ -237,21 +237,25 @@ namespace Obrinex.Tests.Pls
         public void WrittenTemplateHeaderReadsBackUncalibrated()
         {
             var path = Path.Combine(Path.GetTempPath(), "pls_" + Guid.NewGuid().ToString("N") + ".template");
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
             try
             {
+                // written in the en-US template's own culture, whatever the current one is
+                System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
                 var template = new Template();
-                using (var stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(KnownTemplate("PLS1_Kernel", "Fat", "2", "1", "0-20", new[] { "1,2,3" }, "0.5"))))
+                using (var stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(KnownTemplate("PLS1_Kernel", "Fat", "1.1", "1", "0.5-99.5", new[] { "1,2,3" }, "0.5"))))
                     template.Read(stream);
                 template.Write(path);
 
                 var model = new Template().Read(path);
                 Assert.False(model.IsCalibrated);
                 Assert.Equal(new[] { 1100.0, 1101, 1102 }, model.Wavelengths);
-                Assert.Equal((2.0, 1.0, 20.0), (model.CorrSlope[0], model.CorrBias[0], model.PredictionLimit[0][1]));
+                Assert.Equal((1.1, 1.0, 0.5, 99.5), (model.CorrSlope[0], model.CorrBias[0], model.PredictionLimit[0][0], model.PredictionLimit[0][1]));
                 Assert.Equal(("Known", "PlsCalibrationLib", 1), (model.Identifier, model.RPackage, model.PlsDimension));
             }
             finally
             {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
                 File.Delete(path);
             }
         }

@@ -50,15 +50,16 @@ namespace Obrinex.Tests.Sgs
         }
 
         [Theory]
-        [InlineData(12)]
-        [InlineData(16)]
-        [InlineData(20)]
-        public void OpenAndSingleSpectrum(int protocol_minor)
+        [InlineData(12, 12)]
+        [InlineData(16, 16)]
+        [InlineData(20, 20)]
+        [InlineData(22, 0xc816)]    // protocol 0.22 reports 0xc816
+        public void OpenAndSingleSpectrum(int protocol_minor, int protocol_id)
         {
             var sim = Plug("SGS00042", protocol_minor);
             var dev = Open("SGS00042");
 
-            Assert.Equal(protocol_minor, dev.ProtocolVersion.Id);
+            Assert.Equal(protocol_id, dev.ProtocolVersion.Id);
             Assert.Equal("38.20", dev.FirmwareVersion);
             Assert.Equal((ushort)5000, sim.Samples);   // Open writes its default configuration
             Assert.Equal((ushort)500, sim.Average);
@@ -125,6 +126,11 @@ namespace Obrinex.Tests.Sgs
             Assert.Equal((ushort)2500, dev.ReadSampleCount());
 
             // less integration time, less signal
+            Assert.Equal(sim.Intensity(1450.0), dev.Single().RawIntensity.Y[450], 2);
+
+            // a sample count the device refuses: it keeps the one it had and measures with it
+            dev.WriteSampleCount(0);
+            Assert.Equal((ushort)2500, sim.Samples);
             Assert.Equal(sim.Intensity(1450.0), dev.Single().RawIntensity.Y[450], 2);
 
             dev.Close();

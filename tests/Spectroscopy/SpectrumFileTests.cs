@@ -96,6 +96,21 @@ namespace Obrinex.Tests.Spectroscopy
 
 
         [Fact]
+        public void Csv_RefusesACorruptDataLine()
+        {
+            string path = Path.Combine(dir, "corrupt.csv");
+            CSV.Write(Sample(), path);
+            var lines = File.ReadAllLines(path).ToList();
+            int data = lines.IndexOf("[Data]");
+            lines[data + 100] = "1500,0.3x";
+            File.WriteAllLines(path, lines);
+
+            var e = Assert.Throws<FormatException>(() => CSV.Read(path));
+            Assert.Contains("1500,0.3x", e.Message);
+        }
+
+
+        [Fact]
         public void DataContract_SpectrumRoundTripKeepsLinearDistortion()
         {
             Spectrum spectrum = Sample();

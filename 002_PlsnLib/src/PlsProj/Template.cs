@@ -1211,8 +1211,8 @@ namespace Obrinex.PlsnLib
             w.WriteLine(HEADER_PREFIX + " " + PRECONDITIONER    + "=" + Preprocessor);
             w.WriteLine(HEADER_PREFIX + " " + SG_PARAMETERS     + "=" + ConvertSgParametersToString());
             w.WriteLine(HEADER_PREFIX + " " + SAMPLE_REPRESENTATIVE + "=" + SampleRepresentative.ToString());
-            w.WriteLine(HEADER_PREFIX + " " + CORRECTION_SLOPE  + "=" + string.Join(TemplateListSepRegex.ToString(), CorrectionSlopes));
-            w.WriteLine(HEADER_PREFIX + " " + CORRECTION_BIAS   + "=" + string.Join(TemplateListSepRegex.ToString(), CorrectionBiases));
+            w.WriteLine(HEADER_PREFIX + " " + CORRECTION_SLOPE  + "=" + string.Join(TemplateListSepRegex.ToString(), CorrectionSlopes.Select(v => v.ToString(TemplateCulture))));
+            w.WriteLine(HEADER_PREFIX + " " + CORRECTION_BIAS   + "=" + string.Join(TemplateListSepRegex.ToString(), CorrectionBiases.Select(v => v.ToString(TemplateCulture))));
             w.WriteLine(HEADER_PREFIX + " " + PROPERTY_NAME     + "=" + string.Join(TemplateListSepRegex.ToString(), PropertyNames));
             w.WriteLine(HEADER_PREFIX + " " + PROPERTY_UNIT     + "=" + string.Join(TemplateListSepRegex.ToString(), PropertyUnits));
             w.WriteLine(HEADER_PREFIX + " " + PREDICTION_LIMIT  + "=" + ConvertPredictionLimitToString());
@@ -1220,10 +1220,10 @@ namespace Obrinex.PlsnLib
             w.WriteLine(HEADER_PREFIX + " " + CROSS_VALIDATION  + "=" + CrossValidation);
             w.WriteLine(HEADER_PREFIX + " " + NO_SEGMENTS       + "=" + string.Join(TemplateListSepRegex.ToString(), new List<int>(SegmentCounts).ConvertAll<string>(delegate (int i) { return i.ToString(); }).ToArray()));
             w.WriteLine(HEADER_PREFIX + " " + NO_REPETITIONS    + "=" + RepetitionCounts);
-            w.WriteLine(HEADER_PREFIX + " " + T_OUTLIER_THRESHOLD + "=" + TOutlierThreshold);
-            w.WriteLine(HEADER_PREFIX + " " + D_OUTLIER_THRESHOLD + "=" + DOutlierThreshold);
-            w.WriteLine(HEADER_PREFIX + " " + H_OUTLIER_THRESHOLD + "=" + HOutlierThreshold);
-            w.WriteLine(HEADER_PREFIX + " " + S_OUTLIER_THRESHOLD + "=" + SOutlierThreshold);
+            w.WriteLine(HEADER_PREFIX + " " + T_OUTLIER_THRESHOLD + "=" + TOutlierThreshold.ToString(TemplateCulture));
+            w.WriteLine(HEADER_PREFIX + " " + D_OUTLIER_THRESHOLD + "=" + DOutlierThreshold.ToString(TemplateCulture));
+            w.WriteLine(HEADER_PREFIX + " " + H_OUTLIER_THRESHOLD + "=" + HOutlierThreshold.ToString(TemplateCulture));
+            w.WriteLine(HEADER_PREFIX + " " + S_OUTLIER_THRESHOLD + "=" + SOutlierThreshold.ToString(TemplateCulture));
             w.WriteLine(HEADER_PREFIX + " " + R_PACKAGE           + "=" + RPackage);
             w.WriteLine(HEADER_PREFIX + " " + PLS_COMPONENTS      + "=" + PlsDimension);
             w.WriteLine(HEADER_PREFIX + " " + MAX_PLS_COMPONENTS  + "=" + MaxPlsDimension);
@@ -1297,7 +1297,7 @@ namespace Obrinex.PlsnLib
             StringBuilder sb = new StringBuilder();
 
             for ( int i = 0; i < PredictionLimits.Count; i++)
-                sb.AppendFormat("{0}-{1}{2}", PredictionLimits[i][0], PredictionLimits[i][1], TemplateCulture.TextInfo.ListSeparator);
+                sb.AppendFormat(TemplateCulture, "{0}-{1}{2}", PredictionLimits[i][0], PredictionLimits[i][1], TemplateCulture.TextInfo.ListSeparator);
 
             return sb.ToString();
         }

@@ -13,7 +13,12 @@ namespace Obrinex.Examples.IdentClient
     {
         public static int Main(string[] args)
         {
-            int port = args.Length > 0 ? int.Parse(args[0]) : DefaultServerConfigurations.IdentModuleConfig.Port;
+            int port = DefaultServerConfigurations.IdentModuleConfig.Port;
+            if (args.Length > 1 || (args.Length == 1 && !int.TryParse(args[0], out port)))
+            {
+                Console.Error.WriteLine("Usage: identclient [PORT]");
+                return 1;
+            }
             var connector = new IdentModuleConnector(new GrpcClientConfiguration { Port = port });
             connector.ErrorReceived += (s, e) => Console.Error.WriteLine("{0}: {1}", connector.State.Header, connector.State.Message);
 
@@ -29,6 +34,11 @@ namespace Obrinex.Examples.IdentClient
             {
                 device.Open();
                 connector.Start();
+                if (!connector.IsConnected)
+                {
+                    // the connector's error handler has printed its State message
+                    return 1;
+                }
                 connector.RegisterDevice(device);
                 connector.LoadModelClassData();
                 if (!connector.HasModelData)

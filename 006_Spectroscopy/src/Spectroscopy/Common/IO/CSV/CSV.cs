@@ -505,8 +505,12 @@ namespace Obrinex.Spectroscopy.IO
                 var x = new List<double>();
                 var y = new List<double>();
 
-                while (position < lines.Count && IsDataLine(lines[position]))
+                // a data block ends at the file's end or at the next block ("[...]"); any other line in it must be data
+                while (position < lines.Count && ! lines[position].StartsWith("[", StringComparison.Ordinal))
                 {
+                    if (! IsDataLine(lines[position]))
+                        throw new FormatException(string.Format(Catalog.GetString("Invalid data line '{0}' in spectrum file."), lines[position]));
+
                     string[] values = SplitDataLine(lines[position]);
                     x.Add(ParseNumber(values[0]));
                     y.Add(ParseNumber(values[1]));
