@@ -300,7 +300,7 @@ namespace Obrinex.Unix
                     catch
                     {
                     }
-                }) : Directory.Delete, path);
+                }) : p => Directory.Delete(p, recursively), path);
         }
 
         [Obsolete("FIXME: Will be removed soon.")]
