@@ -349,7 +349,7 @@ namespace Obrinex.PlsnLib
                                         string tmp = strs[i_invalidChars];                //  logging purpose only
 
                                         for (int invalidCharsIndex = 0; invalidCharsIndex < invalidChars.Length; invalidCharsIndex++)
-                                            strs[i_invalidChars] = Regex.Replace(strs[i_invalidChars], invalidChars[invalidCharsIndex].ToString(), string.Empty);
+                                            strs[i_invalidChars] = Regex.Replace(strs[i_invalidChars], Regex.Escape(invalidChars[invalidCharsIndex].ToString()), string.Empty);
 
                                         LogWriter.AddEntry(LogType.Warning, strs[i_invalidChars], Catalog.GetString("Property name"), Catalog.GetString("in model template file"), string.Format(Catalog.GetString("Renamed due to forbidden characters. Former name: '{0}'"), tmp), false);
                                     }
@@ -394,7 +394,7 @@ namespace Obrinex.PlsnLib
                             {
                                 double[] prediction_limit_double = new double[2];
 
-                                string[] limits_string = prediction_limit_strings[i_prediction_limit_strings].Trim().Split("-".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                                string[] limits_string = SplitPredictionLimit(prediction_limit_strings[i_prediction_limit_strings].Trim());
 
                                 if (!double.TryParse(limits_string[0], NumberStyles.Any, TemplateCulture, out prediction_limit_double[0]))
                                     throw new ArgumentException(string.Format(Catalog.GetString("Wrong prediction limit format '{0}' in template file."), limits_string[0]));
@@ -894,7 +894,7 @@ namespace Obrinex.PlsnLib
 
             ScoreMatrix = new DenseMatrix(NoObservationsCount, MaxPlsDimension);
 
-            int max = line_index + MaxPlsDimension;    // number of lines with data
+            int max = line_index + NoObservationsCount;    // number of lines with data
 
             while (line_index < max)
             {
@@ -963,9 +963,9 @@ namespace Obrinex.PlsnLib
             if (string.IsNullOrEmpty(lines[line_index]) || lines[line_index].Equals("\n"))
                 throw new Exception(Catalog.GetString("Cannot read Ymeans vector"));
 
-            YMeansMatrix = new DenseMatrix(1, Wavelengths.Count);
+            YMeansMatrix = new DenseMatrix(1, PropertyNames.Count);
 
-            var ymeans_row = new double[Wavelengths.Count];
+            var ymeans_row = new double[PropertyNames.Count];
 
             for (int max = line_index + 1; line_index < max; line_index++)
             {
@@ -1195,6 +1195,15 @@ namespace Obrinex.PlsnLib
             NoObservationsCount = int.Parse(lines[line_index], NumberStyles.AllowLeadingSign | NumberStyles.AllowExponent, TemplateCulture);
 
             return ++line_index;
+        }
+
+        private static string[] SplitPredictionLimit(string s)
+        {
+            for (int i = 1; i < s.Length; i++)
+                if (s[i] == '-' && s[i - 1] != '-' && char.ToUpperInvariant(s[i - 1]) != 'E')
+                    return [s.Substring(0, i), s.Substring(i + 1)];
+
+            return [s];
         }
 
         public void Write(string file_path)
