@@ -638,8 +638,8 @@ public abstract class PlsModel: IPlsModel, IChemometryCalc
 
 			performance.R2 = 1 - pl_error.DotProduct(pl_error) / this.PlsSampleSet.GetPropertySst (p, on_sample_mean);
 
-			performance.Isv = this.Bs[this.PlsDimension].RowSums ().First ();
-			performance.Irv = ((DoubleMatrix)this.Bs[this.PlsDimension].PointwiseMultiply (this.Bs [this.PlsDimension])).RowSums ().PointwiseSqrt ().First ();
+			performance.Isv = this.Bs[this.PlsDimension].RowSums ()[property_count];
+			performance.Irv = ((DoubleMatrix)this.Bs[this.PlsDimension].PointwiseMultiply (this.Bs [this.PlsDimension])).RowSums ().PointwiseSqrt ()[property_count];
 
 			performance.PropertySpan = this.PropertySpanValidation (property_count, performance);
 
