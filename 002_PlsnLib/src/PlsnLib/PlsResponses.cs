@@ -194,7 +194,7 @@ namespace Obrinex.PlsnLib {
 					} else {
 						var i = 0;
 						foreach (var property_response in response.Value.PropertyResponses) {
-							str.Append($"{culture.TextInfo.ListSeparator}{response.Value.Signs[i]}{property_response.Value.ToString("F2", culture)}");
+							str.Append($"{culture.TextInfo.ListSeparator}{response.Value.Signs[i]}{property_response.Value.ToString("F2", culture)}{culture.TextInfo.ListSeparator}");
 							i++;
 						}
 						str.Append($"{culture.TextInfo.ListSeparator}{response.Value.GetOutlierString()}");
