@@ -102,7 +102,7 @@ public partial class PropertyList
 
         for (int j = 0; j < invalid.Length; ++j)
         {
-          splitted[i] = Regex.Replace(splitted[i], invalid[j].ToString(), string.Empty);
+          splitted[i] = Regex.Replace(splitted[i], Regex.Escape(invalid[j].ToString()), string.Empty);
         }
 
         LogWriter.AddEntry(LogType.Warning,
@@ -164,7 +164,7 @@ public partial class PropertyList
           else
           {
             values.Add(double.Parse(splitted[i].Trim(),
-                  NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent,
+                  NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent,
                   Culture));
           }
         }
