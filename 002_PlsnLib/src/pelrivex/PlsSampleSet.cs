@@ -244,7 +244,8 @@ namespace Obrinex.PlsnLib
             }
 
 
-            for (int i = 0; i < SampleSets.Count; i++)
+            Dictionary<string, PlsSampleSet.SampleSet> renamed_sets = new Dictionary<string, PlsSampleSet.SampleSet>();
+            for (int i = 0; i < keys.Count; i++)
             {
                 List<string> spectrum_keys = new List<string>();
                 PlsSampleSet.SampleSet entry = SampleSets[keys[i]];
@@ -271,9 +272,10 @@ namespace Obrinex.PlsnLib
                 }
 
                 SampleSets.Remove(keys[i]);
-                SampleSets.Add(id_counter.ToString(), entry);
+                renamed_sets.Add(id_counter.ToString(), entry);
                 id_counter++;
             }
+            SampleSets = renamed_sets;
 
             // Write renamed spectra as csv and PLS properties file.
             WriteCsv(out_dir_path);
