@@ -1356,7 +1356,7 @@ namespace Obrinex.SGS
                 if (lambda[i] > HardwareProperties.MaxWavelength)
                     break;
 
-                count = i - idxMin + 1;
+                count = i + 1;
             }
 
             double max_intensity = 4.114999999999999;
