@@ -264,8 +264,14 @@ namespace Obrinex.SGS.Benchtop.FinderButtonPolling
                 System.Threading.Tasks.Task.Run(() => 
                 {
                     Console.WriteLine("FinderButton start measure cycle");
-                    MeasurementStarted?.Invoke(this, new MeasurementStartedEventArgs(before_measuring_started_needed));
-                    LeaveMeasureCycle();
+                    try
+                    {
+                        MeasurementStarted?.Invoke(this, new MeasurementStartedEventArgs(before_measuring_started_needed));
+                    }
+                    finally
+                    {
+                        LeaveMeasureCycle();
+                    }
                 });
             }
         }
