@@ -63,7 +63,7 @@ namespace Obrinex.SGS.IO
 				sw.WriteLine("# {0}={1}", Parser.Timestamp, lut.Timestamp.ToString(Parser.DateTimeFormat));
 				sw.WriteLine("# {0}={1}", Parser.LutOffset, lut.Offset);
 				sw.WriteLine("# {0}={1}", Parser.AcquisitionOffset, lut.AcquisitionOffset);
-				sw.WriteLine("# {0}={1}", Parser.MsaFactor, lut.MsaFactor);
+				sw.WriteLine(String.Format(culture, "# {0}={1}", Parser.MsaFactor, lut.MsaFactor));
 				sw.WriteLine("# {0}={1}.{2}", Parser.FirmwareVersion, lut.FirmwareVersion.Major, lut.FirmwareVersion.Minor);
 				sw.WriteLine("# {0}={1}.{2}", Parser.ScanEngineVersion, lut.ScanEngineVersion.Major, lut.ScanEngineVersion.Minor);
 
@@ -71,10 +71,10 @@ namespace Obrinex.SGS.IO
 				{
 					sw.WriteLine("# {0}={1}", Parser.AcquisitionChannelMask, lut.AcquisitionChannelMask);
 					sw.WriteLine("# {0}={1}", Parser.SkipCount, lut.SkipCount);
-					sw.WriteLine("# {0}={1}", Parser.MinWavelength, lut.MinWavelength);
-					sw.WriteLine("# {0}={1}", Parser.MaxWavelength, lut.MaxWavelength);
-					sw.WriteLine("# {0}={1}", Parser.Increment, lut.Increment);
-					sw.WriteLine("# {0}={1}", Parser.ExtensionRange, lut.ExtensionRange);
+					sw.WriteLine(String.Format(culture, "# {0}={1}", Parser.MinWavelength, lut.MinWavelength));
+					sw.WriteLine(String.Format(culture, "# {0}={1}", Parser.MaxWavelength, lut.MaxWavelength));
+					sw.WriteLine(String.Format(culture, "# {0}={1}", Parser.Increment, lut.Increment));
+					sw.WriteLine(String.Format(culture, "# {0}={1}", Parser.ExtensionRange, lut.ExtensionRange));
 					sw.WriteLine("# {0}={1}", Parser.DarkIntensityEndpoint, lut.DarkIntensityEndpoint);
 				}
 
