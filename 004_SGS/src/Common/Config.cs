@@ -206,6 +206,8 @@ namespace Obrinex.SGS.Common
                 Grid = config.Grid;
                 Samples = config.Samples;
                 Frequency = config.Frequency;
+                SampleRate = config.SampleRate;
+                Verbose = config.Verbose;
                 QuickAverage = config.QuickAverage;
                 QuickSamples = config.QuickSamples;
                 adc_correction = config.AdcCorrection;
