@@ -389,7 +389,7 @@ namespace Obrinex.SGS.Benchtop
 
             try
             {
-                while (__stop_request == false)
+                while (__stop_request == false || State == StateType.Close)
                 {
                     // Set State to Unknown if communication has been interrupted
                     if (__finder.Device.GetState() == Common.Spectrometer.State.Unknown)
@@ -497,7 +497,15 @@ namespace Obrinex.SGS.Benchtop
 
                 State = StateType.WaitForLightSource;
                 UpdateStatus();
-                Thread.Sleep(1000);
+                lock (this)
+                {
+                    Monitor.Wait(this, 1000);
+                }
+            }
+
+            if (State == StateType.Close)
+            {
+                return;
             }
 
             State = StateType.DarkIntensity;
@@ -1190,6 +1198,16 @@ namespace Obrinex.SGS.Benchtop
                     break;
                 }
 
+                if (TransflectanceMode == true && __current_transflectance_reference_spectrum == null)
+                {
+                    if (Exception != null)
+                    {
+                        Exception(new InvalidOperationException(Catalog.GetString("Cannot acquire specimen in transflectance mode: No transflectance reference available.")));
+                    }
+
+                    break;
+                }
+
                 Spectrum white, dark, oxid;
                 lock (this)
                 {
@@ -1285,6 +1303,7 @@ namespace Obrinex.SGS.Benchtop
                 catch (MaxIterationNumberException)
                 {
                     i--;
+                    __current_int_oxid = null;
 
                     if (NewInfo != null)
                     {
