@@ -294,7 +294,8 @@ namespace Obrinex.SGS.SerialInterface.USB
                     {
                         throw;
                     }
-                    // otherwise: do nothing
+                    // otherwise: no more data
+                    tmp_buffer = null;
                 }
 
                 var read_bytes = tmp_buffer;
