@@ -68,15 +68,16 @@ namespace Obrinex.SGS.Benchtop.FinderSetup
                     return deserialized_finder_config;
                 }
             }
-            catch (FormatException)
+            catch (InvalidOperationException ex) when (ex.InnerException is FormatException)
             {
                 // Backwards compatibility for decimal numbers in XML file (values must be multiplied by 10 to recover original numbers)
                 var xmlText = File.ReadAllText(file_path);
 
                 var matches = Regex.Matches(xmlText, @">[0-9]+\.*[0-9]*<");
 
-                foreach (var m in matches)
+                for (int i = matches.Count - 1; i >= 0; i--)
                 {
+                    var m = matches[i];
                     double newValue;
 
                     string[] tmp = m.ToString().Replace("<", "").Replace(">", "").Split('.');
@@ -93,7 +94,7 @@ namespace Obrinex.SGS.Benchtop.FinderSetup
                         throw new NotSupportedException("Bugfixing for decimal numbers with more than one digits after decimal separator is not supported.");
                     }
 
-                    xmlText = xmlText.Replace(m.ToString(), ">" + newValue.ToString("f0") + "<");
+                    xmlText = xmlText.Remove(m.Index, m.Length).Insert(m.Index, ">" + newValue.ToString("f0") + "<");
                 }
 
                 XmlSerializer xmlSerializer = new XmlSerializer(typeof(FinderConfig));
