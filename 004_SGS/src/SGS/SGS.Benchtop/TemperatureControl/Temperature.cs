@@ -56,13 +56,12 @@ namespace Obrinex.SGS.Benchtop.TemperatureControl
                 if (relevant.Count() < 2)
                     return double.NaN;
 
-                var x = Enumerable.Range(1, relevant.Count()).Select(i => (double)i).ToArray();
+                var x = Temperatures.Where(t => t.Key >= past).Select(t => (t.Key - past).TotalHours).ToArray();
 
                 var ds = new DataSet(x, relevant);
                 var m = ds.LinearRegression().Slope;
 
-                var dt = (Temperatures.Keys.Last() - Temperatures.Keys.First(d => d > past));
-                return m / dt.TotalHours;
+                return m;
             }
         }
 
