@@ -263,7 +263,7 @@ namespace Obrinex.SGS.SerialInterface.USB
 
         private int GetTransferTimeout(int number_of_bytes)
         {
-            double block_timeout = 1 / (Port.BaudRate / 8);
+            double block_timeout = 1000.0d * number_of_bytes / (Port.BaudRate / 8.0d);
             double factor = 2.0d;
             int result = (int) (block_timeout * factor);
 
@@ -343,9 +343,6 @@ namespace Obrinex.SGS.SerialInterface.USB
             }
             data_len += 4;
 
-            const int MAX_NUM_TRIES = 5;
-            int num_tries = 0;
-            timeout /= 5;
             do
             {
                 try
@@ -366,12 +363,8 @@ namespace Obrinex.SGS.SerialInterface.USB
                 }
                 catch (Exception ex)
                 {
-                    num_tries++;
-                    if (num_tries > MAX_NUM_TRIES)
-                        throw;
-
-                    Console.WriteLine(String.Format(Catalog.GetString("Cannot read device response (try again): {0}"), ex.Message));
-                    continue;
+                    Console.WriteLine(String.Format(Catalog.GetString("Cannot read device response: {0}"), ex.Message));
+                    throw;
                 }
             } while (true);
         }
@@ -416,14 +409,19 @@ namespace Obrinex.SGS.SerialInterface.USB
             byte[] firmware_version = new byte[2];
             byte[] code_version = new byte[2];
             byte[] hw_version = new byte[2];
-            raspian_com.Write(new byte[]{ 1 });
-            firmware_version = raspian_com.ReadBlocking(2, timeout, null);
-            raspian_com.Write(new byte[]{ 2 });
-            code_version = raspian_com.ReadBlocking(2, timeout, null);
-            raspian_com.Write(new byte[]{ 4 });
-            hw_version = raspian_com.ReadBlocking(2, timeout, null);
-
-            raspian_com.Close();
+            try
+            {
+                raspian_com.Write(new byte[]{ 1 });
+                firmware_version = raspian_com.ReadBlocking(2, timeout, null);
+                raspian_com.Write(new byte[]{ 2 });
+                code_version = raspian_com.ReadBlocking(2, timeout, null);
+                raspian_com.Write(new byte[]{ 4 });
+                hw_version = raspian_com.ReadBlocking(2, timeout, null);
+            }
+            finally
+            {
+                raspian_com.Close();
+            }
 
             Console.WriteLine("Protocol version: {0}.{1}", version[0], version[1]);
             Console.WriteLine("Firmware version: {0}.{1}", firmware_version[0], firmware_version[1]);
