@@ -244,7 +244,7 @@ namespace Obrinex.SGS.SerialInterface.USB
         }
       }
 
-      return (uint)written;
+      return (uint)size;
     }
 
     internal static VersionInfo GetVersionInfo(DeviceInfo info, bool disable_timeout)
@@ -287,16 +287,21 @@ namespace Obrinex.SGS.SerialInterface.USB
       byte[] scan_lib = new byte[2];
       byte[] hw = new byte[2];
 
-      spi.Write(new byte[] { 0x1 });
-      fw = spi.ReadBlocking(2, timeout);
+      try
+      {
+        spi.Write(new byte[] { 0x1 });
+        fw = spi.ReadBlocking(2, timeout);
 
-      spi.Write(new byte[] { 0x2 });
-      scan_lib = spi.ReadBlocking(2, timeout);
+        spi.Write(new byte[] { 0x2 });
+        scan_lib = spi.ReadBlocking(2, timeout);
 
-      spi.Write(new byte[] { 0x4 });
-      hw = spi.ReadBlocking(2, timeout);
-
-      spi.Close();
+        spi.Write(new byte[] { 0x4 });
+        hw = spi.ReadBlocking(2, timeout);
+      }
+      finally
+      {
+        spi.Close();
+      }
 
       Console.WriteLine($"Protocol version: {protocol[0]}.{protocol[1]}");
       Console.WriteLine($"Firmware version: {fw[0]}.{fw[1]}");
