@@ -1685,6 +1685,7 @@ namespace Obrinex.SGS.Benchtop
 
                     switch (ProbeType)
                     {
+                        case Obrinex.Spectroscopy.ProbeType.StandardMode:
                         case Obrinex.Spectroscopy.ProbeType.InVialMode:
                         case Obrinex.Spectroscopy.ProbeType.SpinnerMode:
                         case Obrinex.Spectroscopy.ProbeType.SampleSpinnerMode:
