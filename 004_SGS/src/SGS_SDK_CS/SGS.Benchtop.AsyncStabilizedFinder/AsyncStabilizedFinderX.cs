@@ -92,7 +92,7 @@ namespace Obrinex.SGS.Benchtop
 
 			try
 			{
-				while(!__stop_request)
+				while(!__stop_request || State == StateType.Close)
 				{
 					Console.WriteLine("AsyncStabilizedFinder.__DoRunDeviceLoop(): Current state is " + State.ToString());
 
@@ -1109,6 +1109,9 @@ namespace Obrinex.SGS.Benchtop
 						__AcquireDarkIntensity();
 			}
 
+			if(State == StateType.Close)
+				return;
+
 			switch(__acquisition_type)
 			{
 			case AcquisitionType.IntDark:
@@ -1193,9 +1196,13 @@ namespace Obrinex.SGS.Benchtop
 					State = StateType.WaitForLightSource;
 
 				UpdateStatus();
-				Thread.Sleep(1000);
+				lock(this)
+					Monitor.Wait(this, 1000);
 			}
 			sw.Stop();
+
+			if(State == StateType.Close)
+				return;
 
 			State = StateType.DarkIntensity;
 
