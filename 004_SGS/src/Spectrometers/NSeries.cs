@@ -258,7 +258,7 @@ private void DoRunSingle(Object o)
 	try
 	{
 		var spectrum = Single(auto_finder_light);
-		spectrum_queue.Enqueue(spectrum);
+		if (spectrum != null) spectrum_queue.Enqueue(spectrum);
 	}
 	catch (Exception e)
 	{
@@ -291,7 +291,7 @@ public override Spectrum Single(bool auto_finder_light, IdleTaskHandler idle_tas
 			{
 				lock (current_spectrum_mutex)
 				{
-					spectrum = new Spectrum(current_spectrum);
+					if (current_spectrum != null) spectrum = new Spectrum(current_spectrum);
 				}
 
 				Thread.Sleep(50);
@@ -651,7 +651,7 @@ private void DoRunTimed()
 		{
 			// connected, firmware uploaded and startup (idle) finished
 
-			SetFinderLightSource(true, null);
+			if (control_pcb != null) SetFinderLightSource(true, null);
 
 
 			// set spectrometer to stream mode
@@ -751,7 +751,7 @@ private void DoRunTimed()
 							lock (this)
 							{
 								SetState(SGS.Common.Spectrometer.State.Idle);
-								SetFinderLightSource(false, null);
+								if (control_pcb != null) SetFinderLightSource(false, null);
 								SetState(SGS.Common.Spectrometer.State.Stream);
 							}
 
@@ -773,7 +773,7 @@ private void DoRunTimed()
 							lock (this)
 							{
 								SetState(SGS.Common.Spectrometer.State.Idle);
-								SetFinderLightSource(true, null);
+								if (control_pcb != null) SetFinderLightSource(true, null);
 								SetState(SGS.Common.Spectrometer.State.Stream);
 							}
 						}
@@ -792,7 +792,7 @@ private void DoRunTimed()
 			SetState(SGS.Common.Spectrometer.State.Idle);
 		}
 
-		SetFinderLightSource(false, null);
+		if (control_pcb != null) SetFinderLightSource(false, null);
 	}
 	catch (Exception e)
 	{
@@ -828,7 +828,7 @@ private void DoRunQuick()
 			WriteConfig(CurrentConfig);
 
 
-			SetFinderLightSource(true, null);
+			if (control_pcb != null) SetFinderLightSource(true, null);
 
 			// set spectrometer quick-stream
 			if (!SetState(SGS.Common.Spectrometer.State.QuickStream))
@@ -900,7 +900,7 @@ private void DoRunQuick()
 			SetState(SGS.Common.Spectrometer.State.Idle);
 		}
 
-		SetFinderLightSource(false, null);
+		if (control_pcb != null) SetFinderLightSource(false, null);
 
 		CurrentConfig = old_config;
 		old_config    = null;
@@ -908,6 +908,11 @@ private void DoRunQuick()
 	}
 	catch (Exception e)
 	{
+		if (old_config != null)
+		{
+			CurrentConfig = old_config;
+			old_config    = null;
+		}
 		ExceptionHandler(Catalog.GetString("Cannot read in quick-stream mode:") + " " + e.ToString(), e);
 	}
 }
