@@ -81,15 +81,6 @@ namespace Obrinex.SGS.SgsNt
 
 						if (!auto_init) return;
 
-						foreach (var channel in ACTIVE_CHANNELS) {
-							if (!lookup_tables.ContainsKey(channel)) {
-								lookup_tables.Add(channel, ReadLookupTable(channel));
-							}
-						}
-
-						HardwareProperties.MinWavelength = lookup_tables.Values.Select(l => l.MinWavelength).Min();
-						HardwareProperties.MaxWavelength = lookup_tables.Values.Select(l => l.MaxWavelength).Max();
-
 						scan_engine_msa_factor = ReadScanEngineMsaFactor();
 
 						// Connect
@@ -107,6 +98,15 @@ namespace Obrinex.SGS.SgsNt
 						BaseProtocol.FirmwareInfoReadData firmware_info = ReadFirmwareInfo();
 						firmware_version = $"{firmware_info.Major}.{firmware_info.Minor}.{firmware_info.Patch}";
 						firmware_revision = $"{firmware_info.Build}";
+
+						foreach (var channel in ACTIVE_CHANNELS) {
+							if (!lookup_tables.ContainsKey(channel)) {
+								lookup_tables.Add(channel, ReadLookupTable(channel));
+							}
+						}
+
+						HardwareProperties.MinWavelength = lookup_tables.Values.Select(l => l.MinWavelength).Min();
+						HardwareProperties.MaxWavelength = lookup_tables.Values.Select(l => l.MaxWavelength).Max();
 
 						lut_timestamp = lookup_tables.Values.First().Timestamp;
 
@@ -345,7 +345,7 @@ namespace Obrinex.SGS.SgsNt
 					// wait until spectrum is generated in the background
 					while (spectrum == null) {
 						lock (current_spectrum_mutex) {
-							spectrum = new Spectrum(current_spectrum);
+							if (current_spectrum != null) spectrum = new Spectrum(current_spectrum);
 						}
 						Thread.Sleep(50);
 					}
@@ -573,7 +573,7 @@ namespace Obrinex.SGS.SgsNt
 			try {
 				Spectrum spectrum = Single(auto_finder_light);
 
-				spectrum_queue.Enqueue(spectrum);
+				if (spectrum != null) spectrum_queue.Enqueue(spectrum);
 			} catch (Exception e) {
 				ExceptionHandler(Catalog.GetString("Cannot read single spectrum:") + " " + e.Message, e);
 			}
@@ -802,6 +802,11 @@ namespace Obrinex.SGS.SgsNt
 					WriteConfig(CurrentConfig);
 				}
 			} catch (Exception e) {
+				if (old_config != null) {
+					CurrentConfig = old_config;
+					old_config = null;
+				}
+				quick_stream_running = false;
 				ExceptionHandler(Catalog.GetString("Cannot read in quick-stream mode:") + " " + e.ToString(), e);
 			}
 		}
