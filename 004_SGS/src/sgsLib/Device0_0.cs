@@ -393,7 +393,10 @@ internal class Device0_0 : BaseDevice
     {
       Spectroscopy.Spectrum spectrum;
       spectrum = Single(auto_finder_light);
-      spectrum_queue.Enqueue(spectrum);
+      if (spectrum != null)
+      {
+        spectrum_queue.Enqueue(spectrum);
+      }
     }
     catch (Exception e)
     {
@@ -455,7 +458,10 @@ internal class Device0_0 : BaseDevice
         {
           lock (current_spectrum_mutex)
           {
-            spectrum = new Spectroscopy.Spectrum(current_spectrum);
+            if (current_spectrum != null)
+            {
+              spectrum = new Spectroscopy.Spectrum(current_spectrum);
+            }
           }
           System.Threading.Thread.Sleep(50);
         }
@@ -1175,6 +1181,11 @@ internal class Device0_0 : BaseDevice
     }
     catch (Exception e)
     {
+      if (old_config != null)
+      {
+        CurrentConfig = old_config;
+        old_config = null;
+      }
       ExceptionHandler(Unix.Catalog.GetString("Cannot read in quick-stream mode:") + " " + e.Message, e);
     }
   }
