@@ -18,6 +18,7 @@ public class CustomFilter
         return new CustomFilter {
             IdentifierName = this.IdentifierName,
             Id = this.Id,
+            Name = this.Name,
             AnalysisType = this.AnalysisType,
             Correleation = this.Correleation,
             CorrelationThreshold = this.CorrelationThreshold
