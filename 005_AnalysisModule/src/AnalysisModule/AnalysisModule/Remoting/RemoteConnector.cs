@@ -324,7 +324,7 @@ namespace Obrinex.AnalysisModule.Remoting
             {
                 State.Exception = e;
                 State.Header = Catalog.GetString("Device registration failed");
-                State.Message = string.Format(Catalog.GetString("The registration for device \"{0}\" failed: {1}"), this.Authentication.Serial, e);
+                State.Message = string.Format(Catalog.GetString("The registration for device \"{0}\" failed: {1}"), this.Authentication?.Serial, e);
                 CallErrorReceivedEvent();
             }
         }
