@@ -150,8 +150,7 @@ namespace Obrinex.AnalysisModule.NeighborResults
 		{
 			if (Count != 0)
 			{
-				int columns = ResultRows
-					.First()
+				int columns = result_row
 					.SingleResults
 					.Count;
 
