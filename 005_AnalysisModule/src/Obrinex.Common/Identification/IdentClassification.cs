@@ -75,7 +75,7 @@ namespace Obrinex.AnalysisModule.Identification
 			{
 				if (subst.IsVisible)
 				{
-					if (exclude_substance == null || exclude_substance.Id != subst.Id)
+					if ((exclude_substance == null || exclude_substance.Id != subst.Id) && !results.ContainsKey(subst.PrimaryDefaultName))
 					{
 						results.Add(subst.PrimaryDefaultName, subst.PrimaryLatinName);
 					}
