@@ -253,6 +253,10 @@ namespace Obrinex.Tests.Spectroscopy
                     Assert.True(System.Math.Abs(expected.Y[i] - read[k].Absorbance.Y[i]) < 1e-6);
             }
             Assert.True(read[1].Absorbance.Y[3] < 0);
+
+            // a series without metadata is linked in blocks too
+            Jcamp.Write(new[] { a, b }, null, null, path);
+            Assert.Equal(2, Jcamp.Read(path, out title).Length);
         }
 
 

@@ -212,7 +212,7 @@ namespace Obrinex.Spectroscopy.IO
 
 									for (int k = 2; k < dataPoints.Length; k++)
 									{
-										wavelengths.Add((wavelength + (k - 1) * deltaX) * xFactor);
+										wavelengths.Add(wavelength * xFactor + (k - 1) * deltaX);
 										if (isAbsorbance)
 										{
 											amplitudes.Add(double.Parse(dataPoints[k], CULTURE) * yFactor);
@@ -229,7 +229,7 @@ namespace Obrinex.Spectroscopy.IO
 								case "1/CM":
 								{
 									double cm = double.Parse(dataPoints[0], CULTURE);
-									wavelengths.Add((1e7 / cm) * xFactor);
+									wavelengths.Add(1e7 / (cm * xFactor));
 									if (isAbsorbance)
 									{
 										amplitudes.Add(double.Parse(dataPoints[1], CULTURE) * yFactor);
@@ -241,7 +241,7 @@ namespace Obrinex.Spectroscopy.IO
 
 									for (int k = 2; k < dataPoints.Length; k++)
 									{
-										wavelengths.Add((1e7 / ((cm + (k - 1) * deltaX) * xFactor)));
+										wavelengths.Add(1e7 / (cm * xFactor + (k - 1) * deltaX));
 										if (isAbsorbance)
 										{
 											amplitudes.Add(double.Parse(dataPoints[k], CULTURE) * yFactor);
@@ -353,7 +353,7 @@ namespace Obrinex.Spectroscopy.IO
 
 		public static void Write(IEnumerable<Spectrum> spectra, IEnumerable<Metadata>? metadatas, IEnumerable<JcampProperty>? properties, TextWriter text_writer)
 		{
-			bool isLinkString = metadatas != null && spectra.Count() > 1;
+			bool isLinkString = spectra.Count() > 1;
 
 			if (spectra.Where(s => s.HasAbsorbance).Count() < 1)
 			{
@@ -381,7 +381,7 @@ namespace Obrinex.Spectroscopy.IO
 				text_writer.WriteLine("##TITLE= {0}", seriesTitle);
 				text_writer.WriteLine("##JCAMP-DX= 4.24");
 				text_writer.WriteLine("##DATA TYPE= LINK");
-				text_writer.WriteLine("##BLOCKS= {0}", spectra.Count());
+				text_writer.WriteLine("##BLOCKS= {0}", spectra.Count(s => s.HasAbsorbance));
 				text_writer.WriteLine("##ORIGIN= {0}", originString);
 				text_writer.WriteLine("##OWNER= ");
 				text_writer.WriteLine("##DATE= {0}", DateTime.Now.ToString("yy/MM/dd", CULTURE));
@@ -706,7 +706,7 @@ namespace Obrinex.Spectroscopy.IO
 						{
 							for (int j = 0; j < indices.Count; j++)
 							{
-								if (unitNames[k] == unitNames[j])
+								if (unitNames.Count > 0 && unitNames[indices[k]] == unitNames[indices[j]])
 								{
 									unit_indices.Add(j); // count same units
 								}
