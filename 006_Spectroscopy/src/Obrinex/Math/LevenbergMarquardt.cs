@@ -133,7 +133,8 @@ namespace Obrinex.Spectroscopy.Math
                 if (gradient_norm <= optim_params.ToleranceGradient && gradient_norm <= optim_params.ToleranceGradient)
                 {
                     optim_results.TerminationType = TerminationType.GradientTolerance;
-                    optim_results.GradientNorm = gradient_norm;
+                    optim_results.Coefficients = (double [])coeff.Clone();
+                    return SetOptimResults(argument_norm, 0.0, 0.0, objective_function);
                 }
 
 
@@ -617,7 +618,7 @@ namespace Obrinex.Spectroscopy.Math
 
             for(int j=0; j<A.ColumnCount; j++)
                 if (Math.Abs(A[j, j]) < EPSILON && k == A.ColumnCount)
-                    k = j - 1;
+                    k = j;
 
             return k;
         }
