@@ -150,6 +150,8 @@ namespace Obrinex.Spectroscopy.ReferenceChecks
 				case ProbeType.FinderStandard:
 					return this.CheckStandardBlackReference(spectrum, throw_exception);
 
+				case ProbeType.FinderInsert:
+				case ProbeType.FinderSDInsert:
 				case ProbeType.FinderSDStandard:
 				case ProbeType.FinderSDSampleSpinner:
 					return this.CheckStandardBlackReference(spectrum, throw_exception);
