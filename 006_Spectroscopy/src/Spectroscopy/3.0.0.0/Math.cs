@@ -254,10 +254,10 @@ namespace Obrinex.Spectroscopy.Math
 				if(transformed_spectrum.HasDarkIntensity && transformed_spectrum.DarkIntensity.Intensity > Double.Epsilon)
 					throw (new Exception("Cannot transform absorbance spectrum with dark intensity greater epsilon."));
 
-				if(transformed_spectrum.HasWavelengthCorrection && transformed_spectrum.WavelengthCorrection.Corrections.Any(x => x > Double.Epsilon))
+				if(transformed_spectrum.HasWavelengthCorrection && transformed_spectrum.WavelengthCorrection.Corrections.Any(x => System.Math.Abs(x) > Double.Epsilon))
 					throw (new Exception("Cannot transform absorbance spectrum with wavelength corrections."));
 
-				if(transformed_spectrum.HasLinearDistortion && System.Math.Abs(transformed_spectrum.LinearDistortion.Factor - 1) > Double.Epsilon && transformed_spectrum.LinearDistortion.Offset > Double.Epsilon)
+				if(transformed_spectrum.HasLinearDistortion && (System.Math.Abs(transformed_spectrum.LinearDistortion.Factor - 1) > Double.Epsilon || System.Math.Abs(transformed_spectrum.LinearDistortion.Offset) > Double.Epsilon))
 					throw (new Exception("Cannot transform absorbance spectrum with linear distortion."));
 
 				var corr_ref       = Transform(transformed_spectrum.Absorbance, lower_bound, upper_bound, true) / transformed_spectrum.Absorbance.GetRange(lower_bound, upper_bound);
@@ -409,7 +409,7 @@ namespace Obrinex.Spectroscopy.Math
 
 			data.Add(matrix.Diagonal());
 
-			for(var o = 1; o < matrix.ColumnCount / 2 - 1; o++)
+			for(var o = 1; o < matrix.ColumnCount; o++)
 			{
 				var upper_diag = new List<Double>();
 				var lower_diag = new List<Double>();
@@ -573,7 +573,8 @@ namespace Obrinex.Spectroscopy.Math
 		public Object Clone()
 		{
 			return (new LinearTransformation(B.Clone() as MathNet.Numerics.LinearAlgebra.Double.Vector,
-			                                 F.Clone() as MathNet.Numerics.LinearAlgebra.Double.Matrix));
+			                                 F.Clone() as MathNet.Numerics.LinearAlgebra.Double.Matrix,
+			                                 WavelengthLimits));
 		}
 
 		public LinearTransformation CreateCopy()
