@@ -173,6 +173,13 @@ namespace Obrinex.Tests.Spectroscopy
             Assert.Equal(new[] { 850.0, 855.0 }, read.X);
             Assert.Equal(new[] { 0.00011, 0.00012 }, read.Y);
 
+            // a spectrum file's data set is its raw intensity, also where the ADC correction is written before it
+            Spectrum spectrum = Sample();
+            spectrum.AdcCorrection = new DataSet(new List<double> { 0, 100000 }, new List<double> { 0, 1000 });
+            CSV.Write(spectrum, Path.Combine(dir, "adc"));
+            using (var stream = File.OpenRead(Path.Combine(dir, "adc.csv"))) read = CSV.ReadDataSet(stream);
+            Assert.Equal(spectrum.RawIntensity.Y, read.Y);
+
             using (var stream = new MemoryStream(Encoding.UTF8.GetBytes("Id,x\n")))
                 Assert.Throws<FormatException>(() => CSV.ReadDataSet(stream));
             Assert.Throws<ArgumentNullException>(() => CSV.Read((Stream)null));

@@ -332,6 +332,13 @@ namespace Obrinex.Spectroscopy.IO
                         return data;
                     }
 
+                    if (line == ADC_CORRECTION)
+                    {
+                        position++;
+                        SkipData();
+                        continue;
+                    }
+
                     if (IsDataLine(line))
                         return ReadData();
 
