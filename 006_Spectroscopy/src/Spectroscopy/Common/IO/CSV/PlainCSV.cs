@@ -27,6 +27,7 @@ namespace Obrinex.Spectroscopy.IO
             {
                 Write(this.Data, file, append, mask_strings, console);
                 this.Data.Clear();
+                this.Count = 0;
             }
 
             public byte[] WriteToBufffer(bool mask_strings = true)
