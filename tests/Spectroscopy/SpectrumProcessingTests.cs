@@ -170,6 +170,23 @@ namespace Obrinex.Tests.Spectroscopy
 
             // interpolation of a line
             Assert.Equal(new[] { 2.25, 3.5 }, Make(x, w => w / 2 - 498).Interpolate(new[] { 1000.5, 1003.0 }).Y);
+
+            // the moving average keeps a constant, borders included
+            Assert.All(new DataSet(SpectrumFileTests.Wavelengths(1000, 1, 5), 3.0).Filter(3).Y, y => Assert.Equal(3.0, y));
+        }
+
+
+        [Fact]
+        public void DataSet_StatisticsSkipNaNAndFollowAddedPoints()
+        {
+            Assert.Equal(2.0, DataSet.Mean(new[] { 1.0, double.NaN, 3.0 }));
+            Assert.Equal(1.0, DataSet.Sigma(new[] { 1.0, double.NaN, 3.0 }));
+
+            var ds = new DataSet(new List<double> { 1, 2 }, new List<double> { 1, 5 });
+            Assert.Equal(5.0, ds.YMax());
+            ds.Add(3, 9);
+            Assert.Equal(3.0, ds.XMax());
+            Assert.Equal(9.0, ds.YMax());
         }
 
 

@@ -415,6 +415,20 @@ namespace Obrinex.Spectroscopy
 		{
 			X.Add(x);
 			Y.Add(y);
+			ResetCache();
+		}
+
+
+		/// <summary>
+		///   Resets the cached minimum, maximum and equidistance values.
+		/// </summary>
+		private void ResetCache()
+		{
+			__xmin = double.NaN;
+			__xmax = double.NaN;
+			__ymin = double.NaN;
+			__ymax = double.NaN;
+			is_1nm_equidistant = null;
 		}
 
 
@@ -429,6 +443,7 @@ namespace Obrinex.Spectroscopy
 		{
 			X.AddRange(ds.X);
 			Y.AddRange(ds.Y);
+			ResetCache();
 		}
 
 
@@ -448,6 +463,7 @@ namespace Obrinex.Spectroscopy
 			
 			X.RemoveAt(ix);
 			Y.RemoveAt(ix);
+			ResetCache();
 		}
 
 
@@ -490,6 +506,7 @@ namespace Obrinex.Spectroscopy
 			
 			X.RemoveRange(ix, count);
 			Y.RemoveRange(ix, count);
+			ResetCache();
 		}
 
 
@@ -1080,9 +1097,10 @@ namespace Obrinex.Spectroscopy
 					{
 						val += Y[i+j];
 					}
+					val /= window_size;
 				}
 				
-				ds_f.Add(X[i], val / window_size);
+				ds_f.Add(X[i], val);
 			}
 			
 			return ds_f;
@@ -1621,16 +1639,18 @@ namespace Obrinex.Spectroscopy
 		public static double Mean(IEnumerable<double> X)
 		{
 			double xm = 0.0;
+			int    n  = 0;
 
 			foreach (double val in X)
 			{
 				if (!Double.IsNaN(val))
 				{
 					xm += val;
+					n++;
 				}
 			}
 			
-			return xm / X.Count();
+			return xm / n;
 		}
 
 
@@ -1754,7 +1774,7 @@ namespace Obrinex.Spectroscopy
 				}
 			}
 			
-			return System.Math.Sqrt(xm / X.Count);
+			return System.Math.Sqrt(xm / X.Count(x => !Double.IsNaN(x)));
 		}
 
 
@@ -1784,7 +1804,7 @@ namespace Obrinex.Spectroscopy
 		public static double Sigma(IEnumerable<double> X)
 		{
 			double xm = Mean(X);
-			double N  = X.Count();
+			double N  = X.Count(x => !Double.IsNaN(x));
 			double s  = 0.0;
 			
 			foreach (double x in X)
@@ -2419,7 +2439,7 @@ namespace Obrinex.Spectroscopy
 			
 			var ix     = diffs.Find('Y', '=', 0.0);
 			var f0     = f[ix];     f0.IsContinuous = false;
-			var dfs    = Abs(f0.Differences());
+			var dfs    = (f0.Count > 1) ? Abs(f0.Differences()) : new DataSet(0);
 			
 			// remove noise
 			var ix_noise = dfs.Find('Y', '<', noise_limit);
