@@ -25,7 +25,17 @@ namespace Obrinex.Spectroscopy.Method
         private ExtensionDataObject? extension_data;
 
 
-        private readonly Dictionary<string, PcaMatch> matches_by_name;
+        private Dictionary<string, PcaMatch> matches_by_name;
+
+
+        [OnDeserialized]
+        private void OnDeserialized(StreamingContext context)
+        {
+            matches_by_name = [];
+            if(matches != null)
+                foreach(PcaMatch match in matches)
+                    matches_by_name.Add(match.Id, match);
+        }
 
 
         /// <summary>
@@ -160,6 +170,7 @@ namespace Obrinex.Spectroscopy.Method
         /// <returns>parameter</returns>
         public bool CheckFirstMatch()
         {
+            Sort();
             PcaMatch first_match = matches[0];
             return first_match.Correlation > CorrelationThreshold && first_match.Confidence > ConfidenceThreshold
                 && first_match.Significance > SignificanceThreshold;
@@ -210,6 +221,7 @@ namespace Obrinex.Spectroscopy.Method
         {
             get
             {
+                Sort();
                 return matches.Count >= 1 && matches[0].Significance >= SignificanceThreshold
                     && matches[0].Confidence >= ConfidenceThreshold
                     && matches[0].Correlation >= CorrelationThreshold;
