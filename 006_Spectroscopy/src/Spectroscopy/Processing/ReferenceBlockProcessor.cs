@@ -249,6 +249,8 @@ namespace Obrinex.Spectroscopy.Processing
             {
                 fix_two_glass_oxide = value?.Clone();
 
+                recalc_fix_two_glass_oxide = true;
+
                 ConfigureLimitBandwidth(fix_two_glass_oxide, true);
 
                 ResetExternalReferences();
