@@ -551,6 +551,8 @@ namespace Obrinex.Spectroscopy.Processing
             {
                 internal_oxid = value?.Clone();
 
+                recalc_internal_oxid = true;
+
                 ConfigureLimitBandwidth(internal_oxid, true);
 
                 ResetExternalReferences();
@@ -589,6 +591,8 @@ namespace Obrinex.Spectroscopy.Processing
             set
             {
                 internal_oxid_reference = value?.Clone();
+
+                recalc_internal_oxid_reference = true;
 
                 ConfigureLimitBandwidth(internal_oxid_reference, true);
 
