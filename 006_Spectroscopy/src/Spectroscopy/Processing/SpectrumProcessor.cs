@@ -840,18 +840,14 @@ namespace Obrinex.Spectroscopy.Processing
         has_zenith_recalibration_reference = HasZenithRecalibrationReference (wheel_version);
 
 
-        if (_oxid_references.ContainsKey (wheel_version))
+        lock (__lock_ref)
         {
-          lock (__lock_ref)
-            oxid_reference = _oxid_references[wheel_version];
-        }
+          if (! _oxid_references.TryGetValue (wheel_version, out oxid_reference))
+          {
+            oxid_reference = GetWavelengthReference (wheel_version);
 
-        else
-        {
-          oxid_reference = GetWavelengthReference (wheel_version);
-
-          lock (__lock_ref)
             _oxid_references.Add (wheel_version, oxid_reference);
+          }
         }
       }
 
