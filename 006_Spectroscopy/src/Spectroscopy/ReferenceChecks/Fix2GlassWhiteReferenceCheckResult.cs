@@ -1,9 +1,12 @@
 using System;
+using System.Runtime.Serialization;
 
 using Obrinex.Spectroscopy.Processing;
 
 namespace Obrinex.Spectroscopy.ReferenceChecks
 {
+    [Serializable]
+    [DataContract]
     public class Fix2GlassWhiteReferenceCheckResult : ReferenceCheckResult
     {
         internal Fix2GlassWhiteReferenceCheckResult (
@@ -19,8 +22,10 @@ namespace Obrinex.Spectroscopy.ReferenceChecks
             IntensityMeanThreshold = intensity_mean_threshold;
         }
 
+        [DataMember]
         public double IntensityMean { get; private set; }
 
+        [DataMember]
         public double IntensityMeanThreshold { get; private set; }
     }
 }

@@ -1,8 +1,11 @@
 using System;
+using System.Runtime.Serialization;
 using Obrinex.Spectroscopy.Processing;
 
 namespace Obrinex.Spectroscopy.ReferenceChecks
 {
+    [Serializable]
+    [DataContract]
     public class SampleSpinnerWhiteReferenceCheckResult : StandardWhiteReferenceCheckResult
     {
         internal SampleSpinnerWhiteReferenceCheckResult (bool success,
