@@ -567,7 +567,9 @@ namespace Obrinex.Spectroscopy
         {
             Timestamp = Timestamp.ToLocalTime();
             DarkIntensity.SetTimestamp(DarkIntensity.Timestamp.ToLocalTime());
-            WavelengthCorrection.Timestamp = WavelengthCorrection.Timestamp.ToLocalTime();
+            if (HasWavelengthCorrection)
+                WavelengthCorrection.Timestamp = WavelengthCorrection.Timestamp.ToLocalTime();
+            if (string.IsNullOrEmpty(LutTimestamp)) return;
             DateTime lut_timestamp = DateTime.Parse(LutTimestamp);
             lut_timestamp = lut_timestamp.ToLocalTime();
             LutTimestamp = lut_timestamp.ToString("yyyy-MM-ddTHH:mm:sszzz");
@@ -581,7 +583,9 @@ namespace Obrinex.Spectroscopy
         {
             Timestamp = this.Timestamp.ToUniversalTime();
             DarkIntensity.SetTimestamp(this.DarkIntensity.Timestamp.ToUniversalTime());
-            WavelengthCorrection.Timestamp = this.WavelengthCorrection.Timestamp.ToUniversalTime();
+            if (HasWavelengthCorrection)
+                WavelengthCorrection.Timestamp = this.WavelengthCorrection.Timestamp.ToUniversalTime();
+            if (string.IsNullOrEmpty(LutTimestamp)) return;
             DateTime lut_timestamp = DateTime.Parse(LutTimestamp);
             lut_timestamp = lut_timestamp.ToUniversalTime();
             LutTimestamp = lut_timestamp.ToString("yyyy-MM-ddTHH:mm:sszzz");
@@ -711,7 +715,7 @@ namespace Obrinex.Spectroscopy
             if (spectra.Select(s => s.HasAbsorbance).Distinct().Count() > 1)
                 throw new Exception(Catalog.GetString("Cannot calculate mean spectrum of mixed intensity and absorbance spectra."));
             
-            if (spectra.Select(s => s.Reference.Timestamp).Distinct().Count() > 1)
+            if (spectra.Select(s => s.Reference?.Timestamp).Distinct().Count() > 1)
                 throw new Exception(Catalog.GetString("Cannot calculate mean spectrum of spectra with different White Reference spectra."));
             
             if (spectra.Select(s => s.DarkIntensity.Timestamp).Distinct().Count() > 1)
