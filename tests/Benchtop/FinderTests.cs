@@ -109,6 +109,10 @@ namespace Obrinex.Tests.Benchtop
             var processed = finder.ProcessorForCorrection.Process(finder.CurrentSampleSpectrum);
             Assert.Equal(SpectrumType.ProcessedSolidSpecimen, processed.SpectrumType);
             Assert.Equal((0.4 - FinderOptics.BLACK) / (1.0 - FinderOptics.BLACK), processed.Reflectance.YMean(), 3);
+
+            // a processed fluid spectrum of the Finder X passes its transformation to a Finder SD one unchanged
+            processed.SpectrumType = SpectrumType.ProcessedFluidSpecimen;
+            Obrinex.Spectroscopy.Processing.Transformations.FinderXFinderSDTransformer.ApplyTransformation(processed);
         }
     
         [Fact]

@@ -58,7 +58,7 @@ namespace Obrinex.Spectroscopy.Processing.Transformations
                 throw new ArgumentException(Catalog.GetString("Spectrum must be a processed spectrum"));
             }
 
-            if(spectrum.ProbeType != ProbeType.FinderXInsert &&
+            if(spectrum.ProbeType != ProbeType.FinderXStandard &&
                 spectrum.ProbeType != ProbeType.FinderXInsert &&
                 spectrum.ProbeType != ProbeType.FinderXLineScan)
             {
