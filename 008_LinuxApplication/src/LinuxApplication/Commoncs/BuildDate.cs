@@ -33,12 +33,12 @@ namespace Obrinex.Common.Cryptography
 
     public static bool operator ==(BuildDate lhs, BuildDate rhs)
     {
-      return lhs.Date == rhs.Date;
+      return ReferenceEquals(lhs, rhs) || ((object)lhs != null && (object)rhs != null && lhs.Date == rhs.Date);
     }
 
     public static bool operator !=(BuildDate lhs, BuildDate rhs)
     {
-      return lhs.Date != rhs.Date;
+      return !(lhs == rhs);
     }
 
     public static bool operator <(BuildDate lhs, BuildDate rhs)
