@@ -58,6 +58,10 @@ namespace Obrinex.Tests.Chemometrics
             Assert.Equal(3, read["C1"].CalibrationSamples["4711"].SpectrumCount);
             Assert.Equal(new[] { "Sugars" }, read.GetClassNames(SampleType.Calibration));
 
+            // strictly counted, a customer sample without batch number has no batch
+            read["C1"].CustomerSamples.Add("4711", new Legacy.SampleInfo("4711", "x", "Lactose", null, "Sugars"));
+            Assert.Equal(0, read.GetBatchCount(SampleType.Customer, "Sugars", true));
+
             // the legacy file converts into a ClassifierInfo of the model class, with the substance structure's class IDs
             var redmine = new RedmineApi("http://redmine.test/" + Guid.NewGuid().ToString("N"), "key");
             string ss = Path.Combine(dir, "substances.xml");

@@ -535,7 +535,7 @@ namespace Obrinex.Chemometrics.Classifier.Legacy
 						{
 							if (!string.IsNullOrEmpty (sample.ClassName) && sample.ClassName == class_name)
 							{
-								if (!strict || !string.IsNullOrEmpty (sample.ClassName))
+								if (!strict || !string.IsNullOrEmpty (sample.BatchNumber))
 								{
 									if (!strict || Regex.IsMatch (sample.BatchNumber.Trim (), ".*[0-9].*[0-9].*[0-9].*[0-9].*"))
 									{
@@ -562,7 +562,7 @@ namespace Obrinex.Chemometrics.Classifier.Legacy
 							{
 								if (!string.IsNullOrEmpty (sample.ClassName) && sample.ClassName == class_name)
 								{
-									if (!strict || !string.IsNullOrEmpty (sample.ClassName))
+									if (!strict || !string.IsNullOrEmpty (sample.BatchNumber))
 									{
 										if (!strict || Regex.IsMatch (sample.BatchNumber.Trim (), ".*[0-9].*[0-9].*[0-9].*[0-9].*"))
 										{
