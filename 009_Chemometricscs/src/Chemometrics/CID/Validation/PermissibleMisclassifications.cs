@@ -165,6 +165,13 @@ namespace Obrinex.Chemometrics.CID.Validation
             Criticals = new HashSet<string>();
         }
 
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
+            Redundancies = new HashSet<string>();
+            Criticals = new HashSet<string>();
+        }
+
         public static PermissibleMisclassifications Read(string file_path)
         {
             var read_instance = new PermissibleMisclassifications();
