@@ -430,12 +430,12 @@ namespace Obrinex.Chemometrics.Classifier.Legacy
 
             ValidationDefinition val_def = new ValidationDefinition();
 
-            if (root.Attributes[LOCATION_ATTRIBUTE] != null)
-            {
-                val_def.Location = root.Attributes[LOCATION_ATTRIBUTE].Value;
-            }
-
             XmlNode nameNode = root.SelectNodes(VALIDATION_TAG)[0];
+
+            if (nameNode.Attributes[LOCATION_ATTRIBUTE] != null)
+            {
+                val_def.Location = nameNode.Attributes[LOCATION_ATTRIBUTE].Value;
+            }
 
             if (!String.IsNullOrEmpty(nameNode.Attributes[NAME_ATTRIBUTE].Value))
             {
