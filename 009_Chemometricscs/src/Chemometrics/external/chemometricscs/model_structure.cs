@@ -469,7 +469,9 @@ namespace Obrinex.Chemometrics.CID.ModelStructure
                 return false;
                 
             if (!SubstanceStructureGuid.Equals(structure.SubstanceStructureGuid) ||
-                !IdentModuleVersion.Equals(structure.IdentModuleVersion))
+                !IdentModuleVersion.Equals(structure.IdentModuleVersion) ||
+                Locale != structure.Locale ||
+                !String.Equals(PcaVersion, structure.PcaVersion))
                 return false;
             
             if (ModelClasses == null && structure.ModelClasses != null)
@@ -487,13 +489,25 @@ namespace Obrinex.Chemometrics.CID.ModelStructure
             if (ExcludedSpectrumIds == null && structure.ExcludedSpectrumIds != null)
                 return false;
 
-            if (ExcludedSpectrumIds != null && !ExcludedSpectrumIds.SequenceEqual(structure.ExcludedSpectrumIds))
+            if (ExcludedSpectrumIds != null && (structure.ExcludedSpectrumIds == null || !ExcludedSpectrumIds.SetEquals(structure.ExcludedSpectrumIds)))
                 return false;
 
             if (KnownSpectrumIds == null && structure.KnownSpectrumIds != null)
                 return false;
 
-            if (KnownSpectrumIds != null && !KnownSpectrumIds.SequenceEqual(structure.KnownSpectrumIds))
+            if (KnownSpectrumIds != null && (structure.KnownSpectrumIds == null || !KnownSpectrumIds.SetEquals(structure.KnownSpectrumIds)))
+                return false;
+
+            if (ExcludedCustomerSpectrumIds == null && structure.ExcludedCustomerSpectrumIds != null)
+                return false;
+
+            if (ExcludedCustomerSpectrumIds != null && (structure.ExcludedCustomerSpectrumIds == null || !ExcludedCustomerSpectrumIds.SetEquals(structure.ExcludedCustomerSpectrumIds)))
+                return false;
+
+            if (KnownCustomerSpectrumIds == null && structure.KnownCustomerSpectrumIds != null)
+                return false;
+
+            if (KnownCustomerSpectrumIds != null && (structure.KnownCustomerSpectrumIds == null || !KnownCustomerSpectrumIds.SetEquals(structure.KnownCustomerSpectrumIds)))
                 return false;
             
             return true;
