@@ -131,7 +131,7 @@ namespace Obrinex.Chemometrics.CID.SubstanceStructure
 
         private static string GetValue(RedmineIssue issue, int custom_field_id)
         {
-            return issue.CustomFields.Single(f => f.Id == custom_field_id).Values?[0].Info ?? string.Empty;
+            return issue.CustomFields.Single(f => f.Id == custom_field_id).Values?.FirstOrDefault()?.Info ?? string.Empty;
         }
 
 
