@@ -58,7 +58,7 @@ namespace Obrinex.Chemometrics.CID.ModelStructure
         return false;
       if (this.PrimaryModelIdentityIds == null && a.PrimaryModelIdentityIds != null)
         return false;
-      if (this.PrimaryModelIdentityIds != null && false == this.PrimaryModelIdentityIds.SequenceEqual(a.PrimaryModelIdentityIds))
+      if (this.PrimaryModelIdentityIds != null && (a.PrimaryModelIdentityIds == null || false == this.PrimaryModelIdentityIds.SetEquals(a.PrimaryModelIdentityIds)))
         return false;
 
       return true;
@@ -189,7 +189,7 @@ namespace Obrinex.Chemometrics.CID.ModelStructure
 
     public static HashSet<SubmodelAssignment> Read(string file_path)
     {
-      using (System.IO.Stream stream = new System.IO.FileStream(file_path, System.IO.FileMode.Open))
+      using (System.IO.Stream stream = new System.IO.FileStream(file_path, System.IO.FileMode.Open, System.IO.FileAccess.Read))
         return Read(stream);
     }
 
