@@ -360,6 +360,13 @@ public class EvolutionaryOptimizer : Optimizer
             Array.Sort(population);
             population = population.Take(pop_size + n).ToArray();
             pop_size += n;
+
+            this.indexes = new int[pop_size];
+
+            for (int i = 0; i < this.indexes.Length; i++)
+            {
+                this.indexes[i] = i;
+            }
         }
         else
         {
