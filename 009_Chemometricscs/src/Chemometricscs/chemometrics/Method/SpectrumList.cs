@@ -36,7 +36,7 @@ namespace Obrinex.Chemometrics.Method
             FileInfo fi = new(r.Replace(spectrum.Id, string.Empty));
 
             file_infos.Add(fi);
-            cache.TryAdd(fi.FullName, spectrum);
+            (cache ??= new ConcurrentDictionary<string, Spectrum>()).TryAdd(fi.FullName, spectrum);
         }
 
         // ----------------------------------------------------------------------
@@ -91,6 +91,6 @@ namespace Obrinex.Chemometrics.Method
 
         // ----------------------------------------------------------------------
         readonly List<FileInfo> file_infos;
-        readonly ConcurrentDictionary<string, Spectrum> cache;
+        ConcurrentDictionary<string, Spectrum> cache;
     }
 }
