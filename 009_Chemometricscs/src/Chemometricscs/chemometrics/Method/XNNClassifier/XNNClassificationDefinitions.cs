@@ -78,13 +78,13 @@ namespace Obrinex.Chemometrics.Method.XNNClassifier
         // ----------------------------------------------------------------------
         public List<XNNSpecification> GetSpecifications()
         {
-            return [.. Specifications];
+            return [.. Specifications ?? Enumerable.Empty<XNNSpecification>()];
         }
 
         // ----------------------------------------------------------------------
         public List<XNNColumn> GetColumns()
         {
-            return [.. Columns];
+            return [.. Columns ?? Enumerable.Empty<XNNColumn>()];
         }
 
         // ----------------------------------------------------------------------
