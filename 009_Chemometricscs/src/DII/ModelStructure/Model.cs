@@ -104,10 +104,26 @@ namespace Obrinex.Chemometrics.CID.ModelStructure
             {
                 _classification_id_dict  = null;
                 _classification_key_dict = null;
+                _substances              = null;
             };
 
             ExcludedCalibrationSpectrumIds = null;
             ExcludedValidationSpectrumIds  = null;
+        }
+
+        [OnDeserialized]
+        private void
+        _OnDeserialized (StreamingContext context)
+        {
+            if (Classifications == null)
+                return;
+
+            Classifications .CollectionChanged += (sender, args) =>
+            {
+                _classification_id_dict  = null;
+                _classification_key_dict = null;
+                _substances              = null;
+            };
         }
 
         /// <summary>
@@ -180,13 +196,13 @@ namespace Obrinex.Chemometrics.CID.ModelStructure
             if (ExcludedCalibrationSpectrumIds == null && m .ExcludedCalibrationSpectrumIds != null)
                 return false;
 
-            if (ExcludedCalibrationSpectrumIds != null && !ExcludedCalibrationSpectrumIds .SequenceEqual (m .ExcludedCalibrationSpectrumIds))
+            if (ExcludedCalibrationSpectrumIds != null && (m .ExcludedCalibrationSpectrumIds == null || !ExcludedCalibrationSpectrumIds .SetEquals (m .ExcludedCalibrationSpectrumIds)))
                 return false;
 
             if (ExcludedValidationSpectrumIds == null && m .ExcludedValidationSpectrumIds != null)
                 return false;
 
-            if (ExcludedValidationSpectrumIds != null && !ExcludedValidationSpectrumIds .SequenceEqual (m .ExcludedValidationSpectrumIds))
+            if (ExcludedValidationSpectrumIds != null && (m .ExcludedValidationSpectrumIds == null || !ExcludedValidationSpectrumIds .SetEquals (m .ExcludedValidationSpectrumIds)))
                 return false;
 
             return true;
