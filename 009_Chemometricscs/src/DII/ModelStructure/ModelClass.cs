@@ -241,7 +241,7 @@ namespace Obrinex.Chemometrics.CID.ModelStructure
         public static ModelClass
         Read (string file_path)
         {
-            using (Stream stream = new FileStream (file_path, FileMode .Open))
+            using (Stream stream = new FileStream (file_path, FileMode .Open, FileAccess .Read))
             {
                 return Read (stream);
             }
@@ -277,7 +277,7 @@ namespace Obrinex.Chemometrics.CID.ModelStructure
             if (ModelIds == null && mc .ModelIds != null)
                 return false;
 
-            if (ModelIds != null && !ModelIds .SequenceEqual (mc .ModelIds))
+            if (ModelIds != null && !ModelIds .SetEquals (mc .ModelIds))
                 return false;
 
             if (VisibleSubstanceIds == null && mc .VisibleSubstanceIds != null)
@@ -286,13 +286,13 @@ namespace Obrinex.Chemometrics.CID.ModelStructure
             if (SubmodelAssignments == null && mc .SubmodelAssignments != null)
                 return false;
 
-            if (VisibleSubstanceIds != null && !VisibleSubstanceIds .SequenceEqual (mc .VisibleSubstanceIds))
+            if (VisibleSubstanceIds != null && !VisibleSubstanceIds .SetEquals (mc .VisibleSubstanceIds))
                 return false;
 
-            if (ValidationSubstanceIds != null && !ValidationSubstanceIds .SequenceEqual (mc .ValidationSubstanceIds))
+            if (ValidationSubstanceIds != null && !ValidationSubstanceIds .SetEquals (mc .ValidationSubstanceIds))
                 return false;
 
-            if (SubmodelAssignments != null && !SubmodelAssignments .SequenceEqual (mc .SubmodelAssignments))
+            if (SubmodelAssignments != null && !SubmodelAssignments .SetEquals (mc .SubmodelAssignments))
                 return false;
 
             return true;
