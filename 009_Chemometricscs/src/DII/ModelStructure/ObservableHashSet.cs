@@ -13,7 +13,10 @@ namespace Obrinex.Chemometrics.CID.ModelStructure
 
         public ObservableHashSet (EventHandler handler = null)
             : base ()
-        { }
+        {
+            if (handler != null)
+                CollectionChanged += handler;
+        }
 
         public ObservableHashSet (IEnumerable <T> items, EventHandler handler = null)
             : base (items)
