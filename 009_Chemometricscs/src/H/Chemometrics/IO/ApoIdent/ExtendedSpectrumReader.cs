@@ -67,7 +67,8 @@ namespace Obrinex.Chemometrics.IO.ApoIdent
             }
 
             foreach (string key in old_active_filters.Keys)
-                this.AllActiveFilters.Add(key, old_active_filters[key]);
+                if (!this.AllActiveFilters.ContainsKey(key))
+                    this.AllActiveFilters.Add(key, old_active_filters[key]);
         }
 
         private void ReadSpectra()
