@@ -625,9 +625,9 @@ namespace Obrinex.Chemometrics.Method
                 u_vector[ix, 0] = 1.0;
             }
 
-            double y_mean = y_row.Multiply(u_vector)[0, 0];
+            double y_mean = y_row.Multiply(u_vector)[0, 0] / y_vector.Count;
 
-            Matrix b0 = (Matrix)((Matrix)x.Transpose()).Multiply(u_vector).Transpose();
+            Matrix b0 = (Matrix)(((Matrix)x.Transpose()).Multiply(u_vector).Transpose() / (double)y_vector.Count);
 
             // compute decomposition
             for (int i = 0; i < pls_count; i++)
