@@ -125,6 +125,7 @@ namespace Obrinex.Chemometrics.CID.SubstanceStructure
         public void AddSubstance( Substance substance )
         {
             bool is_successful = Substances.Add( substance );
+            _substances = null;
 
             if (!is_successful)
             {
@@ -140,6 +141,7 @@ namespace Obrinex.Chemometrics.CID.SubstanceStructure
                 this.DeactivatedSubstances = new HashSet<Substance>();
 
             bool is_successful = DeactivatedSubstances.Add( substance );
+            _substances = null;
 
             if (!is_successful)
             {
