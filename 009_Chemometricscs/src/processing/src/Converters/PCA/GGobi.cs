@@ -53,7 +53,7 @@ namespace Obrinex.Chemometrics.IO.PCA
 <data name=""{0}"">
 <description>
 This is XML created by HCL ({1})
-</description>", model.Name, DateTime.Now);
+</description>", System.Security.SecurityElement.Escape(model.Name), DateTime.Now);
 
                 sw.WriteLine(@"<variables count=""{0}"">", model.ProjectionDimension + 2);
                 sw.WriteLine(@"<categoricalvariable name=""ID"" levels=""auto""/>");
@@ -146,14 +146,14 @@ This is XML created by HCL ({1})
 
                            if (id.FullNames.Count  > 0)
                            {
-                              sw.WriteLine(@"<record label=""{0}"" color=""{1}"" glyph=""{2}"">", id.FullNames[f], color, glyph);
+                              sw.WriteLine(@"<record label=""{0}"" color=""{1}"" glyph=""{2}"">", System.Security.SecurityElement.Escape(id.FullNames[f]), System.Security.SecurityElement.Escape(color), System.Security.SecurityElement.Escape(glyph));
                            }
                            else
                            {
-                              sw.WriteLine(@"<record label=""{0}"" color=""{1}"" glyph=""{2}"">", name, color, glyph);
+                              sw.WriteLine(@"<record label=""{0}"" color=""{1}"" glyph=""{2}"">", System.Security.SecurityElement.Escape(name), System.Security.SecurityElement.Escape(color), System.Security.SecurityElement.Escape(glyph));
                            }
 
-                           sw.Write(@"<string>{0}</string> <string>{1}</string>", name+add, resolved+add);
+                           sw.Write(@"<string>{0}</string> <string>{1}</string>", System.Security.SecurityElement.Escape(name)+add, resolved+add);
 
                            foreach (var s in scores)
                            {
