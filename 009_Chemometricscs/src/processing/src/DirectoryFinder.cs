@@ -28,7 +28,7 @@ namespace Obrinex.Chemometrics.IO.Toolchain
       {
          try
          {
-            foreach (var d in dir.GetDirectories("*", SearchOption.AllDirectories))
+            foreach (var d in dir.GetDirectories("*", SearchOption.TopDirectoryOnly))
             {
                if (SearchPattern != null)
                {
@@ -59,6 +59,8 @@ namespace Obrinex.Chemometrics.IO.Toolchain
                {
                   AddToSelected(d);
                }
+
+               Search(d);
             }
          }
          catch (Exception ex)
