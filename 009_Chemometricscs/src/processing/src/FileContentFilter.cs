@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
@@ -33,6 +34,8 @@ namespace Obrinex.Chemometrics.IO.Toolchain
 
                if (Contentfilters != null && Contentfilters.Count > 0)
                {
+                  try
+                  {
                   using (var reader = new StreamReader(f.FullName, Encoding.UTF8))
                   {
                      var text = reader.ReadToEnd();
@@ -50,6 +53,21 @@ namespace Obrinex.Chemometrics.IO.Toolchain
                         }
                      }
                   }                  
+                  }
+                  catch (IOException ex)
+                  {
+                     fs.State   = SpectrumReaderExceptionType.FileError;
+                     fs.Message = ex.Message;
+                     eliminate  = true;
+                     AddToEliminated(fs);
+                  }
+                  catch (UnauthorizedAccessException ex)
+                  {
+                     fs.State   = SpectrumReaderExceptionType.FileError;
+                     fs.Message = ex.Message;
+                     eliminate  = true;
+                     AddToEliminated(fs);
+                  }
                }
 
                if (!eliminate)
