@@ -177,6 +177,9 @@ namespace Obrinex.Tests.Chemometrics
             }
             Assert.Equal(new[] { "A", "B", "C" }, Enumerable.Range(0, 3).Select(i => result[i].Id));
 
+            // a model of another algorithm classifies with the algorithm asked for, as the submodel search asks
+            Near(result["A"].Significance, ReadModel(ModelText("EuclideanDistance")).Classify(SpectrumOf(p), PcaAlgorithm.MahalanobisDistanceQR)["A"].Significance);
+
             // rating of the first match: confidence from the distance and the farthest training score
             double dist = Mahalanobis(p, "A");
             double dist_max = Scores("A").Max(s => Mahalanobis(s, "A"));

@@ -330,7 +330,6 @@ namespace Obrinex.Chemometrics.Method.PCA
 
 			this.submodels = new Dictionary<string, PcaModel>(model.submodels);
 			this.ParameterSets = new Dictionary<string, ParameterSet>(model.ParameterSets);
-			this.current_parameter_set = model.current_parameter_set;
 			this.auto_scale_parameter = model.auto_scale_parameter;
 			this.Timestamp = model.Timestamp;
 			this.DerivativeOrder = model.DerivativeOrder;
@@ -353,6 +352,7 @@ namespace Obrinex.Chemometrics.Method.PCA
 			this.ConfidenceThreshold = model.ConfidenceThreshold;
 			this.CorrelationThreshold = model.CorrelationThreshold;
 			model.CurrentParameterSet = tmp;
+			this.current_parameter_set = model.current_parameter_set;
 		}
 
 
@@ -401,7 +401,7 @@ namespace Obrinex.Chemometrics.Method.PCA
 			DataSet preprocessed = Preprocess(spectrum);
 			List<double> projection = GetProjection(preprocessed);
 
-			return ClassifyScore(projection, spectrum);
+			return ClassifyScore(projection, spectrum, algorithm);
 		}
 
 
@@ -413,6 +413,12 @@ namespace Obrinex.Chemometrics.Method.PCA
 
 		public PcaResult ClassifyScore(List<double> projection, Spectrum spectrum)
 		{
+			return ClassifyScore(projection, spectrum, Algorithm);
+		}
+
+
+		private PcaResult ClassifyScore(List<double> projection, Spectrum spectrum, PcaAlgorithm algorithm)
+		{
 			PcaResult result = new PcaResult(spectrum);
 
 			result.SignificanceThreshold = SignificanceThreshold;
@@ -421,20 +427,20 @@ namespace Obrinex.Chemometrics.Method.PCA
 
 			foreach (Identity identity in Identities.Values)
 			{
-				if (Algorithm == PcaAlgorithm.SubmodelBruteForce)
+				if (algorithm == PcaAlgorithm.SubmodelBruteForce)
 				{
 					break;
 				}
 
 				double measure;
 
-				if (Algorithm == PcaAlgorithm.Submodel)
+				if (algorithm == PcaAlgorithm.Submodel)
 				{
 					measure = CalculateMeasure(projection, identity, PcaAlgorithm.EuclideanDistance);
 				}
 				else
 				{
-					measure = CalculateMeasure(projection, identity, Algorithm);
+					measure = CalculateMeasure(projection, identity, algorithm);
 				}
 
 				if (Double.IsInfinity(measure))
@@ -451,14 +457,15 @@ namespace Obrinex.Chemometrics.Method.PCA
 				result.Add(match);
 			}
 
-			if (Algorithm == PcaAlgorithm.Submodel)
+			if (algorithm == PcaAlgorithm.Submodel)
 			{
 				string submodel_id = result[0].Id;
 				result = submodels[submodel_id].Classify(spectrum);
 				result.Group = submodel_id;
+				return result;
 			}
 
-			if (Algorithm == PcaAlgorithm.SubmodelBruteForce)
+			if (algorithm == PcaAlgorithm.SubmodelBruteForce)
 			{
 				double max_significance = 0;
 				string submodel_id = string.Empty;
@@ -474,9 +481,10 @@ namespace Obrinex.Chemometrics.Method.PCA
 
 				result = submodels[submodel_id].Classify(spectrum);
 				result.Group = submodel_id;
+				return result;
 			}
 
-			NormalizeMeasure(result);
+			NormalizeMeasure(result, algorithm);
 			RateResult(result, projection);
 			return result;
 		}
@@ -563,8 +571,8 @@ namespace Obrinex.Chemometrics.Method.PCA
 				case PcaPreprocessingType.FIRLowpassSNV:
 				{
 					Spectrum s_filtered = spectrum.FirLowpassFilter(DataSet.Get15nmFirLowpassCoefficients());
-					absorbance = MultiplyWeightingVector(s_filtered.Absorbance);
-					result = absorbance.Interpolate(InputWavelengths).SNV();
+					absorbance = s_filtered.Absorbance;
+					result = MultiplyWeightingVector(absorbance.Interpolate(InputWavelengths)).SNV();
 					break;
 				}
 
@@ -995,7 +1003,13 @@ namespace Obrinex.Chemometrics.Method.PCA
 
 		private void NormalizeMeasure(PcaResult result)
 		{
-			switch (Algorithm)
+			NormalizeMeasure(result, Algorithm);
+		}
+
+
+		private void NormalizeMeasure(PcaResult result, PcaAlgorithm algorithm)
+		{
+			switch (algorithm)
 			{
 				case PcaAlgorithm.NormalizedDistance:
 				case PcaAlgorithm.Correlation:
@@ -1058,7 +1072,7 @@ namespace Obrinex.Chemometrics.Method.PCA
 
 				default:
 				{
-					throw new Exception(String.Format("Unknown classification algorithm: {0}", Enum.GetName(typeof(PcaAlgorithm), Algorithm)));
+					throw new Exception(String.Format("Unknown classification algorithm: {0}", Enum.GetName(typeof(PcaAlgorithm), algorithm)));
 				}
 			}
 		}
