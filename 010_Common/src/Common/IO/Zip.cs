@@ -43,7 +43,11 @@ public class Zip : IDisposable
     
     ~Zip()
     {
-        Finish();
+        if (IsDisposed)
+            return;
+
+        foreach (var path in TempFilePaths)
+            File.Delete(path);
     }
 
     public void Dispose()
@@ -167,6 +171,7 @@ public class Zip : IDisposable
                 return;
             
             IsDisposed = true;
+            GC.SuppressFinalize(this);
         
             zip_output_stream?.Finish();
             zip_output_stream?.Flush();
