@@ -63,7 +63,18 @@ namespace Obrinex.Common
                     }
                 }
 
-                ExecutePollingEvent();
+                try
+                {
+                    ExecutePollingEvent();
+                }
+                catch
+                {
+                    lock (StateSync)
+                    {
+                        State = PollingState.Stopped;
+                    }
+                    throw;
+                }
 
                 Thread.Sleep(PollingTimeIntervallMilliSeconds);
             }
