@@ -63,8 +63,11 @@ namespace Obrinex.Common
             this.state = PollingState.IsRunning;
             while (true)
             {
-                item = this.Item;
-                this.Item = this.DefaultValue;
+                lock (this)
+                {
+                    item = this.item;
+                    this.item = this.DefaultValue;
+                }
                 if (this.state == PollingState.StoppingRunning || this.Comparer.Compare(item, this.DefaultValue) != 0)
                     break;
                 else
