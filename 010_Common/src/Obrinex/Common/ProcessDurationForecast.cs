@@ -59,9 +59,12 @@ namespace Obrinex.Common
 
                 if (CurrentCount % Interval == 0 && CurrentCount != 0)
                 {
-                    GC.Collect();
-                    GC.WaitForPendingFinalizers();
-                    Thread.Sleep(this.GCSleepingTime);
+                    if (this.UseGC)
+                    {
+                        GC.Collect();
+                        GC.WaitForPendingFinalizers();
+                        Thread.Sleep(this.GCSleepingTime);
+                    }
 
                     if (!this.Quiet)
                         Console.WriteLine(this.GetExpectedDurationTime());
