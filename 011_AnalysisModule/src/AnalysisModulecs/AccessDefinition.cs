@@ -180,7 +180,7 @@ namespace Obrinex.AnalysisModule.Access
                     this.SerialNumber));
             }
 
-            var value = this.ModelFileNames.Values.First();
+            var value = this.ModelFileNames.Values.FirstOrDefault();
             this.ModelFileNames.Add(new_name, value);
             this.SortModelFileNames();
         }
