@@ -209,25 +209,33 @@ namespace Obrinex.AnalysisModule.Identification
 
             HashSet<string> measurableSubstanceNames = new HashSet<string>();
 
+            foreach (IdentSubstance modelSubstance in this.ADBData.ModelClassTable.Values.OfType<IdentModelClass>().SelectMany(m => m.Classifications).SelectMany(c => c.Substances))
+            {
+                measurableSubstanceNames.Add(modelSubstance.PrimaryDefaultName);
+                measurableSubstanceNames.Add(modelSubstance.PrimaryLatinName);
+                measurableSubstanceNames.UnionWith(modelSubstance.OtherDefaultNames ?? Enumerable.Empty<string>());
+                measurableSubstanceNames.UnionWith(modelSubstance.OtherLatinNames ?? Enumerable.Empty<string>());
+            }
+
             foreach (Obrinex.Chemometrics.CID.SubstanceStructure.Substance substance in this.ADBData.SubstanceStructure.Substances.Where(s => s.IsModelClassExtension))
             {
                 bool isMeasurable = false;
 
-                if (measurableSubstanceNames.Add(substance.GetPrimaryName()) == false)
+                if (measurableSubstanceNames.Contains(substance.GetPrimaryName()))
                 {
                     isMeasurable = true;
                 }
 
                 foreach (string name in substance.AlternativeNames)
                 {
-                    if (measurableSubstanceNames.Add(name) == false)
+                    if (measurableSubstanceNames.Contains(name))
                     {
                         isMeasurable = true;
                     }
                 }
                 foreach (string name in substance.LatinNames)
                 {
-                    if (measurableSubstanceNames.Add(name) == false)
+                    if (measurableSubstanceNames.Contains(name))
                     {
                         isMeasurable = true;
                     }
