@@ -245,7 +245,7 @@ namespace Obrinex.AnalysisModule.Identification
             ValidationResultSet validation_result_set = (ValidationResultSet)result_set;
             validation_result_set.Filter = im_result.Filter;
 
-            if (!im_result.HasRNNData)
+            if (!im_result.HasPcaData)
             {
                 return;
             }
