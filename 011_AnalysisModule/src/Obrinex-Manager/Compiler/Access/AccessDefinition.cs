@@ -115,7 +115,9 @@ namespace Obrinex.AnalysisModule.Access {
 
         private string[] GetES20ModelClasses(string[] content) {
             var first = content.Select((l, i) => new { line = l, line_cout = i })
-                               .SingleOrDefault(d => d.line.Contains(ES_20_EXPRESSION));
+                               .Where(d => d.line.Contains(ES_20_EXPRESSION))
+                               .OrderBy(d => d.line.Trim().StartsWith("#", StringComparison.InvariantCulture))
+                               .FirstOrDefault();
             if (first == null) return null;
 
             return ExtractModelClassNames(first.line.xRemoveControlChars(), first.line_cout);
