@@ -10,6 +10,7 @@ using Obrinex.Chemometrics.CID.ModelStructure;
 using Obrinex.Common.Checksum;
 using Obrinex.Common.Cryptography;
 using Obrinex.Common.I18n;
+using Obrinex.Common.IO;
 using Obrinex.IdentCompiler;
 using Xunit;
 
@@ -80,9 +81,24 @@ namespace Obrinex.Tests.Compiler
             {
                 "--access-def-file", AccessDefinitionFile, "--sgs-dir", SgsDir, "--model-dir", ModelDir,
                 "--external-include-doc-dir", Path.Combine(TemplatesDir(), "include"),
-                "--template-dir", Path.Combine(TemplatesDir(), server),
+                "--template-dir", Template(server),
                 "--output-dir", OutDir, "--output-file-name", "module", "--no-signing", "--keep-temp-data",
             };
+        }
+
+        /// <summary>The version of the Manager that compiles: the test host's, where a test compiles in its own process.</summary>
+        public string CreatorVersion { get; set; } = System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString(3);
+
+        /// <summary>The server's template, as made by the Manager version that compiles.</summary>
+        string Template(string server)
+        {
+            var dir = Path.Combine(Root, "templates", server);
+            if (!Directory.Exists(dir))
+            {
+                FileIOHelper.CopyDirectory(Path.Combine(TemplatesDir(), server), dir);
+                File.WriteAllText(Path.Combine(dir, "creatorversion"), CreatorVersion);
+            }
+            return dir;
         }
 
         public static string TemplatesDir([CallerFilePath] string path = "")

@@ -55,6 +55,7 @@ namespace Obrinex.Tests.Server
             File.WriteAllText(Path.Combine(Source.ValidationDocDir, "additional-tests.pdf"), "%PDF-1.4 additional tests");
             File.WriteAllText(Path.Combine(Source.ValidationDocDir, "update-changes.pdf"), "%PDF-1.4 update changes");
 
+            Source.CreatorVersion = System.Reflection.AssemblyName.GetAssemblyName(Path.Combine(AppContext.BaseDirectory, "identcompiler.dll")).Version.ToString(3);
             Compile(Source.Args("--custom-classifier-file", classifier_file, "--activate-log", "--list-accessed-devices", "--list-no-accessed-devices"));
 
             // installed from its setup, as a user does: <name>.exe DIR

@@ -148,6 +148,7 @@ namespace Obrinex.AnalysisModule.Compiler {
                 string file_version = sr.ReadToEnd();
                 if (file_version != version) {
                     string message = string.Format(Catalog.GetString("The Manager version {0} is invalid. Use Manager version {1}!"), version, file_version);
+                    throw new InvalidOperationException(message);
                 }
             }
 
