@@ -284,6 +284,7 @@ namespace Obrinex.AnalysisModule.Compiler.MSI {
                     file_content = file_content.Replace(key, WixVariables[key]);
                 }
             }
+            File.WriteAllText(RuntimeWxsFile, file_content, Encoding.UTF8);
         }
     }
 }
