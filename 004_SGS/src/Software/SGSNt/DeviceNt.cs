@@ -809,7 +809,7 @@ namespace Obrinex.SGS.SgsNt
 						{
 							lock (this.current_spectrum_mutex)
 							{
-								spectrum = new Spectrum(this.current_spectrum);
+								if (this.current_spectrum != null) spectrum = new Spectrum(this.current_spectrum);
 							}
 							Thread.Sleep(50);
 						}
@@ -1625,6 +1625,11 @@ namespace Obrinex.SGS.SgsNt
 			}
 			catch(Exception exception)
 			{
+				if (this.old_config != null)
+				{
+					this.CurrentConfig = this.old_config;
+					this.old_config = null;
+				}
 				ExceptionHandler(Catalog.GetString("Cannot read in quick-stream mode:") + " " + exception.ToString(), exception);
 			}
 		}
@@ -1661,7 +1666,7 @@ namespace Obrinex.SGS.SgsNt
 			try
 			{
 				Spectrum spectrum = Single(auto_finder_light);
-				this.spectrum_queue.Enqueue(spectrum);
+				if (spectrum != null) this.spectrum_queue.Enqueue(spectrum);
 			}
 			catch(Exception exception)
 			{
