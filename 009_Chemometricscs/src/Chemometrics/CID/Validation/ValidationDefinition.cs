@@ -93,7 +93,7 @@ namespace Obrinex.Chemometrics.CID.Validation
 
         public static ValidationDefinition Read(String file_path)
         {
-            using System.IO.Stream stream = new System.IO.FileStream(file_path, System.IO.FileMode.Open);
+            using System.IO.Stream stream = new System.IO.FileStream(file_path, System.IO.FileMode.Open, System.IO.FileAccess.Read);
 
             return Read(stream);
         }
