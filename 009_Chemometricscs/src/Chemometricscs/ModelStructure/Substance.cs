@@ -44,6 +44,12 @@ namespace Obrinex.Chemometrics.CID.ModelStructure
       this.Identities.CollectionChanged += (a, c) => this.ResetSampleDictionaries();
     }
 
+    [OnDeserialized]
+    private void OnDeserialized(StreamingContext context)
+    {
+      this.Identities?.CollectionChanged += (a, c) => this.ResetSampleDictionaries();
+    }
+
     public Substance(Classification parent, string id, string key)
       : this()
     {

@@ -50,6 +50,12 @@ namespace Obrinex.Chemometrics.CID.ModelStructure
       this.ValidationResultInfo    = new ValidationResultInfo();
       }
 
+    [OnDeserialized]
+    private void OnDeserialized(StreamingContext context)
+      {
+      Substances?.CollectionChanged += (a, c) => { _substance_id_dict = null; _substance_key_dict = null; };
+      }
+
     public Classification(Model parent, string id, string key, string name) : this()
       {
       this.Parent = parent;
@@ -136,6 +142,12 @@ namespace Obrinex.Chemometrics.CID.ModelStructure
       Key = string.Empty;
       Samples = new ObservableHashSet<Sample>();
       Samples.CollectionChanged += (a, c) => { this.Parent.ResetSampleDictionaries(); }; // erzwinge Rebuild des Dictionaries
+      }
+
+    [OnDeserialized]
+    private void OnDeserialized(StreamingContext context)
+      {
+      Samples?.CollectionChanged += (a, c) => { this.Parent.ResetSampleDictionaries(); };
       }
 
     public Identity(Substance parent, string key) : this()
