@@ -150,12 +150,12 @@ public class Zip : IDisposable
         file_path   = file_path.Replace(@"\", "/");
         target_name = target_name.Replace(@"\", "/");
     
-        var foo = new ZipEntry(FileIOHelper.ConvertToValidPathName(target_name));
+        var entry = new ZipEntry(FileIOHelper.ConvertToValidPathName(target_name));
         var info = new FileInfo(file_path);
-        foo.DateTime    = info.LastWriteTime;
-        foo.Size        = info.Length;
+        entry.DateTime    = info.LastWriteTime;
+        entry.Size        = info.Length;
 
-        zip_output_stream.PutNextEntry(foo);
+        zip_output_stream.PutNextEntry(entry);
         using (FileStream fstream = File.OpenRead(file_path))
             fstream.CopyTo(zip_output_stream);
 
