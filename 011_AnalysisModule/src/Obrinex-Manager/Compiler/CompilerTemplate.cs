@@ -26,7 +26,7 @@ namespace Obrinex.AnalysisModule.Compiler {
         /// Compiles the module: the steps in their order; the installer is made by the MsiCreator the module asks for.
         /// </summary>
         protected void Compile(string template_dir, Func<MsiCreator> create_msi_creator) {
-            CreateServerDTmpir(template_dir);
+            CreateServerTmpDir(template_dir);
             CheckVersion();
             CreateADB(ADBData.OutFileSuffix);
             SaveADB();
@@ -58,7 +58,7 @@ namespace Obrinex.AnalysisModule.Compiler {
             ADB.Name = name;
         }
 
-        protected void CreateServerDTmpir(string source_dir) {
+        protected void CreateServerTmpDir(string source_dir) {
             FileIOHelper.CopyDirectory(source_dir, ADBData.TmpInstallDataDir);
             FileIOHelper.CopyDirectory(ADBData.TmpInstallDataMsiDir, ADBData.TmpMsiDir);
             Directory.CreateDirectory(ADBData.ADBTmpDir);
