@@ -103,7 +103,7 @@ namespace Obrinex.Tests.Compiler
 
         public static string TemplatesDir([CallerFilePath] string path = "")
         {
-            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(path), "../../011_AnalysisModule/src/Obrinex-Manager/Compiler/Templates"));
+            return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(path), "../../011_AnalysisModule/src/AnalysisModule/Compiler/Templates"));
         }
 
         /// <summary>The device's response to a challenge, as IDevice.ReadMasterKey / ReadIndividualKey give it.</summary>
