@@ -908,11 +908,7 @@ private void DoRunQuick()
 	}
 	catch (Exception e)
 	{
-		if (old_config != null)
-		{
-			CurrentConfig = old_config;
-			old_config    = null;
-		}
+		RestoreOldConfig();
 		ExceptionHandler(Catalog.GetString("Cannot read in quick-stream mode:") + " " + e.ToString(), e);
 	}
 }

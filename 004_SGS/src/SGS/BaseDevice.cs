@@ -806,6 +806,18 @@ namespace Obrinex.SGS
         {
         }
 
+        /// <summary>
+        /// Makes the configuration saved before a quick stream the current one again, if one is saved.
+        /// </summary>
+        protected void RestoreOldConfig()
+        {
+            if (old_config != null)
+            {
+                CurrentConfig = old_config;
+                old_config    = null;
+            }
+        }
+
         protected virtual void Disconnect()
         {
         }

@@ -1181,11 +1181,7 @@ internal class Device0_0 : BaseDevice
     }
     catch (Exception e)
     {
-      if (old_config != null)
-      {
-        CurrentConfig = old_config;
-        old_config = null;
-      }
+      RestoreOldConfig();
       ExceptionHandler(Unix.Catalog.GetString("Cannot read in quick-stream mode:") + " " + e.Message, e);
     }
   }

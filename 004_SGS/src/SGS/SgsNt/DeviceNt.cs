@@ -1625,11 +1625,7 @@ namespace Obrinex.SGS.SgsNt
 			}
 			catch(Exception exception)
 			{
-				if (this.old_config != null)
-				{
-					this.CurrentConfig = this.old_config;
-					this.old_config = null;
-				}
+				this.RestoreOldConfig();
 				ExceptionHandler(Catalog.GetString("Cannot read in quick-stream mode:") + " " + exception.ToString(), exception);
 			}
 		}

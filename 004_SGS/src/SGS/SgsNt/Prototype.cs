@@ -802,10 +802,7 @@ namespace Obrinex.SGS.SgsNt
 					WriteConfig(CurrentConfig);
 				}
 			} catch (Exception e) {
-				if (old_config != null) {
-					CurrentConfig = old_config;
-					old_config = null;
-				}
+				RestoreOldConfig();
 				quick_stream_running = false;
 				ExceptionHandler(Catalog.GetString("Cannot read in quick-stream mode:") + " " + e.ToString(), e);
 			}
