@@ -188,6 +188,11 @@ namespace Obrinex.Tests.Pls
             Assert.Equal(20.0, high.PropertyResponses["Fat"], 6);           // 26 clamped
             Assert.Equal(">", high.Signs[0]);
             Assert.Equal(1.0, high.LeverageNormalized, 9);                  // score 1 * TTinv 0.5 / mean 0.5
+
+            // model data loaded through the chemometry interface replace those of an existing model
+            IChemometryCalc calc = ReadTemplate(KnownTemplate("PLS1_Kernel", "Fat", "1", "0", "0-100", new[] { "0,0,1" }, "0"));
+            calc.SetModelData(KnownTemplate("PLS1_Kernel", "Fat", "2", "1", "0-20", new[] { "1,2,3" }, "0.5"));
+            Assert.Equal(18.0, double.Parse(calc.Calculate(Absorbance(1, 2, 1))["Fat_Value"], System.Globalization.CultureInfo.InvariantCulture), 6);
         }
 
 

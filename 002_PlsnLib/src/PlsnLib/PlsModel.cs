@@ -13,6 +13,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using DoubleMatrix = MathNet.Numerics.LinearAlgebra.Double.Matrix;
 using DoubleVector = MathNet.Numerics.LinearAlgebra.Double.Vector;
 
@@ -160,7 +161,12 @@ public abstract class PlsModel: IPlsModel, IChemometryCalc
 
 	void IChemometryCalc.SetModelData(string model_data)
 	{
-		PlsModel.SetModelData(model_data);
+		var model = PlsModel.SetModelData(model_data);
+
+		foreach (var property in typeof(PlsModel).GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Where(p => p.CanWrite))
+		{
+			property.SetValue(this, property.GetValue(model));
+		}
 	}
 
 	/// <summary>
