@@ -201,16 +201,25 @@ namespace Obrinex.Tests.Compiler
         public void WithoutAccessDefinitionsEveryDeviceGetsTheModelsWithTheMasterKey()
         {
             using var source = new IdentModuleSource();
-            Compile(source.Args("--allow-no-access-definitions", "--no-archive"), install_dir =>
+            // the SGS keys from HCL_SGS_KEY_DIR, as no --sgs-dir is given
+            Environment.SetEnvironmentVariable("HCL_SGS_KEY_DIR", source.SgsDir);
+            try
             {
-                var adb = new IdentServerADB(Path.Combine(install_dir, "ADB"));
-                var auth = Open(adb, source, "X0000001");
-                Assert.True(auth.AccessDatabase.HasAccess);
-                Assert.Null(auth.AccessDatabase.DeviceKey);
-                Assert.Equal(new[] { "Aspirin" }, adb.GetModelClassNames(auth));
-                auth.ModelClassName = "Aspirin";
-                Assert.Equal("Test model", Classify(adb, auth).IdentifierName);
-            });
+                Compile(source.Args("--allow-no-access-definitions", "--no-archive").Where(a => a != "--sgs-dir" && a != source.SgsDir).ToArray(), install_dir =>
+                {
+                    var adb = new IdentServerADB(Path.Combine(install_dir, "ADB"));
+                    var auth = Open(adb, source, "X0000001");
+                    Assert.True(auth.AccessDatabase.HasAccess);
+                    Assert.Null(auth.AccessDatabase.DeviceKey);
+                    Assert.Equal(new[] { "Aspirin" }, adb.GetModelClassNames(auth));
+                    auth.ModelClassName = "Aspirin";
+                    Assert.Equal("Test model", Classify(adb, auth).IdentifierName);
+                });
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("HCL_SGS_KEY_DIR", null);
+            }
         }
 
         private static void Serve(IdentModuleSource source, string install_dir)

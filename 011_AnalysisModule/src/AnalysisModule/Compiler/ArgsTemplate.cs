@@ -97,7 +97,7 @@ public class ArgsTemplate : Parser
 
         SgsDir = new()
         {
-            Value = string.Empty,
+            Value = Environment.GetEnvironmentVariable( "HCL_SGS_KEY_DIR" ) ?? string.Empty,
             LongName = "--sgs-dir",
             HasParameter = true,
             ParameterName = "KEY DIR",
@@ -107,7 +107,7 @@ public class ArgsTemplate : Parser
 
         ModelDir = new()
         {
-            Value = Environment.GetEnvironmentVariable( "HCL_SGS_KEY_DIR" ) ?? string.Empty,
+            Value = string.Empty,
             LongName = "--model-dir",
             HasParameter = true,
             ParameterName = "DIR",
