@@ -205,6 +205,10 @@ namespace Obrinex.Tests.SgsNt
             Assert.Equal(71168, sim.Firmware.FinderPosition);
             Assert.Equal(2, dev.FinderPosition);
 
+            // a custom triplet scan as the first acquisition: its stepper speed follows the MEMS frequency
+            Assert.Equal(921, dev.SingleLineScan().RawIntensity.Count);
+            Assert.Equal(10000u, sim.Firmware.StepperSpeed);               // back to the default for single scans
+
             dev.SetFinderLightSource(true);
             Assert.True(dev.FinderLightSourceState);
             var lit = dev.Single(false).RawIntensity.Y[460];

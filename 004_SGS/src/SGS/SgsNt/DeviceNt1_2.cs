@@ -193,6 +193,11 @@ namespace Obrinex.SGS.SgsNt
 
             if (trigger_type == Spectrometer.TriggerType.TripletScanCustom)
             {
+                if (_last_mems_frequency == 0)
+                {
+                    Single(false, idle_task);   // the MEMS frequency comes with a spectrum
+                }
+
                 Protocol.StepperSpeedWriteData obj = new() { StepperSpeed = GetStepperSpeedByAverage(CurrentConfig.Average, line_count) };
                 if (obj.StepperSpeed == 0)
                 {
