@@ -252,6 +252,7 @@ namespace Obrinex.Tests.Spectroscopy
             Assert.Equal(new[] { "S1_a", "S2_b" }, read.Select(s => s.Label));
             Assert.Equal(b.Timestamp, read[1].Timestamp);
             Assert.Contains("(<Protein (%)>,   1.500000, %)", read[0].Comment);
+            Assert.Contains("(<Protein (%)>,   3.000000, %)", read[1].Comment);
             for (int k = 0; k < 2; k++)
             {
                 DataSet expected = new[] { a, b }[k].Absorbance;

@@ -389,8 +389,6 @@ namespace Obrinex.Spectroscopy.IO
 				text_writer.WriteLine("##TIME= {0}", DateTime.Now.ToString("HH:mm:ss", CULTURE));
 			}
 
-			bool valuesWritten = false;
-
 			foreach (Spectrum spectrum in spectra
 				.Where(s => s.HasAbsorbance)
 				.Select(s => s.Clone()))
@@ -429,7 +427,7 @@ namespace Obrinex.Spectroscopy.IO
 				text_writer.WriteLine("##NPOINTS= {0}", abs.Count);
 				text_writer.WriteLine("##CONCENTRATIONS= (NCU)");
 
-				if (properties != null && !valuesWritten)
+				if (properties != null)
 				{
 					foreach (var p in properties)
 					{
@@ -448,8 +446,6 @@ namespace Obrinex.Spectroscopy.IO
 													p.Unit);
 						}
 					}
-
-					valuesWritten = true;
 				}
 
 				text_writer.WriteLine("##DELTAX= {0}", xFactor.ToString("f0", CULTURE));
