@@ -233,7 +233,8 @@ namespace Obrinex.Tests.Chemometrics
         [Fact]
         public void PcaFile_WriteReadAndLegacyFormats()
         {
-            PcaModel model = ReadModel(ModelText(extra_header: "# PARAMETER_SET=strict,0.02,1.5,0.7,0.5,0.1,2\n# FIX_PCA_DIMENSION\n"));
+            PcaModel model = ReadModel(ModelText(extra_header: "# PARAMETER_SET=strict,0.02,1.5,0.7,0.5,0.1,2\n# FIX_PCA_DIMENSION\n"
+                + "# MSC_WAVELENGTHS=1120,1130\n# MSC_MEANS=0.25,0.5\n"));
             Assert.Equal(0.7, model.ParameterSets["strict"].SignificanceThreshold);
 
             // 3.2 round trip
@@ -246,6 +247,8 @@ namespace Obrinex.Tests.Chemometrics
             Assert.Equal(model.Identities.Keys, copy.Identities.Keys);
             Assert.Equal(model.Identities["C"].MeanSpectrum.Y[5], copy.Identities["C"].MeanSpectrum.Y[5], 6);
             Assert.Equal(0.1, copy.ParameterSets["strict"].CorrelationThreshold);
+            Assert.Equal(new[] { 1120.0, 1130.0 }, copy.MscParameter.Means.X);
+            Assert.Equal(new[] { 0.25, 0.5 }, copy.MscParameter.Means.Y);
             var s = SpectrumOf(new[] { 0.1, 0.9, 0.0 });
             Assert.Equal(model.Classify(s)[0].Significance, copy.Classify(s)[0].Significance, 5);
 

@@ -538,6 +538,12 @@ namespace Obrinex.Chemometrics.IO.PCA
                 tw.WriteLine(model.WeightingVector[model.WeightingVector.Count - 1].ToString(Culture));
             }
 
+            if (model.MscParameter != null)
+            {
+                tw.WriteLine("# " + Strings.MSC_WAVELENGTHS + "=" + string.Join(Culture.TextInfo.ListSeparator, model.MscParameter.Means.X.Select(x => x.ToString(Culture))));
+                tw.WriteLine("# " + Strings.MSC_MEANS + "=" + string.Join(Culture.TextInfo.ListSeparator, model.MscParameter.Means.Y.Select(y => y.ToString(Culture))));
+            }
+
             tw.Write("# " + Strings.PRECONDITIONER + "=");
             tw.WriteLine(model.Preprocessing.ToString());
             tw.WriteLine("# " + Strings.SG_PARAMETERS + "=" + ConvertSgParametersToString(model, Culture));
