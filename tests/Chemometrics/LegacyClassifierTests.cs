@@ -78,6 +78,9 @@ namespace Obrinex.Tests.Chemometrics
             Assert.Equal(3, info.GetSpectrumCount(SampleType.Validation, "K1"));
             Assert.Equal(new[] { "Sugars" }, info.GetSubstanceClassNames(SampleType.All));
             Assert.Equal(new[] { "K1" }, info.GetSubstanceClassIds(SampleType.Calibration));
+            // from a buffer and asynchronously as well
+            Assert.Equal("K1", ClassifierInfo.Read(File.ReadAllBytes(path), ClassifierType.ModelClass, true, substances).GetId(ClassifierType.ModelClass));
+            Assert.Equal("K1", ClassifierInfo.ReadAsync(path, ClassifierType.ModelClass, true, substances).Result.GetId(ClassifierType.ModelClass));
 
             // DataContract round trip of the new format
             string copy = Path.Combine(dir, "classifier_info2.xml");

@@ -1211,19 +1211,19 @@ namespace Obrinex.Chemometrics.Classifier
 
 
 
-		public static ClassifierInfo Read(byte[] buffer, ClassifierType classifier_type, bool enable_legacy_mode = false)
+		public static ClassifierInfo Read(byte[] buffer, ClassifierType classifier_type, bool enable_legacy_mode = false, Structure substance_structure = null)
 		{
 			using (var stream = new MemoryStream(buffer))
 			{
-				return Read(stream, classifier_type, enable_legacy_mode);
+				return Read(stream, classifier_type, enable_legacy_mode, substance_structure);
 			}
 		}
 
 
 
-		public static Task<ClassifierInfo> ReadAsync(string file_path, ClassifierType classifier_type, bool enable_legacy_mode = false)
+		public static Task<ClassifierInfo> ReadAsync(string file_path, ClassifierType classifier_type, bool enable_legacy_mode = false, Structure substance_structure = null)
 		{
-			return Task.Run(() => Read(file_path, classifier_type, enable_legacy_mode));
+			return Task.Run(() => Read(file_path, classifier_type, enable_legacy_mode, substance_structure));
 		}
 
 
