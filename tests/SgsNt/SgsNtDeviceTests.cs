@@ -205,7 +205,7 @@ namespace Obrinex.Tests.SgsNt
             Assert.Equal(71168, sim.Firmware.FinderPosition);
             Assert.Equal(2, dev.FinderPosition);
 
-            // a custom triplet scan as the first acquisition: its stepper speed follows the MEMS frequency
+            // a custom triplet scan as the first acquisition after opening
             Assert.Equal(921, dev.SingleLineScan().RawIntensity.Count);
             Assert.Equal(10000u, sim.Firmware.StepperSpeed);               // back to the default for single scans
 
